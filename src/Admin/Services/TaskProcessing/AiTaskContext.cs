@@ -1,0 +1,10 @@
+namespace ImageSystem.Services.TaskProcessing;
+
+public enum AiTaskStatus
+{
+    Queued,
+    Running,
+    Succeeded,
+    Failed,
+    Cancelled
+}

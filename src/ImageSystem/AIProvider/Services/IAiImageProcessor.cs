@@ -1,0 +1,6 @@
+namespace ImageSystem.AIProvider.Services;
+
+public interface IAiImageProcessor
+{
+    byte[] ResizeToMaximumDimensionPng(byte[] imageBytes);
+}

@@ -1,0 +1,7 @@
+namespace ImageSystem.AIProvider.Services;
+
+public interface IAiProviderSettingsStore
+{
+    IAiProviderSettings Load();
+    void Save(IAiProviderSettings settings);
+}

@@ -1,0 +1,5 @@
+using ImageSystem.Services.Transformations;
+
+namespace ImageSystem.Document.Transformations;
+
+public sealed record TransformationCategoryDocumentRequest(TransformationCategory Category);

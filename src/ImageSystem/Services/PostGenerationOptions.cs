@@ -1,0 +1,19 @@
+using ImageSystem.AIProvider.Models;
+
+namespace ImageSystem.Services;
+
+public sealed record PostGenerationOptions(
+    string PageName,
+    string Topic,
+    string Tone,
+    string Length,
+    string WritingStyle,
+    string AdditionalInstructions,
+    AiTextProvider TextProvider,
+    string EditableCaption = "",
+    string PageConcept = "",
+    string BasicImageConcept = "",
+    bool StoryWritingMode = false,
+    string ArticleContext = "",
+    byte[]? ArticleReferenceImage = null,
+    AiArticle? SourceArticle = null);

@@ -1,0 +1,3 @@
+namespace ImageSystem.Services.TaskProcessing;
+
+public sealed record AiTaskRetrySettings(string Engine, string Model, string KeyName);
