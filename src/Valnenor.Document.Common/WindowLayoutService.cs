@@ -2,6 +2,7 @@ using System.IO;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Serilog;
+using WindowPlacement = ImageSystem.Document.Common.WindowLayoutService.WindowPlacement;
 
 namespace ImageSystem.Document.Common;
 
@@ -14,17 +15,11 @@ namespace ImageSystem.Document.Common;
 /// simple in-memory lock; the on-disk file is small enough that
 /// we don't need atomic rename.
 /// </summary>
-public static class WindowLayoutService
+internal static class WindowLayoutFile
 {
     private static readonly string AppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
     private static readonly string FilePath = Path.Combine(AppData, "ImageSystem", "window_layout.json");
     private static readonly object _lock = new();
-
-    /// <summary>Serializable position record.</summary>
-    public record WindowPlacement(
-        int X, int Y, int Width, int Height,
-        bool Maximized,
-        int? SelectedTab = null);
 
     /// <summary>
     /// Get a saved placement for the window with the given key.
