@@ -33,9 +33,9 @@ public sealed class JavaScriptDocumentStore
             .UseSqlite(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
             {
                 DataSource = path,
-                Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadWriteCreate,
-                DefaultTimeout = 5
-            }.ToString())
+                Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadWriteCreate
+            }.ToString(), sqlite => sqlite.CommandTimeout(5))
+            .UseSynchronousSqliteConnectionSteps()
             .Options;
         Initialize(databaseExisted);
     }

@@ -25,7 +25,7 @@ public sealed class JavaScriptDocumentDbContext : DbContext
                 .HasConversion(value => value.ToString("D"), value => Guid.Parse(value))
                 .HasColumnType("TEXT");
             entity.Property(item => item.Name)
-                .UseCollation("NOCASE")
+                .HasColumnType("TEXT COLLATE NOCASE")
                 .IsRequired();
             entity.Property(item => item.Source)
                 .IsRequired();
@@ -39,9 +39,7 @@ public sealed class JavaScriptDocumentDbContext : DbContext
 
         modelBuilder.Entity<JavaScriptMigrationHistoryEntity>(entity =>
         {
-            entity.ToTable(
-                "__EFMigrationsHistory",
-                table => table.ExcludeFromMigrations());
+            entity.ToTable("__EFMigrationsHistory");
             entity.HasKey(item => item.MigrationId);
             entity.Property(item => item.MigrationId)
                 .HasColumnName("MigrationId")

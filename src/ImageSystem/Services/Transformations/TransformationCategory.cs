@@ -3,6 +3,16 @@ using System.Collections.Generic;
 
 namespace ImageSystem.Services.Transformations;
 
+public sealed record TransformationCategory(Guid Id, string Name, string Description, int SortOrder);
+
+public sealed record TransformationChildCategory(
+    Guid Id,
+    Guid CategoryId,
+    string Name,
+    string Description,
+    int SortOrder,
+    Guid? DefaultStyleId);
+
 public sealed record GeneratedTransformationCategory(
     string Name,
     string Description,

@@ -14,7 +14,7 @@ public sealed class InitialJavaScriptDocuments : Migration
             columns: table => new
             {
                 Id = table.Column<string>(type: "TEXT", nullable: false),
-                Name = table.Column<string>(type: "TEXT", nullable: false, collation: "NOCASE"),
+                Name = table.Column<string>(type: "TEXT COLLATE NOCASE", nullable: false),
                 Source = table.Column<string>(type: "TEXT", nullable: false),
                 CreatedUtc = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
                 UpdatedUtc = table.Column<DateTimeOffset>(type: "TEXT", nullable: false)

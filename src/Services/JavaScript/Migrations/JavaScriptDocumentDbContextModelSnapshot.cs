@@ -23,8 +23,7 @@ public sealed class JavaScriptDocumentDbContextModelSnapshot : ModelSnapshot
 
             b.Property(item => item.Name)
                 .IsRequired()
-                .UseCollation("NOCASE")
-                .HasColumnType("TEXT");
+                .HasColumnType("TEXT COLLATE NOCASE");
 
             b.Property(item => item.Source)
                 .IsRequired()
@@ -53,10 +52,7 @@ public sealed class JavaScriptDocumentDbContextModelSnapshot : ModelSnapshot
 
             b.HasKey(item => item.MigrationId);
 
-            b.ToTable("__EFMigrationsHistory", t =>
-            {
-                t.ExcludeFromMigrations();
-            });
+            b.ToTable("__EFMigrationsHistory");
         });
     }
 }

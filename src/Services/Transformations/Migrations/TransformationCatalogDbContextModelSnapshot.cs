@@ -17,7 +17,7 @@ public sealed class TransformationCatalogDbContextModelSnapshot : ModelSnapshot
         modelBuilder.Entity<TransformationCategoryEntity>(entity =>
         {
             entity.Property(item => item.Id).HasColumnType("TEXT");
-            entity.Property(item => item.Name).IsRequired().HasColumnType("TEXT").UseCollation("NOCASE");
+            entity.Property(item => item.Name).IsRequired().HasColumnType("TEXT COLLATE NOCASE");
             entity.Property(item => item.Description).IsRequired().HasColumnType("TEXT");
             entity.Property(item => item.SortOrder).HasColumnType("INTEGER");
             entity.HasKey(item => item.Id);
@@ -29,7 +29,7 @@ public sealed class TransformationCatalogDbContextModelSnapshot : ModelSnapshot
         {
             entity.Property(item => item.Id).HasColumnType("TEXT");
             entity.Property(item => item.CategoryId).HasColumnType("TEXT");
-            entity.Property(item => item.Name).IsRequired().HasColumnType("TEXT").UseCollation("NOCASE");
+            entity.Property(item => item.Name).IsRequired().HasColumnType("TEXT COLLATE NOCASE");
             entity.Property(item => item.Description).IsRequired().HasColumnType("TEXT");
             entity.Property(item => item.SortOrder).HasColumnType("INTEGER");
             entity.Property(item => item.DefaultStyleId).HasColumnType("TEXT");
@@ -43,7 +43,7 @@ public sealed class TransformationCatalogDbContextModelSnapshot : ModelSnapshot
         {
             entity.Property(item => item.Id).HasColumnType("TEXT");
             entity.Property(item => item.ChildCategoryId).HasColumnType("TEXT");
-            entity.Property(item => item.Name).IsRequired().HasColumnType("TEXT").UseCollation("NOCASE");
+            entity.Property(item => item.Name).IsRequired().HasColumnType("TEXT COLLATE NOCASE");
             entity.Property(item => item.Description).IsRequired().HasColumnType("TEXT");
             entity.Property(item => item.SystemInstructions).IsRequired().HasColumnType("TEXT");
             entity.Property(item => item.EditablePrompt).IsRequired().HasColumnType("TEXT");
@@ -56,7 +56,7 @@ public sealed class TransformationCatalogDbContextModelSnapshot : ModelSnapshot
         modelBuilder.Entity<ImageTransformationStyleEntity>(entity =>
         {
             entity.Property(item => item.Id).HasColumnType("TEXT");
-            entity.Property(item => item.Name).IsRequired().HasColumnType("TEXT").UseCollation("NOCASE");
+            entity.Property(item => item.Name).IsRequired().HasColumnType("TEXT COLLATE NOCASE");
             entity.Property(item => item.Description).IsRequired().HasColumnType("TEXT");
             entity.Property(item => item.Definition).IsRequired().HasColumnType("TEXT");
             entity.Property(item => item.IsDefault).HasColumnType("INTEGER");
@@ -69,7 +69,7 @@ public sealed class TransformationCatalogDbContextModelSnapshot : ModelSnapshot
         modelBuilder.Entity<ClothingStyleEntity>(entity =>
         {
             entity.Property(item => item.Id).HasColumnType("TEXT");
-            entity.Property(item => item.Name).IsRequired().HasColumnType("TEXT").UseCollation("NOCASE");
+            entity.Property(item => item.Name).IsRequired().HasColumnType("TEXT COLLATE NOCASE");
             entity.Property(item => item.Description).IsRequired().HasColumnType("TEXT");
             entity.Property(item => item.Definition).IsRequired().HasColumnType("TEXT");
             entity.Property(item => item.SortOrder).HasColumnType("INTEGER");
@@ -81,7 +81,7 @@ public sealed class TransformationCatalogDbContextModelSnapshot : ModelSnapshot
         modelBuilder.Entity<ClothingQualityEntity>(entity =>
         {
             entity.Property(item => item.Id).HasColumnType("TEXT");
-            entity.Property(item => item.Name).IsRequired().HasColumnType("TEXT").UseCollation("NOCASE");
+            entity.Property(item => item.Name).IsRequired().HasColumnType("TEXT COLLATE NOCASE");
             entity.Property(item => item.Description).IsRequired().HasColumnType("TEXT");
             entity.Property(item => item.Definition).IsRequired().HasColumnType("TEXT");
             entity.Property(item => item.SortOrder).HasColumnType("INTEGER");
@@ -103,7 +103,7 @@ public sealed class TransformationCatalogDbContextModelSnapshot : ModelSnapshot
             entity.Property(item => item.MigrationId).HasColumnType("TEXT");
             entity.Property(item => item.ProductVersion).IsRequired().HasColumnType("TEXT");
             entity.HasKey(item => item.MigrationId);
-            entity.ToTable("__EFMigrationsHistory", table => table.ExcludeFromMigrations(true));
+            entity.ToTable("__EFMigrationsHistory");
         });
 
         modelBuilder.Entity<TransformationCategoryEntity>()

@@ -23,12 +23,11 @@ public sealed class TransformationCatalogStore
         var builder = new SqliteConnectionStringBuilder
         {
             DataSource = DatabasePath,
-            Mode = SqliteOpenMode.ReadWriteCreate,
-            DefaultTimeout = 5
+            Mode = SqliteOpenMode.ReadWriteCreate
         };
 
         _options = new DbContextOptionsBuilder<TransformationCatalogDbContext>()
-            .UseSqlite(builder.ToString())
+            .UseSqlite(builder.ToString(), sqlite => sqlite.CommandTimeout(5))
             .Options;
 
         Initialize();
@@ -520,6 +519,23 @@ public sealed class TransformationCatalogStore
         }));
         db.SaveChanges();
         transaction.Commit();
+    }
+
+    public DeletedTransformationCategory DeleteCategoryForUndo(Guid id)
+    {
+        using var db = CreateContext();
+        var category = db.Categories.SingleOrDefault(item => item.Id == id) ?? throw Missing("Category", id);
+        var conceptual = new TransformationCategory(category.Id, category.Name, category.Description, category.SortOrder);
+        var children = db.Children.AsNoTracking().Where(item => item.CategoryId == id)
+            .Select(item => new TransformationChildCategory(
+                item.Id, item.CategoryId, item.Name, item.Description, item.SortOrder, item.DefaultStyleId))
+            .ToArray();
+        var childIds = children.Select(item => item.Id).ToList();
+        var prompts = db.Prompts.AsNoTracking().Where(item => childIds.Contains(item.ChildCategoryId))
+            .AsEnumerable().Select(ToPrompt).ToArray();
+        db.Categories.Remove(category);
+        db.SaveChanges();
+        return new DeletedTransformationCategory(conceptual, children, prompts);
     }
 
     public DeletedTransformationChildCategory DeleteChildForUndo(Guid id)
@@ -1122,9 +1138,11 @@ public sealed class TransformationCatalogStore
                     defaultStyle.IsDefault = true;
                 }
 
-                db.Children
-                    .Where(item => item.DefaultStyleId == null)
-                    .ExecuteUpdate(update => update.SetProperty(child => child.DefaultStyleId, defaultStyle.Id));
+                foreach (var child in db.Children.Where(item => item.DefaultStyleId == null))
+                {
+                    child.DefaultStyleId = defaultStyle.Id;
+                }
+
                 db.SaveChanges();
             }
 
