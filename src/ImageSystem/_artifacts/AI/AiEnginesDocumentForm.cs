@@ -196,7 +196,7 @@ internal sealed class AiEnginesDocumentForm : Form
                     SaveConfiguration(configurations);
                     return Task.CompletedTask;
                 },
-                taskType: "AI configuration");
+                source: "AI configuration");
             await InvokeAsync(() =>
             {
                 Serilog.Log.Information("Saved AI engine configuration to {VaultPath}", _vaultService.VaultPath);
@@ -315,7 +315,7 @@ internal sealed class AiEnginesDocumentForm : Form
                         throw new InvalidOperationException("Windows could not start the GitHub Copilot CLI.");
                     return Task.CompletedTask;
                 },
-                taskType: "AI configuration");
+                source: "AI configuration");
             editor.AccountStatus.Text = "Complete the browser sign-in, then refresh the account status.";
         }
         catch (Exception exception)
@@ -342,7 +342,7 @@ internal sealed class AiEnginesDocumentForm : Form
                     if (!IsDisposed && IsHandleCreated)
                         await InvokeAsync(() => editor.AccountStatus.Text = message);
                 },
-                taskType: "AI configuration");
+                source: "AI configuration");
         }
         catch (Exception exception)
         {
