@@ -168,7 +168,7 @@ public sealed class AiTextPromptDocumentForm : Form
             await _aiTaskQueue.Enqueue("Generate and apply AI suggestion", provider.Id,
                 context => GenerateAndApplyAsync(context, providerKey, model.Id, keyName, prompt),
                 retrySettings: ResolveCurrentRetrySettings,
-                retryExecutor: context => GenerateAndApplyAsync(context, ResolveProvider(context.Engine), context.Model,
+                retryAction: context => GenerateAndApplyAsync(context, ResolveProvider(context.Engine), context.Model,
                     string.IsNullOrEmpty(context.KeyName) ? null : context.KeyName, prompt));
             _status.Text = "Generation completed and the result was applied.";
         }

@@ -16,6 +16,7 @@ public sealed class AiTaskRecord
     public string KeyName { get; internal set; } = string.Empty;
     public string Error { get; internal set; }
     public DateTimeOffset CreatedUtc { get; init; } = DateTimeOffset.UtcNow;
+    public DateTimeOffset? StartedUtc { get; internal set; }
     public DateTimeOffset? CompletedUtc { get; internal set; }
     public List<AiTaskMessage> Messages { get; } = [];
     internal Func<AiTaskContext, Task<object?>>? Work { get; init; }
