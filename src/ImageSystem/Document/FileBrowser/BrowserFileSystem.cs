@@ -198,7 +198,7 @@ internal static class BrowserFileSystem
 
         do
         {
-            var buffer = nint.Zero;
+            var buffer = IntPtr.Zero;
 
             try
             {
@@ -217,7 +217,7 @@ internal static class BrowserFileSystem
                     for (var index = 0; index < entriesRead; index++)
                     {
                         var current = Marshal.PtrToStructure<ShareInfo1>(
-                            nint.Add(buffer, index * structSize));
+                            IntPtr.Add(buffer, index * structSize));
                         if (current.Name is not null && (current.Type & 0x000000FF) == 0)
                         {
                             directories.Add(Path.Combine(path, current.Name));
@@ -227,7 +227,7 @@ internal static class BrowserFileSystem
             }
             finally
             {
-                if (buffer != nint.Zero)
+                if (buffer != IntPtr.Zero)
                 {
                     _ = NetApiBufferFree(buffer);
                 }
@@ -265,7 +265,7 @@ internal static class BrowserFileSystem
 
         var normalizedServer = serverPath.TrimEnd('\\');
         var serverNameBuffer = Marshal.StringToHGlobalUni(normalizedServer);
-        var enumeration = nint.Zero;
+        var enumeration = IntPtr.Zero;
         var opened = false;
         try
         {
@@ -318,7 +318,7 @@ internal static class BrowserFileSystem
                     var structSize = Marshal.SizeOf<NetworkResource>();
                     for (var index = 0; index < entryCount; index++)
                     {
-                        var current = Marshal.PtrToStructure<NetworkResource>(nint.Add(buffer, checked(index * structSize)));
+                        var current = Marshal.PtrToStructure<NetworkResource>(IntPtr.Add(buffer, checked(index * structSize)));
                         if (current.Type != ResourceTypeDisk || current.DisplayType != ResourceDisplayTypeShare || current.RemoteName == 0)
                         {
                             continue;
@@ -376,13 +376,13 @@ internal static class BrowserFileSystem
         const int ErrorMoreData = 234;
 
         var servers = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var resumeHandle = nint.Zero;
+        var resumeHandle = IntPtr.Zero;
         int result;
 
         do
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var buffer = nint.Zero;
+            var buffer = IntPtr.Zero;
             try
             {
                 result = NetServerEnum(
@@ -404,7 +404,7 @@ internal static class BrowserFileSystem
                 var structSize = Marshal.SizeOf<ServerInfo101>();
                 for (var index = 0; index < entriesRead; index++)
                 {
-                    var current = Marshal.PtrToStructure<ServerInfo101>(nint.Add(buffer, index * structSize));
+                    var current = Marshal.PtrToStructure<ServerInfo101>(IntPtr.Add(buffer, index * structSize));
                     if (!string.IsNullOrWhiteSpace(current.Name))
                     {
                         servers.Add(@"\\" + current.Name);
@@ -413,7 +413,7 @@ internal static class BrowserFileSystem
             }
             finally
             {
-                if (buffer != nint.Zero)
+                if (buffer != IntPtr.Zero)
                 {
                     _ = NetApiBufferFree(buffer);
                 }

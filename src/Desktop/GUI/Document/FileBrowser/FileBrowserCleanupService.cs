@@ -1,4 +1,3 @@
-using ImageSystem.IO;
 
 namespace ImageSystem.Document.FileBrowser;
 
@@ -46,7 +45,7 @@ public static class FileBrowserCleanupService
         {
             cancellationToken.ThrowIfCancellationRequested();
             string name = Path.GetFileName(path);
-            if (rules.Any(rule => System.IO.Enumeration.FileSystemName.MatchesSimpleExpression(
+            if (rules.Any(rule => FileSystemName.MatchesSimpleExpression(
                     rule.Pattern.AsSpan(), name.AsSpan(), ignoreCase: true)))
             {
                 try
@@ -65,7 +64,7 @@ public static class FileBrowserCleanupService
             // appends ":Zone.Identifier" to the file's own name. Remove it when that name
             // matches a rule.
             string sidecarPath = path + ":Zone.Identifier";
-            if (rules.Any(rule => System.IO.Enumeration.FileSystemName.MatchesSimpleExpression(
+            if (rules.Any(rule => FileSystemName.MatchesSimpleExpression(
                     rule.Pattern.AsSpan(), (name + ":Zone.Identifier").AsSpan(), ignoreCase: true))
                 && File.Exists(sidecarPath))
             {

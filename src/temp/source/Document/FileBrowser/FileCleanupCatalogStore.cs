@@ -1,9 +1,5 @@
-using ImageSystem.Document.Prompts;
-using ImageSystem.Data;
-using ImageSystem.Services.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 using Serilog;
-using ImageSystem.Backup;
 
 namespace ImageSystem.Document.FileBrowser
 {

@@ -1,0 +1,87 @@
+// Compatibility members for .NET 5+ APIs that net48 lacks and Polyfill does not cover.
+using Microsoft.EntityFrameworkCore;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Parameters;
+using System.Security.Cryptography;
+
+namespace ImageSystem;
+
+/// <summary>EF Core 5's context factory (EF Core 3.1 has none).</summary>
+public interface IDbContextFactory<out TContext> where TContext : DbContext
+{
+    TContext CreateDbContext();
+}
+
+internal static class DbContextFactoryCompatibility
+{
+    public static Task<TContext> CreateDbContextAsync<TContext>(this IDbContextFactory<TContext> factory, CancellationToken cancellationToken = default)
+        where TContext : DbContext
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(factory.CreateDbContext());
+    }
+}
+
+/// <summary>AES-GCM (System.Security.Cryptography.AesGcm is .NET Core 3+) over BouncyCastle.</summary>
+internal sealed class AesGcm : IDisposable
+{
+    private readonly byte[] _key;
+    private readonly int _tagSize;
+
+    public AesGcm(byte[] key, int tagSizeInBytes)
+    {
+        _key = (byte[])key.Clone();
+        _tagSize = tagSizeInBytes;
+    }
+
+    public void Encrypt(ReadOnlySpan<byte> nonce, ReadOnlySpan<byte> plaintext, Span<byte> ciphertext, Span<byte> tag)
+    {
+        byte[] output = Run(true, nonce, plaintext.ToArray());
+        output.AsSpan(0, plaintext.Length).CopyTo(ciphertext);
+        output.AsSpan(plaintext.Length, _tagSize).CopyTo(tag);
+    }
+
+    public void Decrypt(ReadOnlySpan<byte> nonce, ReadOnlySpan<byte> ciphertext, ReadOnlySpan<byte> tag, Span<byte> plaintext)
+    {
+        byte[] input = new byte[ciphertext.Length + tag.Length];
+        ciphertext.CopyTo(input);
+        tag.CopyTo(input.AsSpan(ciphertext.Length));
+        try { Run(false, nonce, input).CopyTo(plaintext); }
+        catch (InvalidCipherTextException exception) { throw new CryptographicException("The computed authentication tag did not match the input authentication tag.", exception); }
+    }
+
+    private byte[] Run(bool encrypt, ReadOnlySpan<byte> nonce, byte[] input)
+    {
+        GcmBlockCipher cipher = new(new AesEngine());
+        cipher.Init(encrypt, new AeadParameters(new KeyParameter(_key), _tagSize * 8, nonce.ToArray()));
+        byte[] output = new byte[cipher.GetOutputSize(input.Length)];
+        int length = cipher.ProcessBytes(input, 0, input.Length, output, 0);
+        cipher.DoFinal(output, length);
+        return output;
+    }
+
+    public void Dispose() => Array.Clear(_key, 0, _key.Length);
+}
+
+/// <summary>System.IO.Enumeration.FileSystemName (.NET Core 2.1+): '*' matches any run of characters, '?' one character.</summary>
+internal static class FileSystemName
+{
+    public static bool MatchesSimpleExpression(ReadOnlySpan<char> expression, ReadOnlySpan<char> name, bool ignoreCase = true)
+    {
+        int e = 0, n = 0, star = -1, mark = 0;
+        while (n < name.Length)
+        {
+            if (e < expression.Length && expression[e] == '*') { star = e++; mark = n; }
+            else if (e < expression.Length && (expression[e] == '?' || Same(expression[e], name[n], ignoreCase))) { e++; n++; }
+            else if (star >= 0) { e = star + 1; n = ++mark; }
+            else return false;
+        }
+
+        while (e < expression.Length && expression[e] == '*') e++;
+        return e == expression.Length;
+    }
+
+    private static bool Same(char a, char b, bool ignoreCase) => ignoreCase ? char.ToUpperInvariant(a) == char.ToUpperInvariant(b) : a == b;
+}
