@@ -1,4 +1,3 @@
-
 namespace ImageSystem.Document.FileBrowser;
 
 /// <summary>Represents the outcome of a file cleanup.</summary>
