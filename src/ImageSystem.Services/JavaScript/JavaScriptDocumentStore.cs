@@ -35,7 +35,6 @@ public sealed class JavaScriptDocumentStore
                 DataSource = path,
                 Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadWriteCreate
             }.ToString(), sqlite => sqlite.CommandTimeout(5))
-            .UseSynchronousSqliteConnectionSteps()
             .Options;
         Initialize(databaseExisted);
     }
