@@ -85,3 +85,23 @@ internal static class FileSystemName
 
     private static bool Same(char a, char b, bool ignoreCase) => ignoreCase ? char.ToUpperInvariant(a) == char.ToUpperInvariant(b) : a == b;
 }
+
+/// <summary>ListViewGroup's collapse state (.NET Core 3+); Mono's ListView groups always show expanded.</summary>
+internal enum ListViewGroupCollapsedState
+{
+    Default,
+    Expanded,
+    Collapsed
+}
+
+internal static class ListViewGroupCompatibility
+{
+    extension(ListViewGroup group)
+    {
+        public ListViewGroupCollapsedState CollapsedState
+        {
+            get => ListViewGroupCollapsedState.Expanded;
+            set { }
+        }
+    }
+}

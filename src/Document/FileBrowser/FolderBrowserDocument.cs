@@ -1,8 +1,6 @@
-using ImageSystem.Model;
 using ImageSystem.Document.Common;
 using ImageSystem.Document.Image;
 using ImageSystem.Document.Shared;
-using ImageSystem.Document.TextEditor;
 using ImageSystem.Services.TaskProcessing;
 using Serilog;
 using System.ComponentModel;
