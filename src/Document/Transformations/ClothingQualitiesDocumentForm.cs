@@ -1,4 +1,3 @@
-using ImageSystem.Platform;
 using ImageSystem.Services.TaskProcessing;
 using ImageSystem.Services.Transformations;
 

@@ -1,4 +1,3 @@
-using ImageSystem.Platform;
 using ImageSystem.Services.TaskProcessing;
 using ImageSystem.Services.Transformations;
 
@@ -29,6 +28,31 @@ public sealed class ClothingStyleItemDocumentForm : Form
     private bool _allowClose;
 
     public ClothingStyleItemDocumentForm() => InitializeComponent();
+
+    public ClothingStyleItemDocumentForm(
+        TransformationCatalogStore store,
+        BackgroundTaskQueue taskQueue,
+        TransformationCatalogCompletionService suggestions,
+        ClothingStyleDocumentRequest request,
+        Action<Guid?> saved,
+        Action<ClothingStyle> deleted) : this()
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        _store = store ?? throw new ArgumentNullException(nameof(store));
+        _taskQueue = taskQueue ?? throw new ArgumentNullException(nameof(taskQueue));
+        _suggestions = suggestions ?? throw new ArgumentNullException(nameof(suggestions));
+        _saved = saved;
+        _deleted = deleted;
+        _currentItem = request.Style;
+        _id = request.Style?.Id;
+        _name.Text = request.Style?.Name ?? string.Empty;
+        _description.Text = request.Style?.Description ?? string.Empty;
+        _definition.Text = request.Style?.Definition ?? string.Empty;
+        _sortOrder.Value = Math.Clamp(request.Style?.SortOrder ?? store.GetClothingStyles().Count, 0, (int)_sortOrder.Maximum);
+        _delete.Enabled = request.Style is not null;
+        Text = request.Style is null ? "New clothing style" : "Clothing style — " + request.Style.Name;
+        FormClosing += Form_Closing;
+    }
 
     private async Task DraftWithAiAsync()
     {

@@ -38,11 +38,11 @@ public sealed class TransformationChildCategoryDocumentForm : Form
         _defaultStyle.DataSource = styles; _defaultStyle.DisplayMember = nameof(ImageTransformationStyle.Name);
         _defaultStyle.SelectedItem = styles.FirstOrDefault(style => style.Id == child?.DefaultStyleId) ?? styles.FirstOrDefault(style => style.IsDefault) ?? styles.FirstOrDefault();
         var details = CatalogDocumentSupport.CreateDetailsPage("Child category",
-            ("Main category", new Label { Text = parent.Name, AutoSize = true }),
+            [("Main category", new Label { Text = parent.Name, AutoSize = true }),
             ("Name", _name),
             ("Description", _description),
-            ("Default image style", _defaultStyle),
-            save: SaveChild, delete: DeleteChild, suggest: SuggestDescription, aiText: "AI prompt...");
+            ("Default image style", _defaultStyle)],
+            onSave: SaveChild, onDelete: DeleteChild, onAi: SuggestDescription, aiText: "AI prompt...");
         var promptsTab = CatalogDocumentSupport.CreateGridPage("Prompts", _prompts, () => AddPromptDocument(), () => OpenPromptSelected(), () => DeletePromptSelected(), SuggestPrompts, refresh: () => RefreshPrompts(_prompts.CurrentRow?.Tag is ImageTransformationPrompt item ? item.Id : null), complete: () => CompletePromptsAsync());
         _prompts.CellDoubleClick += (_, e) => OpenPromptAt(e.RowIndex);
         CatalogDocumentSupport.SetGridKeyboardActions(_prompts, AddPromptDocument, () => OpenPromptAt(_prompts.CurrentRow?.Index ?? -1), DeletePromptSelected, UndoPromptDeletion);

@@ -34,6 +34,31 @@ public sealed class ClothingQualityItemDocumentForm : Form
         InitializeComponent();
     }
 
+    public ClothingQualityItemDocumentForm(
+        TransformationCatalogStore store,
+        BackgroundTaskQueue taskQueue,
+        TransformationCatalogCompletionService suggestions,
+        ClothingQualityDocumentRequest request,
+        Action<Guid?> saved,
+        Action<ClothingQuality> deleted) : this()
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        _store = store ?? throw new ArgumentNullException(nameof(store));
+        _taskQueue = taskQueue ?? throw new ArgumentNullException(nameof(taskQueue));
+        _suggestions = suggestions ?? throw new ArgumentNullException(nameof(suggestions));
+        _saved = saved;
+        _deleted = deleted;
+        _currentItem = request.Quality;
+        _id = request.Quality?.Id;
+        _name.Text = request.Quality?.Name ?? string.Empty;
+        _description.Text = request.Quality?.Description ?? string.Empty;
+        _definition.Text = request.Quality?.Definition ?? string.Empty;
+        _sortOrder.Value = Math.Clamp(request.Quality?.SortOrder ?? store.GetClothingQualities().Count, 0, (int)_sortOrder.Maximum);
+        _delete.Enabled = request.Quality is not null;
+        Text = request.Quality is null ? "New clothing quality" : $"Clothing quality — {request.Quality.Name}";
+        FormClosing += HandleFormClosing;
+    }
+
     private async Task DraftWithAiAsync()
     {
         if (_draftPending || _suggestions is null) return;

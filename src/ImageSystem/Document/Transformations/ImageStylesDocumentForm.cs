@@ -31,12 +31,12 @@ public sealed class ImageStylesDocumentForm : Form
 
         var fields = CatalogDocumentSupport.CreateDetailsPage(
             "Style",
-            ("Name", _name),
+            [("Name", _name),
             ("Description", _description),
             ("Style definition", _definition),
             ("AI request", _aiRequest),
             ("Sort order", _sortOrder),
-            ("", _isDefault),
+            ("", _isDefault)],
             onSave: SaveStyle,
             onDelete: DeleteStyle,
             onAi: SuggestStyle,

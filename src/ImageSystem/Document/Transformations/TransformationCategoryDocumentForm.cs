@@ -49,8 +49,8 @@ public sealed class TransformationCategoryDocumentForm : Form
         _description.Text = category?.Description ?? string.Empty;
         var details = CatalogDocumentSupport.CreateDetailsPage(
             "Main category",
-            ("Name", _name),
-            ("Description", _description),
+            [("Name", _name),
+            ("Description", _description)],
             SaveCategory,
             DeleteCategory,
             SuggestDescription,
