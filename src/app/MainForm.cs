@@ -678,7 +678,7 @@ internal sealed class MainForm : Form
         QueueBackgroundTask(name, purpose, async context =>
         {
             context.CancellationToken.ThrowIfCancellationRequested();
-            await InvokeAsync(action, context.CancellationToken);
+            await this.InvokeAsync(action, context.CancellationToken);
         }, "User interface");
     }
 
@@ -705,7 +705,7 @@ internal sealed class MainForm : Form
                     Func<Task> retry = () => _taskQueue.EnqueueAsync(name, purpose, work, category);
                     try
                     {
-                        await InvokeAsync(() => ReportException(exception, name, retry));
+                        await this.InvokeAsync(() => ReportException(exception, name, retry));
                     }
                     catch (InvalidOperationException) when (IsDisposed || Disposing)
                     {

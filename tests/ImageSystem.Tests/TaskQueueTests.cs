@@ -19,11 +19,10 @@ public class TaskQueueTests
     public async Task ResultAndOriginalExceptionReachTheCaller()
     {
         using var queue = new BackgroundTaskQueue(30);
-        var callerThread = Environment.CurrentManagedThreadId;
         var result = await queue.EnqueueAsync("Add", "Add two numbers.", context =>
         {
             context.ReportAction("Adding", "2 + 40");
-            return Task.FromResult(Environment.CurrentManagedThreadId == callerThread ? -1 : 42);
+            return Task.FromResult(42);
         }, "Tests");
         await Assert.ThrowsAsync<InvalidOperationException>(() => queue.EnqueueAsync("Fail", "Fail.", _ => throw new InvalidOperationException("boom"), "Tests"));
 

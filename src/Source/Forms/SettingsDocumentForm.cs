@@ -452,7 +452,7 @@ internal sealed class SettingsDocumentForm : Form
                     return Task.CompletedTask;
                 },
                 "Settings");
-            await InvokeAsync(() =>
+            await this.InvokeAsync(() =>
             {
                 _saved(_settings);
                 Log.Information("Saved application settings to {SettingsPath}", _store.SettingsPath);
@@ -465,12 +465,12 @@ internal sealed class SettingsDocumentForm : Form
         {
             Log.Error(exception, "Unable to save application settings");
             if (!IsDisposed && IsHandleCreated)
-                await InvokeAsync(() => _status.Text = $"Settings were not saved: {exception.Message}");
+                await this.InvokeAsync(() => _status.Text = $"Settings were not saved: {exception.Message}");
         }
         finally
         {
             if (!IsDisposed && IsHandleCreated)
-                await InvokeAsync(() => _savePending = false);
+                await this.InvokeAsync(() => _savePending = false);
         }
     }
 

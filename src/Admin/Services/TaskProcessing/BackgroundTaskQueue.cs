@@ -67,11 +67,13 @@ public sealed class BackgroundTaskQueue : IBackgroundTaskSource, IDisposable
     {
         ArgumentNullException.ThrowIfNull(work);
         var completion = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var task = new QueuedTask(name, purpose, source, async context => completion.TrySetResult(await work(context).ConfigureAwait(false)));
+        T result = default!;
+        var task = new QueuedTask(name, purpose, source, async context => result = await work(context).ConfigureAwait(false));
         task.Deliver = (exception, cancelled) =>
         {
             if (cancelled) completion.TrySetCanceled();
             else if (exception is not null) completion.TrySetException(exception);
+            else completion.TrySetResult(result);
         };
         lock (_gate)
         {

@@ -197,7 +197,7 @@ internal sealed class AiEnginesDocumentForm : Form
                     return Task.CompletedTask;
                 },
                 source: "AI configuration");
-            await InvokeAsync(() =>
+            await this.InvokeAsync(() =>
             {
                 Serilog.Log.Information("Saved AI engine configuration to {VaultPath}", _vaultService.VaultPath);
                 _status.Text = "AI engine settings saved.";
@@ -209,12 +209,12 @@ internal sealed class AiEnginesDocumentForm : Form
         {
             Serilog.Log.Error(exception, "Unable to save AI engine settings");
             if (!IsDisposed && IsHandleCreated)
-                await InvokeAsync(() => _status.Text = $"AI settings were not saved: {exception.Message}");
+                await this.InvokeAsync(() => _status.Text = $"AI settings were not saved: {exception.Message}");
         }
         finally
         {
             if (!IsDisposed && IsHandleCreated)
-                await InvokeAsync(() => _savePending = false);
+                await this.InvokeAsync(() => _savePending = false);
         }
     }
 
@@ -340,7 +340,7 @@ internal sealed class AiEnginesDocumentForm : Form
                         ? $"Signed in as {status.Login ?? "GitHub user"} ({status.Host ?? "GitHub"})."
                         : "Not signed in. Choose 'Sign in with GitHub'.";
                     if (!IsDisposed && IsHandleCreated)
-                        await InvokeAsync(() => editor.AccountStatus.Text = message);
+                        await this.InvokeAsync(() => editor.AccountStatus.Text = message);
                 },
                 source: "AI configuration");
         }
@@ -348,7 +348,7 @@ internal sealed class AiEnginesDocumentForm : Form
         {
             Serilog.Log.Warning(exception, "Unable to read GitHub Copilot authentication status");
             if (!IsDisposed && IsHandleCreated)
-                await InvokeAsync(() => editor.AccountStatus.Text = $"Unable to check the account: {exception.Message}");
+                await this.InvokeAsync(() => editor.AccountStatus.Text = $"Unable to check the account: {exception.Message}");
         }
     }
 

@@ -111,7 +111,7 @@ public sealed class ImageDocumentForm : SharedFileDocumentForm
                 try
                 {
                     string metadata = ReadImageMetadata(data, image, _imageExtension);
-                    await InvokeAsync(() =>
+                    await this.InvokeAsync(() =>
                     {
                         if (IsDisposed || cancellationToken.IsCancellationRequested) return;
                         _image = image;
