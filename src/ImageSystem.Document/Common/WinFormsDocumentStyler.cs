@@ -9,8 +9,8 @@ namespace ImageSystem.Document.Common;
 /// </summary>
 public static class WinFormsDocumentStyler
 {
-    private static readonly ConditionalWeakTable<TabControl, object> StyledTabs = [];
-    private static readonly ConditionalWeakTable<DataGridView, object> StyledGrids = [];
+    private static readonly ConditionalWeakTable<TabControl, object> StyledTabs = new();
+    private static readonly ConditionalWeakTable<DataGridView, object> StyledGrids = new();
 
     public static void Apply(Control root)
     {
