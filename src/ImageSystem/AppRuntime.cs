@@ -16,8 +16,7 @@ internal static class AppRuntime
 {
     public static string LogFilePath { get; private set; } = string.Empty;
 
-    [STAThread]
-    private static void Main()
+    public static int Run()
     {
         var store = new AppDataStore();
         AppSettings? settings = null;
@@ -59,14 +58,10 @@ internal static class AppRuntime
                     .AddSingleton(new TransformationCatalogStore(store.TransformationDatabasePath))
                     .AddSingleton<TransformationCatalogCompletionService>()
                     .AddSingleton<AiProviderVaultService>()
-                    .AddSingleton<AiProviderInitializationInterrogationService>()
-                    .AddSingleton<AiTextCompletionService>()
-                    .AddSingleton<AiImageCreationService>()
-                    .AddSingleton<AiTranscriptionService>()
-                    .AddSingleton<IAiCliExecutionService, AiCliExecutionService>()
-                    .AddSingleton<IAiProviderRouter, AiProviderRouter>()
-                    .AddSingleton<UndressRedressOperationService>()
-                    .AddSingleton<ImageResizeOperationService>()
+                    .AddSingleton<IAiProviderSettingsStore>(provider => provider.GetRequiredService<AiProviderVaultService>())
+                    .AddSingleton<AiModelCatalogService>()
+                    .AddSingleton<IAiImageProcessor, PngAiImageProcessor>()
+                    .AddSingleton<IAiProviderRouter, AiOrchestratorService>()
                     .AddSingleton<ImageTransformationRunner>()
                     .AddTransient<MainForm>(provider => new MainForm(
                         store,
@@ -150,6 +145,7 @@ internal static class AppRuntime
 
                 Log.Information("Starting ImageSystem. Logs: {LogFilePath}", LogFilePath);
                 Application.Run(mainForm);
+                return 0;
             }
             catch (Exception exception)
             {
@@ -158,6 +154,7 @@ internal static class AppRuntime
                     "ImageSystem - Startup exception",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
+                return 1;
             }
         }
         finally
