@@ -92,13 +92,15 @@ public sealed class BackgroundTaskQueue : IBackgroundTaskSource, IDisposable
 
     public bool Cancel(Guid id)
     {
+        CancellationTokenSource? cancellation;
         lock (_gate)
         {
             var task = Find(id);
             if (task is null || task.Status is not (BackgroundTaskStatus.Running or BackgroundTaskStatus.Waiting)) return false;
-            task.Cancellation?.Cancel();
             task.AddActivity("Cancellation requested", task.Name);
+            cancellation = task.Cancellation;
         }
+        Cancel(cancellation);
         OnUpdated();
         return true;
     }
@@ -112,9 +114,9 @@ public sealed class BackgroundTaskQueue : IBackgroundTaskSource, IDisposable
             if (task is null || task.Status != BackgroundTaskStatus.Waiting) return false;
             _tasks.Remove(task);
             task.Status = BackgroundTaskStatus.Cancelled;
-            task.Cancellation?.Cancel();
         }
         task.Deliver(null, true);
+        Cancel(task.Cancellation);
         OnUpdated();
         return true;
     }
@@ -156,7 +158,19 @@ public sealed class BackgroundTaskQueue : IBackgroundTaskSource, IDisposable
             _disposed = true;
             pending = _tasks.Where(task => task.Status is BackgroundTaskStatus.Waiting or BackgroundTaskStatus.Running).ToArray();
         }
-        foreach (var task in pending) task.Cancellation?.Cancel();
+        foreach (var task in pending) Cancel(task.Cancellation);
+    }
+
+    private static void Cancel(CancellationTokenSource? cancellation)
+    {
+        try
+        {
+            cancellation?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // The task already finished.
+        }
     }
 
     private void Start(QueuedTask task, CancellationToken cancellationToken)

@@ -36,9 +36,9 @@ public sealed class AiTaskQueueService : IBackgroundTaskSource, IDisposable
             RetryWork = retryAction is null ? null : Box(retryAction),
             Completion = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously)
         };
+        Add(task);
         if (cancellationToken.CanBeCanceled)
             task.CallerCancellation = cancellationToken.Register(() => Cancel(task.Id));
-        Add(task);
         return (T)(await task.Completion.Task.ConfigureAwait(false))!;
     }
 
@@ -49,12 +49,13 @@ public sealed class AiTaskQueueService : IBackgroundTaskSource, IDisposable
 
     public bool Cancel(Guid id)
     {
+        AiTaskRecord? task;
         lock (_gate)
         {
-            var task = Find(id);
+            task = Find(id);
             if (task is null || task.Status is not (AiTaskStatus.Queued or AiTaskStatus.Running)) return false;
-            task.Cancellation.Cancel();
         }
+        task.Cancellation.Cancel();
         OnUpdated();
         return true;
     }
@@ -68,8 +69,8 @@ public sealed class AiTaskQueueService : IBackgroundTaskSource, IDisposable
             if (task is null || task.Status != AiTaskStatus.Queued) return false;
             _tasks.Remove(task);
             task.Status = AiTaskStatus.Cancelled;
-            task.Cancellation.Cancel();
         }
+        task.Cancellation.Cancel();
         task.Completion?.TrySetCanceled();
         OnUpdated();
         return true;
