@@ -67,11 +67,13 @@ public sealed class BackgroundTaskQueue : IBackgroundTaskSource, IDisposable
     {
         ArgumentNullException.ThrowIfNull(work);
         var completion = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var task = new QueuedTask(name, purpose, source, async context => completion.TrySetResult(await work(context).ConfigureAwait(false)));
+        T result = default!;
+        var task = new QueuedTask(name, purpose, source, async context => result = await work(context).ConfigureAwait(false));
         task.Deliver = (exception, cancelled) =>
         {
             if (cancelled) completion.TrySetCanceled();
             else if (exception is not null) completion.TrySetException(exception);
+            else completion.TrySetResult(result);
         };
         lock (_gate)
         {
@@ -90,13 +92,15 @@ public sealed class BackgroundTaskQueue : IBackgroundTaskSource, IDisposable
 
     public bool Cancel(Guid id)
     {
+        CancellationTokenSource? cancellation;
         lock (_gate)
         {
             var task = Find(id);
             if (task is null || task.Status is not (BackgroundTaskStatus.Running or BackgroundTaskStatus.Waiting)) return false;
-            task.Cancellation?.Cancel();
             task.AddActivity("Cancellation requested", task.Name);
+            cancellation = task.Cancellation;
         }
+        Cancel(cancellation);
         OnUpdated();
         return true;
     }
@@ -110,9 +114,9 @@ public sealed class BackgroundTaskQueue : IBackgroundTaskSource, IDisposable
             if (task is null || task.Status != BackgroundTaskStatus.Waiting) return false;
             _tasks.Remove(task);
             task.Status = BackgroundTaskStatus.Cancelled;
-            task.Cancellation?.Cancel();
         }
         task.Deliver(null, true);
+        Cancel(task.Cancellation);
         OnUpdated();
         return true;
     }
@@ -154,7 +158,19 @@ public sealed class BackgroundTaskQueue : IBackgroundTaskSource, IDisposable
             _disposed = true;
             pending = _tasks.Where(task => task.Status is BackgroundTaskStatus.Waiting or BackgroundTaskStatus.Running).ToArray();
         }
-        foreach (var task in pending) task.Cancellation?.Cancel();
+        foreach (var task in pending) Cancel(task.Cancellation);
+    }
+
+    private static void Cancel(CancellationTokenSource? cancellation)
+    {
+        try
+        {
+            cancellation?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // The task already finished.
+        }
     }
 
     private void Start(QueuedTask task, CancellationToken cancellationToken)
