@@ -36,26 +36,26 @@ internal sealed class AesGcm : IDisposable
         _tagSize = tagSizeInBytes;
     }
 
-    public void Encrypt(ReadOnlySpan<byte> nonce, ReadOnlySpan<byte> plaintext, Span<byte> ciphertext, Span<byte> tag)
+    public void Encrypt(ReadOnlySpan<byte> nonce, ReadOnlySpan<byte> plaintext, Span<byte> ciphertext, Span<byte> tag, ReadOnlySpan<byte> associatedData = default)
     {
-        byte[] output = Run(true, nonce, plaintext.ToArray());
+        byte[] output = Run(true, nonce, plaintext.ToArray(), associatedData);
         output.AsSpan(0, plaintext.Length).CopyTo(ciphertext);
         output.AsSpan(plaintext.Length, _tagSize).CopyTo(tag);
     }
 
-    public void Decrypt(ReadOnlySpan<byte> nonce, ReadOnlySpan<byte> ciphertext, ReadOnlySpan<byte> tag, Span<byte> plaintext)
+    public void Decrypt(ReadOnlySpan<byte> nonce, ReadOnlySpan<byte> ciphertext, ReadOnlySpan<byte> tag, Span<byte> plaintext, ReadOnlySpan<byte> associatedData = default)
     {
         byte[] input = new byte[ciphertext.Length + tag.Length];
         ciphertext.CopyTo(input);
         tag.CopyTo(input.AsSpan(ciphertext.Length));
-        try { Run(false, nonce, input).CopyTo(plaintext); }
+        try { Run(false, nonce, input, associatedData).CopyTo(plaintext); }
         catch (InvalidCipherTextException exception) { throw new CryptographicException("The computed authentication tag did not match the input authentication tag.", exception); }
     }
 
-    private byte[] Run(bool encrypt, ReadOnlySpan<byte> nonce, byte[] input)
+    private byte[] Run(bool encrypt, ReadOnlySpan<byte> nonce, byte[] input, ReadOnlySpan<byte> associatedData)
     {
         GcmBlockCipher cipher = new(new AesEngine());
-        cipher.Init(encrypt, new AeadParameters(new KeyParameter(_key), _tagSize * 8, nonce.ToArray()));
+        cipher.Init(encrypt, new AeadParameters(new KeyParameter(_key), _tagSize * 8, nonce.ToArray(), associatedData.ToArray()));
         byte[] output = new byte[cipher.GetOutputSize(input.Length)];
         int length = cipher.ProcessBytes(input, 0, input.Length, output, 0);
         cipher.DoFinal(output, length);
@@ -84,4 +84,17 @@ internal static class FileSystemName
     }
 
     private static bool Same(char a, char b, bool ignoreCase) => ignoreCase ? char.ToUpperInvariant(a) == char.ToUpperInvariant(b) : a == b;
+}
+
+/// <summary>Rfc2898DeriveBytes.Pbkdf2 (.NET 6+) over the instance API that net48 has.</summary>
+internal static class Rfc2898DeriveBytesCompatibility
+{
+    extension(Rfc2898DeriveBytes)
+    {
+        public static byte[] Pbkdf2(string password, byte[] salt, int iterations, HashAlgorithmName hashAlgorithm, int outputLength)
+        {
+            using var derive = new Rfc2898DeriveBytes(password, salt, iterations, hashAlgorithm);
+            return derive.GetBytes(outputLength);
+        }
+    }
 }

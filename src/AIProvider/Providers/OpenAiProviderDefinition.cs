@@ -12,7 +12,7 @@ namespace ImageSystem.AIProvider.Providers;
 public sealed class OpenAiProviderDefinition()
     : OpenAiCompatibleProviderDefinition(
         AiProviderKey.OpenAI,
-        CredentialProviderName: "ChatGPT",
+        CredentialProviderName: "OpenAI",
         Endpoint: "https://api.openai.com/v1",
         UseOpenAiResponses: true)
 {
@@ -29,7 +29,7 @@ public sealed class OpenAiProviderDefinition()
     }
     private static readonly HttpClient HttpClient = new();
 
-    public async Task<string> GenerateResponseAsync(
+    public override async Task<string> GenerateResponseAsync(
         IAiProviderSettings credentials,
         string modelId,
         string systemInstructions,
@@ -113,7 +113,7 @@ public sealed class OpenAiProviderDefinition()
                     errorMessage = message.GetString()!;
             }
             catch (JsonException) { errorMessage = "OpenAI returned an unreadable error response."; }
-            throw new HttpRequestException($"OpenAI Responses API returned {(int)response.StatusCode}: {errorMessage}", null, response.StatusCode);
+            throw new HttpRequestException($"OpenAI Responses API returned {(int)response.StatusCode}: {errorMessage}");
         }
 
         using var document = JsonDocument.Parse(responseBody);
@@ -139,7 +139,7 @@ public sealed class OpenAiProviderDefinition()
         Log.Debug("AI response from {Provider}/{ModelId}: {ResponseCharacters} characters", Key, modelId, answer.Length);
         return answer;
     }
-    public async Task<byte[]> GenerateImageAsync(
+    public override async Task<byte[]> GenerateImageAsync(
         IAiProviderSettings credentials,
         string modelId,
         string prompt,
@@ -171,7 +171,7 @@ public sealed class OpenAiProviderDefinition()
         Log.Debug("AI image request to {Provider}/{ModelId}; prompt characters {PromptLength}; aspect ratio {AspectRatio}; reference image bytes {ImageBytes}",
             Key, modelId, prompt.Length, aspectRatio, referenceImageBytes?.Length ?? 0);
         AiTaskContext.Current?.ReportProgress($"Sending image-generation request to {Key}/{modelId}.");
-        var imageClient = new OpenAI.OpenAIClient(apiKey).GetImageClient(modelId);
+        var imageClient = new OpenAI.OpenAIClient(new System.ClientModel.ApiKeyCredential(apiKey), new OpenAI.OpenAIClientOptions { Endpoint = new Uri(ApiEndpoint) }).GetImageClient(modelId);
         var size = GetSupportedSize(modelId, aspectRatio);
         AiTaskContext.Current?.ReportProgress($"Waiting for {Key}/{modelId} to generate the image.");
         var response = await imageClient.GenerateImageAsync(prompt, new OpenAI.Images.ImageGenerationOptions
@@ -186,7 +186,7 @@ public sealed class OpenAiProviderDefinition()
         return generatedImageBytes;
     }
 
-    private static async Task<byte[]> EditImageAsync(
+    private async Task<byte[]> EditImageAsync(
         string apiKey,
         string modelId,
         string prompt,
@@ -194,7 +194,7 @@ public sealed class OpenAiProviderDefinition()
         byte[] referenceImageBytes,
         CancellationToken cancellationToken)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.openai.com/v1/images/edits");
+        using var request = new HttpRequestMessage(HttpMethod.Post, $"{ApiEndpoint}/images/edits");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
         using var content = new MultipartFormDataContent();
         content.Add(new StringContent(modelId), "model");
@@ -209,7 +209,7 @@ public sealed class OpenAiProviderDefinition()
         using var response = await HttpClient.SendAsync(request, cancellationToken).ConfigureAwait(false);
         var responseBody = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
-            throw new HttpRequestException($"OpenAI image edit returned {(int)response.StatusCode}: {ReadApiError(responseBody)}", null, response.StatusCode);
+            throw new HttpRequestException($"OpenAI image edit returned {(int)response.StatusCode}: {ReadApiError(responseBody)}");
 
         using var document = JsonDocument.Parse(responseBody);
         var base64 = document.RootElement.TryGetProperty("data", out var data)
@@ -226,7 +226,7 @@ public sealed class OpenAiProviderDefinition()
 
     private static string GetEditSize(string modelId, string aspectRatio)
     {
-        var parts = aspectRatio.Split(':', StringSplitOptions.TrimEntries);
+        var parts = aspectRatio.Split(':');
         if (parts.Length != 2
             || !double.TryParse(parts[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var width)
             || !double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var height)
@@ -271,7 +271,7 @@ public sealed class OpenAiProviderDefinition()
 
     private static double ParseAspectRatio(string aspectRatio)
     {
-        var parts = aspectRatio.Split(':', StringSplitOptions.TrimEntries);
+        var parts = aspectRatio.Split(':');
         if (parts.Length != 2
             || !double.TryParse(parts[0], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var width)
             || !double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var height)

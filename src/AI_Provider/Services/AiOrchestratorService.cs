@@ -20,7 +20,7 @@ public sealed class AiOrchestratorService(
             Topic: topic,
             Tone: tone,
             Length: "Medium (100-500 words)",
-            Density: "Engaging",
+            WritingStyle: "Engaging",
             AdditionalInstructions: string.Empty,
             TextProvider: textProvider), cancellationToken: cancellationToken);
 
@@ -514,7 +514,7 @@ public sealed class AiOrchestratorService(
             modelId,
             systemInstructions,
             prompt,
-            referenceImageBytes: referenceImage,
+            imageBytes: referenceImage,
             cancellationToken: cancellationToken).ConfigureAwait(false)).Trim();
         taskContext?.AddMessage("Assistant", response);
         if (string.IsNullOrWhiteSpace(response))
@@ -541,7 +541,7 @@ public sealed class AiOrchestratorService(
         ArgumentException.ThrowIfNullOrWhiteSpace(imagePrompt);
         ArgumentException.ThrowIfNullOrWhiteSpace(aspectRatio);
         var credentials = vault.Load();
-        var provider = imageProvider == AiImageProvider.ChatGPT ? AiProviderKey.OpenAI : AiProviderKey.Gemini;
+        var provider = imageProvider == AiImageProvider.OpenAIImage ? AiProviderKey.OpenAI : AiProviderKey.Gemini;
         ApplyApiKeySelection(credentials, provider, apiKeyName, useSelectedKey);
         var resolvedModelId = string.IsNullOrWhiteSpace(modelId)
             ? await modelCatalog.ResolveModelAsync(provider, AiModelCapability.ImageGeneration, cancellationToken).ConfigureAwait(false)
@@ -594,7 +594,7 @@ public sealed class AiOrchestratorService(
             : imageProcessor.ResizeToMaximumDimensionPng(referenceImageBytes);
         cancellationToken.ThrowIfCancellationRequested();
         var response = await AiProviderFactory.Get(provider).GenerateResponseAsync(
-            credentials, resolvedModelId, systemInstructions, prompt, referenceImageBytes: optimizedReference, cancellationToken: cancellationToken).ConfigureAwait(false);
+            credentials, resolvedModelId, systemInstructions, prompt, imageBytes: optimizedReference, cancellationToken: cancellationToken).ConfigureAwait(false);
         if (string.IsNullOrWhiteSpace(response))
         {
             throw new InvalidDataException($"The {provider} provider returned an empty response.");
@@ -639,7 +639,7 @@ public sealed class AiOrchestratorService(
             throw new ArgumentOutOfRangeException(nameof(videoProvider));
         }
 
-        if (videoProvider is not AiVideoProvider.Gemini)
+        if (videoProvider is not AiVideoProvider.GoogleGeminiOmni)
         {
             throw new NotSupportedException($"Video provider '{videoProvider}' is not supported.");
         }

@@ -1,6 +1,6 @@
 using ImageSystem.AIProvider.Models;
 
-namespace ImageSystem.Services;
+namespace ImageSystem.AIProvider.Models;
 
 public sealed record PostGenerationOptions(
     string PageName,

@@ -7,7 +7,8 @@ public enum AiModelCapability
     TextGeneration = 1 << 0,
     ImageGeneration = 1 << 1,
     ImageInput = 1 << 2,
-    ImageAnalysis = ImageInput
+    ImageAnalysis = ImageInput,
+    MultimodalGeneration = TextGeneration | ImageInput
 }
 
 public enum AiModelGroup

@@ -6,6 +6,11 @@ namespace ImageSystem.AIProvider.Models;
 
 public sealed record AiProviderCatalog(
     IReadOnlyList<AiProviderCatalogEntry> Providers);
+
+/// <summary>One provider's live model list, or the reason it could not be read.</summary>
+public sealed record AiProviderCatalogEntry(AiProviderKey Provider, IReadOnlyList<AiCatalogModel> Models, string Error = null);
+
+public sealed record AiCatalogModel(string Id, string DisplayName, string Details, AiModelCapability Capabilities);
 public sealed class AiProviderVaultDocument
 {
     public int SchemaVersion { get; set; } = 1;

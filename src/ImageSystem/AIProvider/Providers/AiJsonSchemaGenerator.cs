@@ -26,7 +26,7 @@ internal static class AiJsonSchemaGenerator
         {
             return new JsonObject { ["anyOf"] = new JsonArray(CreateSchema(nullableType, activeTypes), new JsonObject { ["type"] = "null" }) };
         }
-        if (type == typeof(string) || type == typeof(char) || type == typeof(Guid) || type == typeof(DateOnly) || type == typeof(TimeOnly))
+        if (type == typeof(string) || type == typeof(char) || type == typeof(Guid))
         {
             return new JsonObject { ["type"] = "string" };
         }

@@ -106,7 +106,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
             "FbPageManager", "vault.dat");
         if (!File.Exists(path))
             throw new FileNotFoundException("The original FacePage vault was not found.", path);
-        if (!OperatingSystem.IsWindows())
+        if (!OperatingSystem.IsWindows() && Type.GetType("Mono.Runtime") is null)
             throw new PlatformNotSupportedException("The FacePage vault uses Windows DPAPI CurrentUser protection.");
 
         byte[] protectedBytes = File.ReadAllBytes(path);
@@ -139,7 +139,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
                 importedKeys++;
             }
         }
-        ImportLegacyKey(document, "ChatGPT", "FacePage OpenAI key", settings.OpenAiApiKey, ref importedKeys);
+        ImportLegacyKey(document, "OpenAI", "FacePage OpenAI key", settings.OpenAiApiKey, ref importedKeys);
         ImportLegacyKey(document, "Gemini", "FacePage Gemini key", settings.GeminiApiKey, ref importedKeys);
         ImportLegacyKey(document, "Groq", "FacePage Groq key", settings.GroqApiKey, ref importedKeys);
 
@@ -210,7 +210,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
             WriteDocument(initial);
             return initial;
         }
-        if (!OperatingSystem.IsWindows())
+        if (!OperatingSystem.IsWindows() && Type.GetType("Mono.Runtime") is null)
             throw new PlatformNotSupportedException("The provider vault requires Windows DPAPI CurrentUser protection.");
 
         byte[] protectedBytes = File.ReadAllBytes(sourcePath);
@@ -258,7 +258,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
 
     private void WriteDocument(AiProviderVaultDocument document)
     {
-        if (!OperatingSystem.IsWindows())
+        if (!OperatingSystem.IsWindows() && Type.GetType("Mono.Runtime") is null)
             throw new PlatformNotSupportedException("The provider vault requires Windows DPAPI CurrentUser protection.");
         string? directory = Path.GetDirectoryName(_vaultPath);
         if (directory == null) throw new InvalidOperationException("The provider vault path has no parent directory.");
@@ -345,7 +345,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
                     const string prefix = "dpapi-currentuser:";
                     if (!encryptedValue.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException($"The inventory key named '{keyName}' for {providerId} is not encrypted with Windows DPAPI CurrentUser.");
-                    if (!OperatingSystem.IsWindows())
+                    if (!OperatingSystem.IsWindows() && Type.GetType("Mono.Runtime") is null)
                         throw new PlatformNotSupportedException("The provider inventory uses Windows DPAPI CurrentUser encryption.");
 
                     byte[] encrypted = Convert.FromBase64String(encryptedValue[prefix.Length..]);
@@ -458,7 +458,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
         }
     }
 
-    private static AiModelCapability InferCapabilities(string modelId)
+    internal static AiModelCapability InferCapabilities(string modelId)
     {
         string value = modelId.ToLowerInvariant();
         if (value.Contains("embed", StringComparison.Ordinal) ||
