@@ -1,0 +1,134 @@
+using ImageSystem.AIProvider.Models;
+using ImageSystem.AIProvider.Services;
+using ImageSystem.StandIns;
+
+namespace ImageSystem.Tests;
+
+/// <summary>Starts the AI stand-in server and fills a provider vault in a temporary profile through the Providers-manager stand-in.</summary>
+public sealed class AiStandInFixture : IDisposable
+{
+    private readonly string? _previousConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+    public AiStandInFixture()
+    {
+        // Under Mono the application-data folder, and with it the vault and DPAPI keys, follows XDG_CONFIG_HOME.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Profile);
+        Vault = new AiProviderVaultService();
+        ProvidersManagerStandIn.Configure(Vault, "OpenAI", Server.BaseUrl + "/v1", "first", "key-one", AiStandInServer.DefaultModels);
+        ProvidersManagerStandIn.Configure(Vault, "OpenAI", Server.BaseUrl + "/v1", "second", "key-two", AiStandInServer.DefaultModels);
+        ProvidersManagerStandIn.Configure(Vault, "Groq", Server.BaseUrl + "/openai/v1", "groq", "key-groq", AiStandInServer.DefaultModels);
+        ProvidersManagerStandIn.Configure(Vault, "Gemini", Server.BaseUrl + "/v1beta/openai", "gemini", "key-gemini", AiStandInServer.DefaultModels);
+        Catalog = new AiModelCatalogService(Vault);
+        Router = new AiOrchestratorService(Vault, Catalog, new PngAiImageProcessor());
+    }
+
+    public string Profile { get; } = Path.Combine(Path.GetTempPath(), "ImageSystem.AiTests." + Guid.NewGuid().ToString("N"));
+    public AiStandInServer Server { get; } = new();
+    public AiProviderVaultService Vault { get; }
+    public AiModelCatalogService Catalog { get; }
+    public AiOrchestratorService Router { get; }
+
+    public void Dispose()
+    {
+        Server.Dispose();
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _previousConfigHome);
+        Directory.Delete(Profile, recursive: true);
+    }
+}
+
+public sealed class AiProviderTests(AiStandInFixture fixture) : IClassFixture<AiStandInFixture>
+{
+    private IAiProviderRouter Router => fixture.Router;
+
+    [Fact]
+    public async Task TextGoesThroughTheRouterWithTheNamedKey()
+    {
+        var text = await Router.GenerateTransformationTextAsync(AiProviderKey.OpenAI, "Answer briefly.", "Describe a red fox",
+            apiKeyName: "second", modelId: "gpt-4o-mini");
+
+        Assert.Contains("Describe a red fox", text);
+        Assert.Equal("Bearer key-two", fixture.Server.Requests.Last(request => request.Path == "/v1/responses").Authorization);
+    }
+
+    [Fact]
+    public async Task StructuredResponsesDeserializeIntoRecords()
+    {
+        var post = await Router.GeneratePostAndImagePromptAsync("Autumn walks", "Warm", AiTextProvider.ChatGPT);
+        var suggestions = await Router.GenerateStructuredTransformationResponseAsync<RssArticlePostSuggestions>(
+            AiProviderKey.Groq, "Suggest a post.", "An article about tides");
+
+        Assert.False(string.IsNullOrWhiteSpace(post.Caption + post.ImagePrompt + post.Feeling) || post.ClarifyingQuestion.Length > 0);
+        Assert.Equal(3, new[] { suggestions.EnglishTopic, suggestions.PostInstructions, suggestions.ImageInstructions }.Distinct().Count());
+        Assert.Contains(fixture.Server.Requests, request => request.Path == "/openai/v1/chat/completions" && request.Authorization == "Bearer key-groq");
+    }
+
+    [Fact]
+    public async Task ImagesAreGeneratedAndEditedAsPng()
+    {
+        var generated = await Router.GenerateImageBytesAsync("A lighthouse at dusk", AiImageProvider.OpenAIImage, aspectRatio: "3:2");
+        var edited = await Router.GenerateImageBytesAsync("Add snow", AiImageProvider.OpenAIImage, aspectRatio: "3:2", referenceImageBytes: generated);
+
+        using var first = Decode(generated);
+        using var second = Decode(edited);
+        Assert.True(first.Width > first.Height);
+        Assert.Equal(first.Size, second.Size);
+        Assert.Contains(fixture.Server.Requests, request => request.Path == "/v1/images/edits");
+    }
+
+    [Fact]
+    public async Task VideoComesBackFromTheGeminiOperation()
+    {
+        var frame = await Router.GenerateImageBytesAsync("A harbour", AiImageProvider.OpenAIImage);
+        var video = await fixture.Router.GenerateVideoBytesAsync(AiVideoProvider.GoogleGeminiOmni, "Waves roll in", frame);
+
+        Assert.Equal("ftyp", System.Text.Encoding.ASCII.GetString(video, 4, 4));
+    }
+
+    [Fact]
+    public async Task CatalogListsTheModelsWithCapabilities()
+    {
+        var catalog = await fixture.Catalog.GetCatalogAsync(forceRefresh: true);
+        var openAi = catalog.Providers.Single(entry => entry.Provider == AiProviderKey.OpenAI);
+
+        Assert.Null(openAi.Error);
+        Assert.Equal(AiModelCapability.TextGeneration | AiModelCapability.ImageInput, openAi.Models.Single(model => model.Id == "gpt-4o-mini").Capabilities);
+        Assert.Equal(AiModelCapability.ImageGeneration, openAi.Models.Single(model => model.Id == "dall-e-3").Capabilities);
+        Assert.NotNull(catalog.Providers.Single(entry => entry.Provider == AiProviderKey.Anthropic).Error);
+    }
+
+    [Fact]
+    public async Task ModelResolutionPrefersTheVaultDefaultThenTheCatalog()
+    {
+        Assert.Equal("dall-e-3", await fixture.Catalog.ResolveModelAsync(AiProviderKey.OpenAI, AiModelCapability.ImageGeneration));
+
+        var settings = fixture.Vault.Load();
+        settings.DefaultVisionModels["OpenAI"] = "vision-default";
+        fixture.Vault.SaveDefaults(settings);
+        Assert.Equal("vision-default", await fixture.Catalog.ResolveModelAsync(AiProviderKey.OpenAI, AiModelCapability.ImageInput));
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => fixture.Catalog.ResolveModelAsync(AiProviderKey.Anthropic, AiModelCapability.TextGeneration));
+    }
+
+    [Fact]
+    public async Task ProviderErrorsReachTheCaller()
+    {
+        var error = await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => Router.GenerateTransformationTextAsync(
+            AiProviderKey.Groq, "Answer briefly.", "Hello", modelId: "no-such-model"));
+
+        Assert.Contains("'no-such-model' does not exist", error.Message);
+    }
+
+    [Fact]
+    public void VaultExportsAndImportsWithAPassword()
+    {
+        var export = Path.Combine(fixture.Profile, "export.json");
+        fixture.Vault.Export(export, "correct horse");
+        var copy = new AiProviderVaultService(Path.Combine(fixture.Profile, "copy"));
+
+        Assert.Throws<System.Security.Cryptography.CryptographicException>(() => copy.Import(export, "wrong password"));
+        copy.Import(export, "correct horse");
+        Assert.Contains(copy.LoadDocument().Keys, key => key.Name == "second" && key.Value == "key-two");
+    }
+
+    private static Image Decode(byte[] png) => Image.FromStream(new MemoryStream(png));
+}
