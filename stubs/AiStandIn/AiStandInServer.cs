@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace ImageSystem.StandIns;
 
@@ -194,6 +195,7 @@ public sealed class AiStandInServer : IDisposable
         {
             case "string":
                 if (context.Prompt.IndexOf("empty " + name, StringComparison.OrdinalIgnoreCase) >= 0) return string.Empty;
+                if (ChooseFromList(name, context.Prompt) is { } chosen) return chosen;
                 if (schema["format"]?.GetValue<string>() == "date-time") return new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero).AddDays(index).ToString("o");
                 var title = char.ToUpperInvariant(name[0]) + name[1..];
                 return name is "name" or "title" or "topic" || name.EndsWith("Name", StringComparison.Ordinal) || name.EndsWith("Topic", StringComparison.Ordinal)
@@ -203,7 +205,21 @@ public sealed class AiStandInServer : IDisposable
             case "number": return index + 0.5;
             case "boolean": return index % 2 == 1;
             case "array":
-                return new JsonArray([.. Enumerable.Range(0, 2).Select(_ => Fill(schema["items"] ?? new JsonObject(), name.TrimEnd('s'), context))]);
+                // One item per index the prompt lists for an "...Index" property, else the count the prompt asks for, else three.
+                var items = schema["items"] ?? new JsonObject();
+                var indexProperty = (items["properties"] as JsonObject)?.Select(property => property.Key)
+                    .FirstOrDefault(key => key.EndsWith("Index", StringComparison.Ordinal));
+                var indexes = indexProperty is null ? [] : Regex.Matches(context.Prompt, $"\"{indexProperty}\":(\\d+)")
+                    .Cast<Match>().Select(match => int.Parse(match.Groups[1].Value)).Distinct().ToArray();
+                var count = Regex.Match(context.Prompt, $"'{name}' array with exactly (\\d+)", RegexOptions.IgnoreCase) is { Success: true } named
+                    ? int.Parse(named.Groups[1].Value)
+                    : name == "value" && Regex.Match(context.Prompt, @"\bexactly (\d+)\b") is { Success: true } exact ? int.Parse(exact.Groups[1].Value) : 3;
+                return new JsonArray([.. Enumerable.Range(0, indexes.Length > 0 ? indexes.Length : count).Select(position =>
+                {
+                    var item = Fill(items, name.TrimEnd('s'), context);
+                    if (indexes.Length > 0) item![indexProperty!] = indexes[position];
+                    return item;
+                })]);
             default:
                 var result = new JsonObject();
                 if (schema["properties"] is JsonObject properties)
@@ -211,6 +227,17 @@ public sealed class AiStandInServer : IDisposable
                         result[property.Key] = Fill(property.Value!, property.Key, context);
                 return result;
         }
+    }
+
+    /// <summary>For a property such as defaultStyle, the first name of the prompt's list of styles ("Styles":[{"Name":...}] or "from: A, B").</summary>
+    private static string? ChooseFromList(string property, string prompt)
+    {
+        var word = Regex.Match(property, "[A-Z][a-z]+$").Value;
+        if (word.Length == 0) return null;
+        var list = Regex.Match(prompt, $"\"{word}s\":\\[[^\\]]*?\"Name\":\"([^\"]+)\"", RegexOptions.IgnoreCase);
+        if (list.Success) return list.Groups[1].Value;
+        var plain = Regex.Match(prompt, $"{property} selected exactly from: ([^,.]+)", RegexOptions.IgnoreCase);
+        return plain.Success ? plain.Groups[1].Value.Trim() : null;
     }
 
     // ---- images and video ----

@@ -16,4 +16,4 @@ if (args.Length > 0 && args[0] == "configure")
 // serve [port] [model ids...]
 using var server = new AiStandInServer(args.Length > 1 ? int.Parse(args[1]) : 5100, args.Length > 2 ? args.Skip(2) : null);
 Console.WriteLine($"AI stand-in listening on {server.BaseUrl} (OpenAI: {server.BaseUrl}/v1, Gemini: {server.BaseUrl}/v1beta/openai). Press Enter to stop.");
-Console.ReadLine();
+if (Console.ReadLine() is null) Thread.Sleep(Timeout.Infinite);
