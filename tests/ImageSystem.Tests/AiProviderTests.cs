@@ -130,5 +130,18 @@ public sealed class AiProviderTests(AiStandInFixture fixture) : IClassFixture<Ai
         Assert.Contains(copy.LoadDocument().Keys, key => key.Name == "second" && key.Value == "key-two");
     }
 
+    [Fact]
+    public void FacePageVaultKeysAreImported()
+    {
+        var facePage = Path.Combine(fixture.Profile, "vault.dat");
+        File.WriteAllBytes(facePage, System.Security.Cryptography.ProtectedData.Protect(System.Text.Encoding.UTF8.GetBytes(
+            "{\"OpenAiApiKey\":\"face-openai\",\"ProviderApiKeys\":{\"Groq\":{\"work\":\"face-groq\"}}}"),
+            null, System.Security.Cryptography.DataProtectionScope.CurrentUser));
+        var vault = new AiProviderVaultService(Path.Combine(fixture.Profile, "facepage"));
+
+        Assert.Equal(2, vault.ImportFacePageVault(facePage));
+        Assert.Contains(vault.LoadDocument().Keys, key => key.ProviderId == "OpenAI" && key.Value == "face-openai");
+    }
+
     private static Image Decode(byte[] png) => Image.FromStream(new MemoryStream(png));
 }
