@@ -74,6 +74,7 @@ public sealed class AiStandInServer : IDisposable
             var path = context.Request.Url!.AbsolutePath;
             var authorization = context.Request.Headers["Authorization"] ?? context.Request.Headers["x-goog-api-key"];
             _requests.Enqueue(new AiStandInRequest(context.Request.HttpMethod, path, authorization, Encoding.UTF8.GetString(body)));
+            while (_requests.Count > 100) _requests.TryDequeue(out _);
             if (path.Contains(":download"))
             {
                 Write(response, 200, _videos[path.Split('/').Last().Split(':')[0]], "video/mp4");
