@@ -140,3 +140,30 @@ internal static class Rfc2898DeriveBytesCompatibility
         }
     }
 }
+
+/// <summary>TextBox.PlaceholderText (.NET Core 3+): a grey hint shown while the box is empty.</summary>
+internal static class TextBoxPlaceholderCompatibility
+{
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, Label> Hints = new();
+
+    extension(TextBox textBox)
+    {
+        public string PlaceholderText
+        {
+            get => Hints.TryGetValue(textBox, out var hint) ? hint.Text : string.Empty;
+            set
+            {
+                if (!Hints.TryGetValue(textBox, out var hint))
+                {
+                    hint = new Label { AutoSize = true, ForeColor = SystemColors.GrayText, BackColor = Color.Transparent, Location = new Point(1, 1) };
+                    hint.Click += (_, _) => textBox.Focus();
+                    textBox.TextChanged += (_, _) => hint.Visible = textBox.TextLength == 0;
+                    textBox.Controls.Add(hint);
+                    Hints.Add(textBox, hint);
+                }
+                hint.Text = value ?? string.Empty;
+                hint.Visible = textBox.TextLength == 0;
+            }
+        }
+    }
+}

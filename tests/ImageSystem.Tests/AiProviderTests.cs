@@ -36,7 +36,7 @@ public sealed class AiStandInFixture : IDisposable
     }
 }
 
-public sealed class AiProviderTests(AiStandInFixture fixture) : IClassFixture<AiStandInFixture>
+[Collection(AiStandInCollection.Name)] public sealed class AiProviderTests(AiStandInFixture fixture)
 {
     private IAiProviderRouter Router => fixture.Router;
 
