@@ -12,6 +12,13 @@ namespace ImageSystem.Tests;
 public sealed class AiStandInCollection : ICollectionFixture<AiStandInFixture>
 {
     public const string Name = "AI stand-in";
+
+    /// <summary>
+    /// Mono creates its DPAPI user key on first use without a lock; two test classes protecting data at once
+    /// may each make one. Create it once, before any test runs.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void CreateDpapiKey() => System.Security.Cryptography.ProtectedData.Protect([1], null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
 }
 
 /// <summary>A freshly seeded catalog joined as the program joins it: the completion service over the AI task queue.</summary>
