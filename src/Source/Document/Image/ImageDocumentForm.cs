@@ -36,6 +36,46 @@ public sealed class ImageDocumentForm : SharedFileDocumentForm
     private readonly ImageTransformationOptions _initialOptions;
     private readonly Action<ImageTransformationOptions> _optionsChanged;
     private System.Drawing.Image? _image;
+
+    public ImageDocumentForm(string filePath, BackgroundTaskQueue taskQueue, Action<Exception, string> reportFailure,
+        TransformationCatalogStore transformationStore, ImageTransformationRunner transformationRunner, Func<string> outputFolder,
+        Action<string> openGeneratedImage, Action<ImageTransformationDocumentRequest> openTransformation,
+        Action<Exception, string, Func<Task>?> reportTransformationException, ImageTransformationOptions? initialOptions,
+        Action<ImageTransformationOptions> optionsChanged)
+        : base(filePath, taskQueue, reportFailure)
+    {
+        _taskQueue = taskQueue;
+        _transformationStore = transformationStore ?? throw new ArgumentNullException(nameof(transformationStore));
+        _transformationRunner = transformationRunner ?? throw new ArgumentNullException(nameof(transformationRunner));
+        _outputFolder = outputFolder ?? throw new ArgumentNullException(nameof(outputFolder));
+        _openGeneratedImage = openGeneratedImage ?? throw new ArgumentNullException(nameof(openGeneratedImage));
+        _openTransformation = openTransformation ?? throw new ArgumentNullException(nameof(openTransformation));
+        _reportTransformationException = reportTransformationException ?? throw new ArgumentNullException(nameof(reportTransformationException));
+        _initialOptions = initialOptions!;
+        _optionsChanged = optionsChanged ?? throw new ArgumentNullException(nameof(optionsChanged));
+        _displayName = Path.GetFileName(FilePath);
+        _imageExtension = Path.GetExtension(FilePath);
+        _lifetimeToken = _lifetime.Token;
+        InitializeViewer();
+    }
+
+    /// <summary>Writes a decoded image to <paramref name="path"/> in the format its extension names.</summary>
+    internal static Task SaveDecodedImageFromBytesAsync(string path, string extension, System.Drawing.Image image)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(path);
+        ArgumentNullException.ThrowIfNull(image);
+        ImageFormat format = extension.ToLowerInvariant() switch
+        {
+            ".png" => ImageFormat.Png,
+            ".jpg" or ".jpeg" => ImageFormat.Jpeg,
+            ".bmp" => ImageFormat.Bmp,
+            ".gif" => ImageFormat.Gif,
+            ".tif" or ".tiff" => ImageFormat.Tiff,
+            _ => throw new NotSupportedException($"Saving {extension} images is not supported.")
+        };
+        return Task.Run(() => image.Save(path, format));
+    }
+
     private void InitializeViewer()
     {
         var tabs = CreateTabs();

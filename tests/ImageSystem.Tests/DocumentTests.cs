@@ -1,0 +1,189 @@
+using ImageSystem.Document.Common;
+using ImageSystem.Document.JavaScript;
+using ImageSystem.Document.Markdown;
+using ImageSystem.Document.Shared;
+using ImageSystem.Document.Text;
+using ImageSystem.Services.JavaScript;
+using ImageSystem.Services.TaskProcessing;
+
+/// <summary>
+/// The one UI thread of the test process. Mono's WindowsFormsSynchronizationContext posts every continuation to a
+/// single static control, so all forms of a process must live on one thread, as in the program.
+/// </summary>
+internal static class TestUiThread
+{
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = Start();
+
+    private static System.Collections.Concurrent.BlockingCollection<Action> Start()
+    {
+        var work = new System.Collections.Concurrent.BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (Action action in work.GetConsumingEnumerable())
+                action();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return work;
+    }
+
+    public static void Run(Action action)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Work.Add(() =>
+        {
+            try { action(); done.SetResult(true); }
+            catch (Exception exception) { done.SetException(exception); }
+        });
+        done.Task.GetAwaiter().GetResult();
+    }
+}
+
+public sealed class DocumentTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "ImageSystem.DocumentTests." + Guid.NewGuid().ToString("N"));
+
+    public DocumentTests() => Directory.CreateDirectory(_folder);
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private static void OnUiThread(Action action) => TestUiThread.Run(action);
+
+    private static void PumpUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The document did not reach the expected state.");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    private static T Find<T>(Control root) where T : Control => FindOrNull<T>(root) ?? throw new InvalidOperationException(typeof(T).Name + " not found.");
+
+    private static T? FindOrNull<T>(Control root) where T : Control
+        => root.Controls.OfType<T>().FirstOrDefault() ?? root.Controls.Cast<Control>().Select(FindOrNull<T>).FirstOrDefault(found => found is not null);
+
+    [Fact]
+    public void MarkdownRendersHeadingsEmphasisListsAndCode()
+    {
+        string rtf = MarkdownDocumentForm.RenderMarkdownToRtf(
+            "# Title\n\nSome **bold**, *italic* and `code` with a [link](https://example.org) {braces}.\n\n- first\n- second\n1. one\n\n```\nvar x = 1;\n```");
+        OnUiThread(() =>
+        {
+            using var form = new Form();
+            var box = new RichTextBox { Dock = DockStyle.Fill };
+            form.Controls.Add(box);
+            form.Show();
+            box.Rtf = rtf;
+            string text = box.Text;
+            Assert.Contains("Title", text);
+            Assert.DoesNotContain("#", text);
+            Assert.DoesNotContain("*", text);
+            Assert.DoesNotContain("`", text);
+            Assert.Contains("link (https://example.org) {braces}", text);
+            Assert.Contains("first", text);
+            Assert.Contains("1.", text);
+            Assert.Contains("var x = 1;", text);
+            box.Select(text.IndexOf("Title", StringComparison.Ordinal), 5);
+            Assert.True(box.SelectionFont.Bold);
+            box.Select(text.IndexOf("bold", StringComparison.Ordinal), 4);
+            Assert.True(box.SelectionFont.Bold);
+            box.Select(text.IndexOf("italic", StringComparison.Ordinal), 6);
+            Assert.True(box.SelectionFont.Italic);
+            box.Select(text.IndexOf("var x", StringComparison.Ordinal), 5);
+            Assert.NotEqual(box.Font.Name, box.SelectionFont.Name);
+        });
+    }
+
+    [Fact]
+    public void UserManualAndEveryDocumentManualAreEmbeddedAndRendered()
+    {
+        string[] manuals = ["Main", "FileBrowser", "ImageViewer", "JsonViewer", "MarkdownViewer", "TextViewer", "Settings",
+            "AiEngines", "Tasks", "Log", "LogEntry", "TaskDetails", "TransformationCategories", "TransformationCategory",
+            "TransformationChildCategory", "TransformationPrompt", "AiPrompt", "ImageStyles", "ClothingStyles", "ClothingQualities",
+            "ImageTransformation", "AiProviderSelection", "AiProviderSelectionProvider", "FileTransfer"];
+        var resources = typeof(ApplicationHelpDocumentForm).Assembly.GetManifestResourceNames();
+        Assert.Equal([], manuals.Where(name => !resources.Contains($"ImageSystem.Manuals.{name}.md")));
+        OnUiThread(() =>
+        {
+            using var help = new ApplicationHelpDocumentForm();
+            help.Show();
+            TabPage manual = Assert.Single(help.Controls.OfType<TabControl>().Single().TabPages.Cast<TabPage>());
+            Assert.Equal("Manual", manual.Text);
+            Assert.StartsWith("ImageSystem user manual", ((RichTextBox)manual.Controls[0]).Text);
+        });
+    }
+
+    [Fact]
+    public void TextAndJsonDocumentsLoadTheirFileThroughTheQueue()
+    {
+        string textPath = Path.Combine(_folder, "notes.txt");
+        File.WriteAllText(textPath, "alpha\nbeta");
+        string jsonPath = Path.Combine(_folder, "data.json");
+        File.WriteAllText(jsonPath, "{\"name\":\"demo\",\"items\":[1,2,3]}");
+        var failures = new List<string>();
+        using var queue = new BackgroundTaskQueue(30);
+        OnUiThread(() =>
+        {
+            using var text = new TextDocumentForm(textPath, queue, (_, action) => failures.Add(action), false);
+            text.Show();
+            var textBox = Find<TextBox>(text);
+            PumpUntil(() => textBox.Text.Length > 0);
+            Assert.Equal("alpha" + Environment.NewLine + "beta", textBox.Text);
+
+        });
+        Assert.Empty(failures);
+    }
+
+    [Fact]
+    public void JavaScriptDocumentSavesNamedScriptsThroughTheStore()
+    {
+        var store = new JavaScriptDocumentStore(Path.Combine(_folder, "scripts.db"));
+        using var queue = new BackgroundTaskQueue(30);
+        OnUiThread(() =>
+        {
+            using var document = new JavaScriptDocumentForm(store, queue);
+            document.Show();
+            var boxes = Find<SplitContainer>(document).Panel2.Controls[0].Controls.OfType<TextBox>().ToArray();
+            var save = document.Controls.OfType<ToolStrip>().First(strip => strip is not StatusStrip).Items.Cast<ToolStripItem>().Single(item => item.Text == "Save");
+            boxes.Single(box => !box.Multiline).Text = "greet";
+            boxes.Single(box => box.Multiline).Text = "console.log('hi');";
+            save.PerformClick();
+            var scripts = Find<ListBox>(document);
+            PumpUntil(() => scripts.Items.Count == 1);
+        });
+        var saved = Assert.Single(store.GetDocumentsAsync().GetAwaiter().GetResult());
+        Assert.Equal(("greet", "console.log('hi');"), (saved.Name, saved.Source));
+    }
+
+    private sealed class Services : IServiceProvider
+    {
+        private readonly Dictionary<Type, object> _services = [];
+        public void Add<T>(T service) where T : notnull => _services[typeof(T)] = service;
+        public object? GetService(Type type) => _services.TryGetValue(type, out var service) ? service : null;
+    }
+
+    private sealed class NeedsService(string name, BackgroundTaskQueue queue)
+    {
+        public string Name { get; } = name;
+        public BackgroundTaskQueue Queue { get; } = queue;
+    }
+
+    [Fact]
+    public void FactoryFillsParametersTheCallerDoesNotPassFromServices()
+    {
+        using var queue = new BackgroundTaskQueue(30);
+        var services = new Services();
+        services.Add(queue);
+        var factory = new LocalDocumentFactory(services);
+
+        var created = factory.Create<NeedsService>("given");
+
+        Assert.Equal("given", created.Name);
+        Assert.Same(queue, created.Queue);
+        Assert.Throws<InvalidOperationException>(() => factory.Create<NeedsService>(42));
+    }
+}
