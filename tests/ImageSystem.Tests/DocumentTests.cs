@@ -1,5 +1,6 @@
 using ImageSystem.Document.Common;
 using ImageSystem.Document.JavaScript;
+using ImageSystem.Document.Json;
 using ImageSystem.Document.Markdown;
 using ImageSystem.Document.Shared;
 using ImageSystem.Document.Text;
@@ -7,8 +8,9 @@ using ImageSystem.Services.JavaScript;
 using ImageSystem.Services.TaskProcessing;
 
 /// <summary>
-/// The one UI thread of the test process. Mono's WindowsFormsSynchronizationContext posts every continuation to a
-/// single static control, so all forms of a process must live on one thread, as in the program.
+/// A UI thread for the document tests. Mono's WindowsFormsSynchronizationContext posts every continuation to one
+/// static control, made on whichever thread first created a control, and creating a control installs it; this
+/// thread keeps a context that posts to its own control.
 /// </summary>
 internal static class TestUiThread
 {
@@ -19,7 +21,10 @@ internal static class TestUiThread
         var work = new System.Collections.Concurrent.BlockingCollection<Action>();
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            var marshal = new Control();
+            marshal.CreateControl();
+            SynchronizationContext.SetSynchronizationContext(new ControlContext(marshal));
             foreach (Action action in work.GetConsumingEnumerable())
                 action();
         }) { IsBackground = true };
@@ -37,6 +42,13 @@ internal static class TestUiThread
             catch (Exception exception) { done.SetException(exception); }
         });
         done.Task.GetAwaiter().GetResult();
+    }
+
+    private sealed class ControlContext(Control control) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) => control.BeginInvoke(callback, state);
+        public override void Send(SendOrPostCallback callback, object? state) => control.Invoke(callback, state);
+        public override SynchronizationContext CreateCopy() => this;
     }
 }
 
@@ -134,8 +146,42 @@ public sealed class DocumentTests : IDisposable
             PumpUntil(() => textBox.Text.Length > 0);
             Assert.Equal("alpha" + Environment.NewLine + "beta", textBox.Text);
 
+            var layout = new WindowLayoutService(Path.Combine(_folder, "layout.json"));
+            using var json = new JsonDocumentForm(jsonPath, queue, (_, action) => failures.Add(action), layout);
+            json.Show();
+            var tree = Find<TreeView>(json);
+            PumpUntil(() => tree.Nodes.Count > 0);
+            tree.Nodes[0].Expand();
+            Assert.Equal(["name: \"demo\"", "items: [3 items]"], tree.Nodes[0].Nodes.Cast<TreeNode>().Select(node => node.Text));
+            tree.SelectedNode = tree.Nodes[0].Nodes[1];
+            Assert.Contains("3", Find<TextBox>(json).Text);
         });
         Assert.Empty(failures);
+    }
+
+    [Fact]
+    public void ExceptionDocumentShowsTheExceptionAndRetryRunsTheRetry()
+    {
+        var services = new Services();
+        var factory = new LocalDocumentFactory(services);
+        services.Add<IDocumentFactory>(factory);
+        var retried = 0;
+        OnUiThread(() =>
+        {
+            using var owner = new Form { IsMdiContainer = true };
+            owner.Show();
+            var layout = new WindowLayoutService(Path.Combine(_folder, "layout.json"));
+            SharedExceptionDocuments.Show(factory, owner, "Open file",
+                new InvalidOperationException("The file is locked."), layout, () => { retried++; return Task.CompletedTask; });
+            Form document = Assert.Single(owner.MdiChildren);
+            var boxes = document.Controls.OfType<TabControl>().Single().TabPages[0].Controls[0].Controls.OfType<TextBox>().ToArray();
+            Assert.Equal("Open file", boxes[0].Text);
+            Assert.Equal("The file is locked.", boxes[1].Text);
+            Assert.Contains(typeof(InvalidOperationException).FullName!, boxes[2].Text);
+            var toolbar = document.Controls.OfType<ToolStrip>().First(strip => strip is not StatusStrip);
+            toolbar.Items.Cast<ToolStripItem>().Single(item => item.Text == "Retry").PerformClick();
+            PumpUntil(() => retried == 1);
+        });
     }
 
     [Fact]
