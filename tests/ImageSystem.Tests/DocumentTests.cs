@@ -212,24 +212,20 @@ public sealed class DocumentTests : IDisposable
         public object? GetService(Type type) => _services.TryGetValue(type, out var service) ? service : null;
     }
 
-    private sealed class NeedsService(string name, BackgroundTaskQueue queue)
-    {
-        public string Name { get; } = name;
-        public BackgroundTaskQueue Queue { get; } = queue;
-    }
-
     [Fact]
     public void FactoryFillsParametersTheCallerDoesNotPassFromServices()
     {
-        using var queue = new BackgroundTaskQueue(30);
         var services = new Services();
-        services.Add(queue);
         var factory = new LocalDocumentFactory(services);
-
-        var created = factory.Create<NeedsService>("given");
-
-        Assert.Equal("given", created.Name);
-        Assert.Same(queue, created.Queue);
-        Assert.Throws<InvalidOperationException>(() => factory.Create<NeedsService>(42));
+        services.Add<IDocumentFactory>(factory);
+        services.Add(new WindowLayoutService(Path.Combine(_folder, "layout.json")));
+        var buffer = new ImageSystem.Services.Logging.ApplicationLogBuffer();
+        OnUiThread(() =>
+        {
+            using var log = factory.Create<ApplicationLogDocumentForm>(buffer);
+            Assert.Throws<InvalidOperationException>(() => factory.Create<ApplicationLogDocumentForm>("not a log buffer"));
+            using var withoutRetry = factory.Create<SharedExceptionDocumentForm>("Open file", new IOException("gone"), null!);
+            Assert.DoesNotContain("Retry", withoutRetry.Controls.OfType<ToolStrip>().SelectMany(strip => strip.Items.Cast<ToolStripItem>()).Select(item => item.Text));
+        });
     }
 }
