@@ -140,3 +140,23 @@ internal static class Rfc2898DeriveBytesCompatibility
         }
     }
 }
+
+/// <summary>HighDpiMode of .NET Core 3+ WinForms.</summary>
+internal enum HighDpiMode
+{
+    DpiUnaware,
+    SystemAware,
+    PerMonitor,
+    PerMonitorV2,
+    DpiUnawareGdiScaled
+}
+
+/// <summary>Application.SetHighDpiMode of .NET Core 3+: .NET Framework takes DPI awareness from the application
+/// manifest or configuration before the first window, so the mode cannot be changed here.</summary>
+internal static class ApplicationHighDpiCompatibility
+{
+    extension(Application)
+    {
+        public static bool SetHighDpiMode(HighDpiMode highDpiMode) => false;
+    }
+}

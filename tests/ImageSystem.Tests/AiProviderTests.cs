@@ -143,5 +143,19 @@ public sealed class AiProviderTests(AiStandInFixture fixture) : IClassFixture<Ai
         Assert.Contains(vault.LoadDocument().Keys, key => key.ProviderId == "OpenAI" && key.Value == "face-openai");
     }
 
+    [Fact]
+    public async Task AnalysisRunsThroughTheAiTaskQueue()
+    {
+        using var queue = new ImageSystem.Services.TaskProcessing.AiTaskQueueService();
+        var analysis = new ImageSystem.Services.Admin.Infrastructure.AI.AiAnalysisService(
+            new ImageSystem.Services.Admin.Infrastructure.AI.GalvazaAiModuleAdapter(fixture.Vault, fixture.Catalog, queue));
+
+        var answer = await analysis.AnalyzeDatasetAsync("Disk usage", "{\"used\":42}", "Summarize the usage");
+
+        Assert.Contains("Context: Disk usage", answer);
+        Assert.Equal(ImageSystem.Services.TaskProcessing.BackgroundTaskStatus.Completed,
+            Assert.Single(((ImageSystem.Services.TaskProcessing.IBackgroundTaskSource)queue).GetTasks()).Status);
+    }
+
     private static Image Decode(byte[] png) => Image.FromStream(new MemoryStream(png));
 }

@@ -1,3 +1,4 @@
+using ImageSystem;
 using ImageSystem.Services.Logging;
 using Serilog;
 using Serilog.Core;
@@ -13,7 +14,7 @@ public class LoggingTests
         {
             var levelSwitch = new LoggingLevelSwitch(LogEventLevel.Information);
             var buffer = new ApplicationLogBuffer();
-            var path = ApplicationLogging.Configure(folder, levelSwitch, buffer);
+            var path = ApplicationLogging.Configure(folder, new AppSettings(), levelSwitch, buffer);
             Log.Debug("Hidden {Value}", 1);
             Log.ForContext("Action", "Open").Warning("Opened {File}", "a.png");
             levelSwitch.MinimumLevel = LogEventLevel.Debug;

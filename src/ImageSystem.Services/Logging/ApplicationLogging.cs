@@ -7,11 +7,12 @@ namespace ImageSystem.Services.Logging;
 /// Configures the application's Serilog logger: a daily log file under the log folder and the in-memory
 /// buffer behind the Application log document, both filtered by the live level switch.
 /// </summary>
-internal static partial class ApplicationLogging
+internal static class ApplicationLogging
 {
     /// <returns>The path of the log file written by this session.</returns>
-    internal static string Configure(string logFolder, LoggingLevelSwitch levelSwitch, ApplicationLogBuffer buffer)
+    public static string Configure(string logFolder, AppSettings settings, LoggingLevelSwitch levelSwitch, ApplicationLogBuffer buffer)
     {
+        ArgumentNullException.ThrowIfNull(settings);
         ArgumentException.ThrowIfNullOrWhiteSpace(logFolder);
         ArgumentNullException.ThrowIfNull(levelSwitch);
         ArgumentNullException.ThrowIfNull(buffer);

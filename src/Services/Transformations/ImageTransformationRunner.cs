@@ -66,8 +66,8 @@ public sealed class ImageTransformationRunner
         var textProvider = ResolveProvider(textSelection.Provider.Id);
         var imageProvider = imageSelection.Provider.Id switch
         {
-            var id when id.Equals("OpenAI", StringComparison.OrdinalIgnoreCase) => AiImageProvider.OpenAi,
-            var id when id.Equals("Gemini", StringComparison.OrdinalIgnoreCase) => AiImageProvider.Gemini,
+            var id when id.Equals("OpenAI", StringComparison.OrdinalIgnoreCase) => AiImageProvider.OpenAIImage,
+            var id when id.Equals("Gemini", StringComparison.OrdinalIgnoreCase) => AiImageProvider.GoogleImage,
             _ => throw new NotSupportedException($"Image generation is not supported for {imageSelection.Provider.Name}.")
         };
         var outputRoot = Path.GetFullPath(outputFolder);
@@ -122,8 +122,7 @@ public sealed class ImageTransformationRunner
                         textImageInput,
                         context.CancellationToken,
                         textSelection.KeyName,
-                        textSelection.Model.Id,
-                        captureErrors: true).ConfigureAwait(false);
+                        textSelection.Model.Id).ConfigureAwait(false);
                     context.CancellationToken.ThrowIfCancellationRequested();
                     var imageBytes = await _aiRouter.GenerateImageBytesAsync(
                         generatedPrompt,
@@ -133,10 +132,8 @@ public sealed class ImageTransformationRunner
                         "",
                         sourcePng,
                         currentOptions.ImageStyle.Definition,
-                        executeHighDemandImageGeneration: false,
                         apiKeyName: imageSelection.KeyName,
-                        model: imageSelection.Model.Id,
-                        captureErrors: true).ConfigureAwait(false);
+                        modelId: imageSelection.Model.Id).ConfigureAwait(false);
                     context.CancellationToken.ThrowIfCancellationRequested();
                     return await SaveGeneratedImageAsync(outputDirectory, prompt.Name, imageBytes, context.CancellationToken).ConfigureAwait(false);
                 }

@@ -22,7 +22,7 @@ public sealed class GalvazaAiModuleAdapter : IGalvazaAiModuleAdapter
 
     public Task<string> AnalyzeDatasetAsync(string contextTitle, string jsonPayload, string promptInstruction, CancellationToken cancellationToken = default)
     {
-        var settings = _settingsStore.Load();
+        var settings = new GalvazaAiProviderSettings(_settingsStore.Load());
         var provider = ResolveConfiguredProvider(settings);
         return _taskQueue.Enqueue(contextTitle, provider.ToString(), context => AnalyzeDatasetCoreAsync(contextTitle, jsonPayload, promptInstruction, settings, provider, context.CancellationToken), cancellationToken, () => ResolveRetrySettings(AiModelCapability.TextGeneration), context => AnalyzeDatasetWithCurrentSettingsAsync(contextTitle, jsonPayload, promptInstruction, context.CancellationToken));
     }
@@ -46,7 +46,7 @@ public sealed class GalvazaAiModuleAdapter : IGalvazaAiModuleAdapter
 
     public Task<string> AnalyzeImageAsync(string contextTitle, string promptInstruction, byte[] pngImage, CancellationToken cancellationToken = default)
     {
-        var settings = _settingsStore.Load();
+        var settings = new GalvazaAiProviderSettings(_settingsStore.Load());
         var provider = ResolveConfiguredProvider(settings);
         return _taskQueue.Enqueue(contextTitle, provider.ToString(), context => AnalyzeImageCoreAsync(contextTitle, promptInstruction, pngImage, settings, provider, context.CancellationToken), cancellationToken, () => ResolveRetrySettings(AiModelCapability.ImageInput), context => AnalyzeImageWithCurrentSettingsAsync(contextTitle, promptInstruction, pngImage, context.CancellationToken));
     }
@@ -69,21 +69,21 @@ public sealed class GalvazaAiModuleAdapter : IGalvazaAiModuleAdapter
 
     private Task<string> AnalyzeDatasetWithCurrentSettingsAsync(string contextTitle, string jsonPayload, string promptInstruction, CancellationToken cancellationToken)
     {
-        var settings = _settingsStore.Load();
+        var settings = new GalvazaAiProviderSettings(_settingsStore.Load());
         var provider = ResolveConfiguredProvider(settings);
         return AnalyzeDatasetCoreAsync(contextTitle, jsonPayload, promptInstruction, settings, provider, cancellationToken);
     }
 
     private Task<string> AnalyzeImageWithCurrentSettingsAsync(string contextTitle, string promptInstruction, byte[] pngImage, CancellationToken cancellationToken)
     {
-        var settings = _settingsStore.Load();
+        var settings = new GalvazaAiProviderSettings(_settingsStore.Load());
         var provider = ResolveConfiguredProvider(settings);
         return AnalyzeImageCoreAsync(contextTitle, promptInstruction, pngImage, settings, provider, cancellationToken);
     }
 
     private AiTaskRetrySettings ResolveRetrySettings(AiModelCapability capability)
     {
-        var settings = _settingsStore.Load();
+        var settings = new GalvazaAiProviderSettings(_settingsStore.Load());
         var provider = ResolveConfiguredProvider(settings);
         string model = (capability == AiModelCapability.ImageInput ? settings.DefaultVisionModels : settings.DefaultTextModels)
             .GetValueOrDefault(provider.ToString()) ?? "default";
@@ -118,5 +118,5 @@ public sealed class GalvazaAiModuleAdapter : IGalvazaAiModuleAdapter
     }
 
     private static bool HasKey(GalvazaAiProviderSettings settings, AiProviderKey provider)
-        => AiProviderKeyStore.GetApiKey(settings, provider == AiProviderKey.ChatGpt ? "ChatGPT" : provider.ToString()).Length > 0;
+        => AiProviderKeyStore.GetApiKey(settings, AiProviderFactory.Get(provider).CredentialProviderName).Length > 0;
 }
