@@ -1,4 +1,5 @@
 using ImageSystem.Document.Common;
+using ImageSystem.Document.Image;
 using ImageSystem.Document.JavaScript;
 using ImageSystem.Document.Json;
 using ImageSystem.Document.Markdown;
@@ -157,6 +158,23 @@ public sealed class DocumentTests : IDisposable
             Assert.Contains("3", Find<TextBox>(json).Text);
         });
         Assert.Empty(failures);
+    }
+
+    [Fact]
+    public async Task ImagesDecodeFromRasterWebPAndSvgAndSaveAsPng()
+    {
+        using var source = new SkiaSharp.SKBitmap(4, 3);
+        using var skia = SkiaSharp.SKImage.FromBitmap(source);
+        using var webp = ImageDocumentForm.DecodeImage(skia.Encode(SkiaSharp.SKEncodedImageFormat.Webp, 90).ToArray(), ".webp");
+        using var svg = ImageDocumentForm.DecodeImage(
+            System.Text.Encoding.UTF8.GetBytes("<svg xmlns='http://www.w3.org/2000/svg' width='20' height='10'><rect width='20' height='10'/></svg>"), ".svg");
+        string path = Path.Combine(_folder, "saved.png");
+
+        await ImageDocumentForm.SaveDecodedImageFromBytesAsync(path, ".png", svg);
+
+        using var saved = ImageDocumentForm.DecodeImage(File.ReadAllBytes(path), ".png");
+        Assert.Equal((4, 3), (webp.Width, webp.Height));
+        Assert.Equal((20, 10), (saved.Width, saved.Height));
     }
 
     [Fact]
