@@ -7,6 +7,7 @@ namespace ImageSystem.Document.Common;
 /// <summary>Base of the documents that show one file: its path, tabs, loading through the task queue and failure reporting.</summary>
 public abstract class SharedFileDocumentForm : Form
 {
+    private readonly BackgroundTaskQueue _taskQueue;
     private readonly Action<Exception, string> _reportFailure;
     private readonly CancellationTokenSource _lifetime = new();
 
@@ -14,7 +15,7 @@ public abstract class SharedFileDocumentForm : Form
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(filePath);
         FilePath = Path.GetFullPath(filePath);
-        TaskQueue = taskQueue ?? throw new ArgumentNullException(nameof(taskQueue));
+        _taskQueue = taskQueue ?? throw new ArgumentNullException(nameof(taskQueue));
         _reportFailure = reportFailure ?? throw new ArgumentNullException(nameof(reportFailure));
         Text = Path.GetFileName(FilePath);
         Size = new Size(900, 680);
@@ -27,8 +28,6 @@ public abstract class SharedFileDocumentForm : Form
     }
 
     public string FilePath { get; }
-
-    protected BackgroundTaskQueue TaskQueue { get; }
 
     protected ToolStripStatusLabel Status { get; } = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
 
@@ -50,7 +49,7 @@ public abstract class SharedFileDocumentForm : Form
         CancellationToken token = _lifetime.Token;
         try
         {
-            string text = await TaskQueue.EnqueueAsync("Open " + kind, $"Load {kind} document {FilePath}.",
+            string text = await _taskQueue.EnqueueAsync("Open " + kind, $"Load {kind} document {FilePath}.",
                 context => File.ReadAllTextAsync(FilePath, context.CancellationToken), "Document", FilePath, token);
             if (!IsDisposed)
                 show(text);

@@ -40,7 +40,7 @@ public sealed class JavaScriptDocumentForm : Form
         editor.Controls.Add(_source);
         editor.Controls.Add(_name);
         editor.Controls.Add(new Label { Text = "Name", Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(0, 4, 0, 2) });
-        var split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 240 };
+        var split = new SplitContainer { Dock = DockStyle.Fill, Size = new Size(1000, 600), SplitterDistance = 240 };
         split.Panel1.Controls.Add(_scripts);
         split.Panel2.Controls.Add(editor);
         var tabs = new TabControl { Dock = DockStyle.Fill };

@@ -25,7 +25,7 @@ public sealed class JsonDocumentForm : SharedFileDocumentForm
         : base(path, taskQueue, reportFailure)
     {
         ArgumentNullException.ThrowIfNull(layout);
-        var split = new SplitContainer { Dock = DockStyle.Fill, Panel1MinSize = 150, Panel2MinSize = 150 };
+        var split = new SplitContainer { Dock = DockStyle.Fill, Size = new Size(900, 600), Panel1MinSize = 150, Panel2MinSize = 150 };
         split.Panel1.Controls.Add(_tree);
         split.Panel2.Controls.Add(_value);
         var tabs = CreateTabs();
