@@ -1,0 +1,115 @@
+using ImageSystem.Services.TaskProcessing;
+using ImageSystem.Document.Transformations;
+using ImageSystem.Services.Transformations;
+
+namespace ImageSystem.Tests;
+
+[Collection(AiStandInCollection.Name)]
+public sealed class CatalogDocumentTests(AiStandInFixture fixture)
+{
+    private static void PumpUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The document did not reach the expected state.");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    private static IEnumerable<Control> All(Control root)
+        => root.Controls.Cast<Control>().SelectMany(control => new[] { control }.Concat(All(control)));
+
+    private static void Click(Form form, string text) => All(form).OfType<Button>().First(button => button.Text == text).PerformClick();
+
+    private static string Status(Form form) => string.Join(" ", All(form).OfType<Label>().Select(label => label.Text)
+        .Concat(All(form).OfType<StatusStrip>().SelectMany(strip => strip.Items.Cast<ToolStripItem>()).Select(item => item.Text)));
+
+    [Fact]
+    public void ClothingStyleIsDraftedWithAiSavedAndDeletedThroughTheQueue()
+    {
+        using var catalog = new CatalogSetup(fixture);
+        Guid? saved = null;
+        ClothingStyle? deleted = null;
+        TestUiThread.Run(() =>
+        {
+            using var form = new ClothingStyleItemDocumentForm(catalog.Store, catalog.Queue, catalog.Completion,
+                new ClothingStyleDocumentRequest(null), id => saved = id, item => deleted = item);
+            form.Show();
+            var editors = All(form).OfType<TextBox>().Where(box => box.Parent is TableLayoutPanel).ToArray();
+            editors[3].Text = "A rain-ready explorer look";
+            Click(form, "Draft with AI");
+            PumpUntil(() => editors[0].TextLength > 0 && Status(form).Contains("AI draft ready"));
+
+            Click(form, "Save");
+            PumpUntil(() => saved is not null);
+            var stored = Assert.Single(catalog.Store.GetClothingStyles(), style => style.Id == saved);
+            Assert.Equal((editors[0].Text.Trim(), editors[2].Text.Trim()), (stored.Name, stored.Definition));
+
+            Click(form, "Delete");
+            PumpUntil(() => deleted is not null);
+            Assert.Equal(saved, deleted!.Id);
+            Assert.DoesNotContain(catalog.Store.GetClothingStyles(), style => style.Id == saved);
+        });
+        Assert.Contains(catalog.Queue.GetTasks(), task => task.Name == "Save clothing style" && task.Status == BackgroundTaskStatus.Completed);
+        Assert.Contains(catalog.Queue.GetTasks(), task => task.Name == "Delete clothing style" && task.Status == BackgroundTaskStatus.Completed);
+    }
+
+    [Fact]
+    public void SuggestedCategoriesAreRejectedWhenANameExistsAndAddedOtherwise()
+    {
+        using var catalog = new CatalogSetup(fixture);
+        var existing = catalog.Store.GetCategories()[0].Name;
+        var style = catalog.Store.GetStyles()[0].Name;
+        // The answer as the AI writes it: three new categories of three children of three prompts, in a code fence.
+        string Suggestion(string first) => "```json\n" + System.Text.Json.JsonSerializer.Serialize(
+            new[] { first, "Harbours", "Deserts" }.Select(name => new
+            {
+                name, description = name + " world",
+                children = Enumerable.Range(1, 3).Select(child => new
+                {
+                    name = $"{name} situation {child}", description = "A situation", defaultStyle = style,
+                    prompts = Enumerable.Range(1, 3).Select(prompt => new
+                    {
+                        name = $"{name} {child}.{prompt}", description = "A scene", systemInstructions = "Keep the people.", editablePrompt = "Add details"
+                    })
+                })
+            })) + "\n```";
+        TestUiThread.Run(() =>
+        {
+            Action<string>? apply = null;
+            using var form = new TransformationCategoriesDocumentForm(catalog.Store, catalog.Completion, _ => { },
+                (_, _, _, applyResult) => apply = applyResult);
+            form.Show();
+            Click(form, "AI prompt...");
+
+            apply!(Suggestion(existing.ToUpperInvariant()));
+            Assert.Contains("already exists", Status(form));
+            Assert.Equal(7, catalog.Store.GetCategories().Count);
+
+            apply(Suggestion("Fishing villages"));
+            Assert.Equal(10, catalog.Store.GetCategories().Count);
+            var added = catalog.Store.GetCategories().Single(category => category.Name == "Fishing villages");
+            var child = catalog.Store.GetChildren(added.Id)[0];
+            Assert.Equal(3, catalog.Store.GetChildren(added.Id).Count);
+            Assert.All(catalog.Store.GetPrompts(child.Id), prompt => Assert.Contains(TransformationPromptDefaults.MandatoryInstructions, prompt.SystemInstructions));
+        });
+    }
+
+    [Fact]
+    public void AiPromptDocumentAppliesTheGeneratedTextToItsCaller()
+    {
+        using var catalog = new CatalogSetup(fixture);
+        string? applied = null;
+        TestUiThread.Run(() =>
+        {
+            using var form = new AiTextPromptDocumentForm(fixture.Router, fixture.Vault, catalog.AiQueue,
+                new AiTextPromptDocumentRequest("Describe a lighthouse keeper", "Answer briefly.", null, text => applied = text));
+            form.Show();
+            Click(form, "Generate and apply");
+            PumpUntil(() => Status(form).Contains("Generation completed"));
+        });
+        Assert.Contains("Describe a lighthouse keeper", applied);
+    }
+}
