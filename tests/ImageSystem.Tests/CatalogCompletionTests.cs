@@ -24,7 +24,7 @@ public sealed class AiStandInCollection : ICollectionFixture<AiStandInFixture>
 /// <summary>A freshly seeded catalog joined as the program joins it: the completion service over the AI task queue.</summary>
 internal sealed class CatalogSetup : IDisposable
 {
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "ImageSystem.CatalogTests." + Guid.NewGuid().ToString("N"));
+    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "ImageSystem.CatalogTests." + Guid.NewGuid().ToString("N"));
 
     public CatalogSetup(AiStandInFixture fixture)
     {
@@ -32,7 +32,7 @@ internal sealed class CatalogSetup : IDisposable
         document.DefaultProviders["TextGeneration"] = "OpenAI";
         document.DefaultTextModels["OpenAI"] = "gpt-4o-mini";
         fixture.Vault.SaveDocument(document);
-        Store = new TransformationCatalogStore(Path.Combine(_folder, "transformations.sqlite"));
+        Store = new TransformationCatalogStore(Path.Combine(Folder, "transformations.sqlite"));
         Completion = new TransformationCatalogCompletionService(Store, AiQueue, fixture.Vault, fixture.Router);
     }
 
@@ -55,7 +55,7 @@ internal sealed class CatalogSetup : IDisposable
     {
         AiQueue.Dispose();
         Queue.Dispose();
-        Directory.Delete(_folder, recursive: true);
+        Directory.Delete(Folder, recursive: true);
     }
 }
 

@@ -112,4 +112,35 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
         });
         Assert.Contains("Describe a lighthouse keeper", applied);
     }
+
+    [Fact]
+    public void ImageTransformationDocumentSavesTheGeneratedPngAndOpensIt()
+    {
+        using var catalog = new CatalogSetup(fixture);
+        var document = fixture.Vault.LoadDocument();
+        document.DefaultProviders["ImageGeneration"] = "OpenAI";
+        document.DefaultImageModels["OpenAI"] = "dall-e-3";
+        fixture.Vault.SaveDocument(document);
+        var output = Path.Combine(catalog.Folder, "output");
+        using var source = new Bitmap(60, 40);
+        using (var graphics = Graphics.FromImage(source)) graphics.Clear(Color.SteelBlue);
+        using var png = new MemoryStream();
+        source.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        string? opened = null;
+        Exception? failure = null;
+        TestUiThread.Run(() =>
+        {
+            using var form = new ImageTransformationDocumentForm(
+                new ImageTransformationDocumentRequest("harbour.png", ".png", _ => Task.FromResult(png.ToArray())),
+                () => output, catalog.Store, new ImageTransformationRunner(catalog.Store, fixture.Router, fixture.Vault, catalog.Queue),
+                (exception, _, _) => failure = exception, _ => { }, (_, _, _, _) => { }, path => opened = path);
+            form.Show();
+            Click(form, "Analyze and generate");
+            PumpUntil(() => opened is not null || failure is not null);
+        });
+        Assert.Null(failure);
+        Assert.Equal(Path.Combine(output, "Harbour"), Path.GetDirectoryName(opened));
+        using var generated = Image.FromFile(opened!);
+        Assert.Equal(System.Drawing.Imaging.ImageFormat.Png.Guid, generated.RawFormat.Guid);
+    }
 }
