@@ -146,21 +146,22 @@ internal static class CatalogDocumentSupport
         {
             throw new InvalidDataException("The AI answer contains no JSON suggestions.");
         }
-        JsonElement root;
+        T[]? items;
         try
         {
-            root = JsonDocument.Parse(text.Substring(start, end - start + 1)).RootElement;
+            var root = JsonDocument.Parse(text.Substring(start, end - start + 1)).RootElement;
+            if (root.ValueKind == JsonValueKind.Object)
+            {
+                var arrays = root.EnumerateObject().Where(property => property.Value.ValueKind == JsonValueKind.Array).ToArray();
+                root = arrays.Length == 1 ? arrays[0].Value : JsonDocument.Parse($"[{root.GetRawText()}]").RootElement;
+            }
+            items = root.Deserialize<T[]>(SuggestionOptions);
         }
         catch (JsonException exception)
         {
-            throw new InvalidDataException("The AI answer is not valid JSON: " + exception.Message, exception);
+            throw new InvalidDataException("The AI answer does not hold the expected JSON suggestions: " + exception.Message, exception);
         }
-        if (root.ValueKind == JsonValueKind.Object)
-        {
-            var arrays = root.EnumerateObject().Where(property => property.Value.ValueKind == JsonValueKind.Array).ToArray();
-            root = arrays.Length == 1 ? arrays[0].Value : JsonDocument.Parse($"[{root.GetRawText()}]").RootElement;
-        }
-        var items = root.Deserialize<T[]>(SuggestionOptions) ?? [];
+        items ??= [];
         if (items.Length == 0 || items.Any(item => item is null))
         {
             throw new InvalidDataException("The AI answer contains no suggestions.");
