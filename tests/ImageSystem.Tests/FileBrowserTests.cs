@@ -1,0 +1,160 @@
+using System.Reflection;
+using ImageSystem.Document.Common;
+using ImageSystem.Document.FileBrowser;
+using ImageSystem.Document.Shared;
+using ImageSystem.Services.TaskProcessing;
+using Microsoft.Extensions.DependencyInjection;
+
+public sealed class FileBrowserTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "FileBrowserTests-" + Guid.NewGuid().ToString("N"));
+    private readonly BackgroundTaskQueue _queue = new(30);
+    private readonly IDocumentFactory _factory;
+    private readonly List<string> _openedFiles = [], _openedFolders = [], _remembered = [];
+    private readonly List<Exception> _failures = [];
+
+    public FileBrowserTests()
+    {
+        Directory.CreateDirectory(_root);
+        _factory = new ServiceCollection()
+            .AddSingleton(_queue)
+            .AddSingleton(new WindowLayoutService(Path.Combine(_root, "layout.json")))
+            .AddSingleton<IDocumentFactory, LocalDocumentFactory>()
+            .BuildServiceProvider()
+            .GetRequiredService<IDocumentFactory>();
+    }
+
+    public void Dispose()
+    {
+        _queue.Dispose();
+        Directory.Delete(_root, true);
+    }
+
+    private string Folder(string name, params (string Name, int Bytes)[] files)
+    {
+        string folder = Path.Combine(_root, name);
+        Directory.CreateDirectory(folder);
+        foreach (var (file, bytes) in files) File.WriteAllText(Path.Combine(folder, file), new string('x', bytes));
+        return folder;
+    }
+
+    // As MainForm.OpenBrowser creates it: the factory fills the document factory, layout service and queue.
+    private FolderBrowserDocument OpenBrowser(string folder)
+    {
+        var browser = _factory.Create<FolderBrowserDocument>((FolderBrowserDocumentOptions?)new FolderBrowserDocumentOptions
+        {
+            OpenFile = _openedFiles.Add,
+            OpenFolder = _openedFolders.Add,
+            ExceptionReporter = (exception, _) => _failures.Add(exception),
+            InitialFolder = folder,
+            FolderSelectionChanged = _remembered.Add
+        });
+        browser.Show();
+        return browser;
+    }
+
+    private static T Find<T>(Control parent, Func<T, bool>? match = null) where T : Control
+        => parent.Controls.OfType<T>().FirstOrDefault(control => match?.Invoke(control) ?? true)
+            ?? parent.Controls.Cast<Control>().Select(child => Find(child, match)).FirstOrDefault(found => found is not null)!;
+
+    private static void Raise(Control control, string method, EventArgs args)
+        => control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, [args.GetType()], null)!.Invoke(control, [args]);
+
+    private static string[] Names(ListView list) => list.Items.Cast<ListViewItem>().Select(item => item.Text).ToArray();
+
+    private static void Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not reached.");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    [Fact]
+    public void BrowserListsTheFolderGroupedFilteredAndSortedWithPreviewAndRemembersIt() => TestUiThread.Run(() =>
+    {
+        string folder = Folder("browse", ("small.txt", 1), ("large.txt", 3000), ("archive.zip", 5000), (".secret.txt", 10));
+        Directory.CreateDirectory(Path.Combine(folder, "photos"));
+        using (var image = new Bitmap(40, 30)) image.Save(Path.Combine(folder, "picture.png"));
+        using var browser = OpenBrowser(folder);
+        var list = Find<ListView>(browser);
+        Until(() => Names(list).Contains("picture.png"));
+
+        Assert.Equal(folder, _remembered.Last());
+        var groups = list.Items.Cast<ListViewItem>().GroupBy(item => item.Group.Header).ToDictionary(group => group.Key, group => group.Select(item => item.Text).ToArray());
+        Assert.Equal(["photos"], groups["Folders"]);
+        Assert.Equal(["picture.png"], groups["Images"]);
+        Assert.Equal(["large.txt", "small.txt"], groups["Documents"]);
+        Assert.Equal(["archive.zip"], groups["Archives"]);
+
+        Raise(list, "OnColumnClick", new ColumnClickEventArgs(2));
+        Raise(list, "OnColumnClick", new ColumnClickEventArgs(2));
+        Assert.Equal(["archive.zip", "large.txt", "picture.png", "small.txt", "photos"], Names(list));
+
+        Find<CheckBox>(browser, box => box.Text == "Show hidden").Checked = true;
+        Until(() => Names(list).Contains(".secret.txt"));
+        Find<ComboBox>(browser, box => box.Items.Contains("Images")).SelectedItem = "Images";
+        Until(() => Names(list).SequenceEqual(["picture.png", "photos"]));
+
+        list.Items.Cast<ListViewItem>().Single(item => item.Text == "picture.png").Selected = true;
+        var preview = Find<PictureBox>(browser);
+        Until(() => preview.Image is not null);
+        Assert.Equal(new Size(40, 30), preview.Image.Size);
+        Assert.Empty(_failures);
+    });
+
+    [Fact]
+    public void ActivatingAFileOpensItAndAFolderOpensANewBrowser() => TestUiThread.Run(() =>
+    {
+        string folder = Folder("open", ("notes.md", 5));
+        Directory.CreateDirectory(Path.Combine(folder, "inner"));
+        using var browser = OpenBrowser(folder);
+        var list = Find<ListView>(browser);
+        Until(() => Names(list).SequenceEqual(["inner", "notes.md"]));
+
+        foreach (ListViewItem item in list.Items)
+        {
+            list.SelectedItems.Clear();
+            item.Selected = true;
+            Raise(list, "OnItemActivate", EventArgs.Empty);
+        }
+
+        Assert.Equal([Path.Combine(folder, "notes.md")], _openedFiles);
+        Assert.Equal([Path.Combine(folder, "inner")], _openedFolders);
+    });
+
+    [Fact]
+    public void DroppedFilesAreCopiedOrMovedUnderAFreeNameAndTheBrowsersRefresh() => TestUiThread.Run(() =>
+    {
+        string source = Folder("source", ("note.txt", 3));
+        string target = Folder("target", ("note.txt", 7));
+        using var targetBrowser = OpenBrowser(target);
+        using var sourceBrowser = OpenBrowser(source);
+        var targetList = Find<ListView>(targetBrowser);
+        var sourceList = Find<ListView>(sourceBrowser);
+        Until(() => Names(targetList).SequenceEqual(["note.txt"]) && Names(sourceList).SequenceEqual(["note.txt"]));
+
+        void DropAndChoose(string button)
+        {
+            var data = new DataObject(DataFormats.FileDrop, new[] { Path.Combine(source, "note.txt") });
+            Raise(targetList, "OnDragDrop", new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.Copy));
+            var prompt = Application.OpenForms.OfType<FileTransferPromptDocument>().Single(form => form.Visible);
+            Find<Button>(prompt, item => item.Text == button).PerformClick();
+            Until(() => prompt.IsDisposed);
+        }
+
+        DropAndChoose("Copy");
+        Until(() => Names(targetList).Contains("note (2).txt"));
+        Assert.Equal(7, new FileInfo(Path.Combine(target, "note.txt")).Length);
+        Assert.Equal(3, new FileInfo(Path.Combine(target, "note (2).txt")).Length);
+        Assert.True(File.Exists(Path.Combine(source, "note.txt")));
+
+        DropAndChoose("Move");
+        Until(() => Names(targetList).Contains("note (3).txt") && sourceList.Items.Count == 0);
+        Assert.False(File.Exists(Path.Combine(source, "note.txt")));
+        Assert.Empty(_failures);
+    });
+}
