@@ -140,3 +140,22 @@ internal static class Rfc2898DeriveBytesCompatibility
         }
     }
 }
+
+/// <summary>TextBox.PlaceholderText (.NET Core 3+): keeps the hint text; Mono's TextBox draws no cue banner.</summary>
+internal static class TextBoxPlaceholderCompatibility
+{
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> Placeholders = new();
+
+    extension(TextBox textBox)
+    {
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(textBox, out string? text) ? text : string.Empty;
+            set
+            {
+                Placeholders.Remove(textBox);
+                Placeholders.Add(textBox, value ?? string.Empty);
+            }
+        }
+    }
+}
