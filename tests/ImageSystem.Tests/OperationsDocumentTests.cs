@@ -1,0 +1,164 @@
+using ImageSystem;
+using ImageSystem.AIProvider.Services;
+using ImageSystem.Document.Common;
+using ImageSystem.Document.Shared;
+using ImageSystem.Services.Logging;
+using ImageSystem.Services.TaskProcessing;
+using ImageSystem.StandIns;
+using Serilog;
+using Serilog.Core;
+using Serilog.Events;
+
+/// <summary>Runs on its own after the parallel tests: it changes the profile folder and Mono's DPAPI key must not be
+/// created by two threads at once.</summary>
+[CollectionDefinition(nameof(OperationsDocumentTests), DisableParallelization = true)]
+public sealed class OperationsCollection;
+
+/// <summary>The Tasks, log, settings and AI engines documents, created through the document factory as MainForm creates them.</summary>
+[Collection(nameof(OperationsDocumentTests))]
+public sealed class OperationsDocumentTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "ImageSystem.OperationsTests." + Guid.NewGuid().ToString("N"));
+    private readonly IDocumentFactory _factory;
+    private readonly WindowLayoutService _layout;
+
+    public OperationsDocumentTests()
+    {
+        Directory.CreateDirectory(_folder);
+        _layout = new WindowLayoutService(Path.Combine(_folder, "layout.json"));
+        _factory = new LocalDocumentFactory(new Services(this));
+    }
+
+    private sealed class Services(OperationsDocumentTests owner) : IServiceProvider
+    {
+        public object? GetService(Type type) => type == typeof(WindowLayoutService) ? owner._layout
+            : type == typeof(IDocumentFactory) ? owner._factory : null;
+    }
+
+    public void Dispose() => Directory.Delete(_folder, true);
+
+    private static void PumpUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The document did not reach the expected state.");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    private static IEnumerable<T> All<T>(Control root) where T : Control
+        => root.Controls.Cast<Control>().SelectMany(child => (child is T found ? [found] : Enumerable.Empty<T>()).Concat(All<T>(child)));
+
+    private static ComboBox HostedCombo(Form document)
+        => All<ToolStrip>(document).SelectMany(strip => strip.Items.OfType<ToolStripControlHost>()).Select(host => host.Control).OfType<ComboBox>().Single();
+
+    private static void Click(Form document, string text)
+        => All<ToolStrip>(document).SelectMany(strip => strip.Items.Cast<ToolStripItem>()).Single(item => item.Text == text).PerformClick();
+
+    [Fact]
+    public async Task TasksDocumentListsBothQueuesFiltersAndRetriesAFailedTask()
+    {
+        using var queue = new BackgroundTaskQueue(30);
+        using var aiQueue = new AiTaskQueueService();
+        var attempts = 0;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => queue.EnqueueAsync("Flaky", "Fails the first time.",
+            _ => ++attempts == 1 ? throw new InvalidOperationException("first attempt") : Task.CompletedTask, "Tests"));
+        await aiQueue.Enqueue("Describe", "OpenAI", _ => Task.FromResult("done"));
+
+        TestUiThread.Run(() =>
+        {
+            using var tasks = _factory.Create<TasksDocumentForm>(new IBackgroundTaskSource[] { queue, aiQueue }, _layout, _factory, (Func<int>)(() => 120));
+            tasks.Show();
+            var grid = All<DataGridView>(tasks).First(view => view.Columns.Contains("Name"));
+            string[] Names() => grid.Rows.Cast<DataGridViewRow>().Select(row => (string)row.Cells["Name"].Value).OrderBy(name => name).ToArray();
+            Assert.Equal(["Describe", "Flaky"], Names());
+
+            HostedCombo(tasks).SelectedItem = "Failed";
+            Assert.Equal(["Flaky"], Names());
+
+            Click(tasks, "Retry failed tasks");
+            PumpUntil(() => queue.GetTasks().Single().Status == BackgroundTaskStatus.Completed);
+            tasks.Close();
+        });
+        Assert.Equal(2, attempts);
+    }
+
+    [Fact]
+    public void LogDocumentShowsLoggedEntriesAndFiltersByLevel()
+    {
+        var buffer = new ApplicationLogBuffer();
+        using (var logger = new LoggerConfiguration().MinimumLevel.Debug().WriteTo.Sink(buffer).CreateLogger())
+        {
+            logger.Information("Opened {File}", "a.png");
+            logger.Warning("Disk almost full");
+        }
+
+        TestUiThread.Run(() =>
+        {
+            using var log = _factory.Create<ApplicationLogDocumentForm>(buffer);
+            log.Show();
+            var grid = All<DataGridView>(log).Single();
+            string[] Messages() => grid.Rows.Cast<DataGridViewRow>().Select(row => (string)row.Cells["Details"].Value).ToArray();
+            Assert.Equal(["Disk almost full", "Opened \"a.png\""], Messages());
+
+            HostedCombo(log).SelectedItem = nameof(LogEventLevel.Warning);
+            Assert.Equal(["Disk almost full"], Messages());
+            log.Close();
+        });
+    }
+
+    [Fact]
+    public void SettingsApplyChangesTheLevelSwitchAndSavesTheSettings()
+    {
+        var previousProfile = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_folder, "profile"));
+        var store = new AppDataStore();
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previousProfile);
+        Directory.CreateDirectory(store.RootFolder);
+        var output = Path.Combine(_folder, "output");
+        var settings = new AppSettings { OutputFolder = Path.Combine(_folder, "before") };
+        var vault = new AiProviderVaultService(Path.Combine(_folder, "vault"));
+        var levelSwitch = new LoggingLevelSwitch(LogEventLevel.Debug);
+        using var queue = new BackgroundTaskQueue(30);
+
+        TestUiThread.Run(() =>
+        {
+            var document = _factory.Create<SettingsDocumentForm>(store, queue, vault, settings,
+                (Action<AppSettings>)(applied => levelSwitch.MinimumLevel = (LogEventLevel)Enum.Parse(typeof(LogEventLevel), applied.LogLevel, true)));
+            document.Show();
+            All<ComboBox>(document).Single(combo => combo.Items.Contains("Fatal")).SelectedItem = "Warning";
+            All<TextBox>(document).First().Text = output;
+            document.Close();
+            PumpUntil(() => document.IsDisposed);
+        });
+
+        Assert.Equal(LogEventLevel.Warning, levelSwitch.MinimumLevel);
+        var saved = store.LoadSettings();
+        Assert.Equal(("Warning", output), (saved.LogLevel, saved.OutputFolder));
+    }
+
+    [Fact]
+    public void AiEnginesDocumentSavesTheSelectedKeyAndShowsTheCopilotAccount()
+    {
+        var vault = new AiProviderVaultService(Path.Combine(_folder, "vault"));
+        ProvidersManagerStandIn.Configure(vault, "OpenAI", "http://127.0.0.1:9/v1", "first", "key-one", ["gpt-4o-mini"]);
+        ProvidersManagerStandIn.Configure(vault, "OpenAI", "http://127.0.0.1:9/v1", "second", "key-two", ["gpt-4o-mini"]);
+        using var queue = new BackgroundTaskQueue(30);
+
+        TestUiThread.Run(() =>
+        {
+            var document = _factory.Create<AiEnginesDocumentForm>(queue, vault, vault.LoadDocument());
+            document.Show();
+            var pages = All<TabPage>(document).ToDictionary(page => page.Text);
+            var copilotStatus = All<Label>(pages["Copilot"]).Last();
+            PumpUntil(() => copilotStatus.Text.StartsWith("Not signed in", StringComparison.Ordinal));
+            All<ComboBox>(pages["OpenAI"]).Single(combo => combo.Items.Contains("second")).SelectedItem = "second";
+            document.Close();
+            PumpUntil(() => document.IsDisposed);
+        });
+
+        Assert.Equal("second", vault.LoadDocument().SelectedKeys["OpenAI"]);
+    }
+}
