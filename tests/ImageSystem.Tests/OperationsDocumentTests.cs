@@ -26,18 +26,18 @@ public sealed class OperationsDocumentTests : IDisposable
     {
         Directory.CreateDirectory(_folder);
         _layout = new WindowLayoutService(Path.Combine(_folder, "layout.json"));
-        _factory = new LocalDocumentFactory(new Services(this));
+        _factory = new LocalDocumentFactory(new Services(type => type == typeof(WindowLayoutService) ? _layout
+            : type == typeof(IDocumentFactory) ? _factory : null));
     }
 
-    private sealed class Services(OperationsDocumentTests owner) : IServiceProvider
+    internal sealed class Services(Func<Type, object?> find) : IServiceProvider
     {
-        public object? GetService(Type type) => type == typeof(WindowLayoutService) ? owner._layout
-            : type == typeof(IDocumentFactory) ? owner._factory : null;
+        public object? GetService(Type type) => find(type);
     }
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    private static void PumpUntil(Func<bool> condition)
+    internal static void PumpUntil(Func<bool> condition)
     {
         var deadline = DateTime.UtcNow.AddSeconds(15);
         while (!condition())
@@ -48,7 +48,7 @@ public sealed class OperationsDocumentTests : IDisposable
         }
     }
 
-    private static IEnumerable<T> All<T>(Control root) where T : Control
+    internal static IEnumerable<T> All<T>(Control root) where T : Control
         => root.Controls.Cast<Control>().SelectMany(child => (child is T found ? [found] : Enumerable.Empty<T>()).Concat(All<T>(child)));
 
     private static ComboBox HostedCombo(Form document)
@@ -160,5 +160,37 @@ public sealed class OperationsDocumentTests : IDisposable
         });
 
         Assert.Equal("second", vault.LoadDocument().SelectedKeys["OpenAI"]);
+    }
+}
+
+/// <summary>The AI provider catalog browser opened through AiProviderSelectionDocuments.Open over the stand-in server's catalogs.</summary>
+[Collection(nameof(OperationsDocumentTests))]
+public sealed class AiProviderSelectionDocumentTests(ImageSystem.Tests.AiStandInFixture fixture) : IClassFixture<ImageSystem.Tests.AiStandInFixture>
+{
+    [Fact]
+    public void CatalogBrowserShowsLiveCatalogsAndSavesDefaultsPerPurpose()
+    {
+        var layout = new WindowLayoutService(Path.Combine(fixture.Profile, "layout.json"));
+        IDocumentFactory factory = null!;
+        factory = new LocalDocumentFactory(new OperationsDocumentTests.Services(type => type == typeof(IDocumentFactory) ? factory : null));
+        TestUiThread.Run(() =>
+        {
+            using var owner = new Form { IsMdiContainer = true };
+            owner.Show();
+            AiProviderSelectionDocuments.Open(factory, owner, fixture.Vault, fixture.Catalog, layout, "Tests");
+            var providers = OperationsDocumentTests.All<DataGridView>(Assert.Single(owner.MdiChildren)).Single();
+            DataGridViewRow OpenAi() => providers.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells["Provider"].Value == "OpenAI");
+            OperationsDocumentTests.PumpUntil(() => (string)OpenAi().Cells["Capabilities"].Value == "Text, Vision, Image generation");
+            OpenAi().Cells["DefaultTextGeneration"].Value = true;
+            Assert.Equal("OpenAI", fixture.Vault.Load().DefaultProviders["TextGeneration"]);
+
+            providers.CurrentCell = OpenAi().Cells[0];
+            OperationsDocumentTests.All<Button>(owner.MdiChildren[0]).Single(button => button.Text == "Open provider").PerformClick();
+            var provider = owner.MdiChildren.OfType<AiProviderSelectionProviderDocumentForm>().Single();
+            var textModels = OperationsDocumentTests.All<DataGridView>(provider).First();
+            OperationsDocumentTests.PumpUntil(() => textModels.Rows.Count > 0);
+            textModels.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells[1].Value == "gpt-4o-mini").Cells[0].Value = true;
+        });
+        Assert.Equal("gpt-4o-mini", fixture.Vault.Load().DefaultTextModels["OpenAI"]);
     }
 }
