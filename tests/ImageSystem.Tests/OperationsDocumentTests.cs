@@ -86,6 +86,25 @@ public sealed class OperationsDocumentTests : IDisposable
     }
 
     [Fact]
+    public async Task LongRunningTaskPromptCancelsTheTask()
+    {
+        using var queue = new BackgroundTaskQueue(30);
+        var running = queue.EnqueueAsync("Wait", "Wait until cancelled.", context => Task.Delay(Timeout.Infinite, context.CancellationToken), "Tests");
+        TaskQueueTests.WaitUntil(() => queue.GetTasks().Single().Status == BackgroundTaskStatus.Running);
+
+        TestUiThread.Run(() =>
+        {
+            using var tasks = _factory.Create<TasksDocumentForm>(new IBackgroundTaskSource[] { queue }, _layout, _factory, (Func<int>)(() => 0));
+            tasks.Show();
+            var prompt = Application.OpenForms.OfType<TaskCancellationPromptForm>().Single();
+            All<Button>(prompt).Single(button => button.Text == "Cancel task").PerformClick();
+            PumpUntil(() => queue.GetTasks().Single().Status == BackgroundTaskStatus.Cancelled);
+            tasks.Close();
+        });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
+    }
+
+    [Fact]
     public void LogDocumentShowsLoggedEntriesAndFiltersByLevel()
     {
         var buffer = new ApplicationLogBuffer();
