@@ -58,7 +58,7 @@ public sealed class OperationsDocumentTests : IDisposable
         => All<ToolStrip>(document).SelectMany(strip => strip.Items.Cast<ToolStripItem>()).Single(item => item.Text == text).PerformClick();
 
     [Fact]
-    public async Task TasksDocumentListsBothQueuesFiltersAndRetriesAFailedTask()
+    public async Task TasksDocumentListsBothQueuesFiltersOpensDetailsAndRetriesAFailedTask()
     {
         using var queue = new BackgroundTaskQueue(30);
         using var aiQueue = new AiTaskQueueService();
@@ -77,6 +77,9 @@ public sealed class OperationsDocumentTests : IDisposable
 
             HostedCombo(tasks).SelectedItem = "Failed";
             Assert.Equal(["Flaky"], Names());
+            Click(tasks, "Open task details");
+            using var details = Application.OpenForms.OfType<BackgroundTaskDetailsDocumentForm>().Single();
+            Assert.Equal(("Flaky", queue.GetTasks().Single().Id), (details.Text, details.TaskId));
 
             Click(tasks, "Retry failed tasks");
             PumpUntil(() => queue.GetTasks().Single().Status == BackgroundTaskStatus.Completed);
