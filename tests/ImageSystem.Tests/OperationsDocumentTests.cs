@@ -132,7 +132,7 @@ public sealed class OperationsDocumentTests : IDisposable
     }
 
     [Fact]
-    public void SettingsApplyChangesTheLevelSwitchAndSavesTheSettings()
+    public void SettingsApplyChangesTheLevelSwitchAndSavesSettingsAndDefaultModels()
     {
         var previousProfile = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_folder, "profile"));
@@ -142,6 +142,7 @@ public sealed class OperationsDocumentTests : IDisposable
         var output = Path.Combine(_folder, "output");
         var settings = new AppSettings { OutputFolder = Path.Combine(_folder, "before") };
         var vault = new AiProviderVaultService(Path.Combine(_folder, "vault"));
+        ProvidersManagerStandIn.Configure(vault, "OpenAI", "http://127.0.0.1:9/v1", "first", "key-one", ["gpt-4o-mini", "dall-e-3"]);
         var levelSwitch = new LoggingLevelSwitch(LogEventLevel.Debug);
         using var queue = new BackgroundTaskQueue(30);
 
@@ -152,6 +153,10 @@ public sealed class OperationsDocumentTests : IDisposable
             document.Show();
             All<ComboBox>(document).Single(combo => combo.Items.Contains("Fatal")).SelectedItem = "Warning";
             All<TextBox>(document).First().Text = output;
+            foreach (var useOpenAi in All<RadioButton>(document).Where(radio => radio.AccessibleName.StartsWith("Use OpenAI", StringComparison.Ordinal)))
+                useOpenAi.Checked = true;
+            foreach (var key in All<ComboBox>(document).Where(combo => combo.Items.Cast<object>().Any(item => item.ToString() == "first")))
+                key.SelectedIndex = key.FindStringExact("first");
             document.Close();
             PumpUntil(() => document.IsDisposed);
         });
@@ -159,6 +164,8 @@ public sealed class OperationsDocumentTests : IDisposable
         Assert.Equal(LogEventLevel.Warning, levelSwitch.MinimumLevel);
         var saved = store.LoadSettings();
         Assert.Equal(("Warning", output), (saved.LogLevel, saved.OutputFolder));
+        var defaults = vault.LoadDocument().TaskDefaults;
+        Assert.Equal(("gpt-4o-mini", "dall-e-3", "first"), (defaults["ImageTransformationText"].ModelId, defaults["ImageTransformationImage"].ModelId, defaults["ImageTransformationText"].KeyName));
     }
 
     [Fact]
