@@ -1,7 +1,8 @@
 // Stand-in for the AI providers' HTTP APIs (OpenAI and the OpenAI-compatible services, and the Gemini video calls),
 // listening on 127.0.0.1 only. Every answer is computed from its request: text from the prompt, JSON that fits the
-// request's json_schema (distinct values), PNG images drawn from the prompt or made from the reference image, and
-// a video container holding a frame made from the image. Unknown models and missing keys get provider-style errors.
+// request's json_schema or that a text prompt describes in words (distinct values), PNG images drawn from the prompt
+// or made from the reference image, and a video container holding a frame made from the image. Unknown models and
+// missing keys get provider-style errors.
 using System.Collections.Concurrent;
 using System.Drawing.Imaging;
 using System.Net;
@@ -170,6 +171,7 @@ public sealed class AiStandInServer : IDisposable
     {
         var context = new FillContext(prompt);
         if (schema is not null) return Fill(schema, "value", context)!.ToJsonString();
+        if (SchemaFromWords(prompt) is { } described) return Fill(described, "value", context)!.ToJsonString();
         if (prompt.Contains("JSON array", StringComparison.OrdinalIgnoreCase))
             return new JsonArray([.. Enumerable.Range(1, 3).Select(index => (JsonNode)$"{context.Excerpt} {context.Tag}-{index}")]).ToJsonString();
         var seen = image is null ? string.Empty : $" {DescribeImage(image)}";
@@ -199,9 +201,11 @@ public sealed class AiStandInServer : IDisposable
                 if (ChooseFromList(name, context.Prompt) is { } chosen) return chosen;
                 if (schema["format"]?.GetValue<string>() == "date-time") return new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero).AddDays(index).ToString("o");
                 var title = char.ToUpperInvariant(name[0]) + name[1..];
-                return name is "name" or "title" or "topic" || name.EndsWith("Name", StringComparison.Ordinal) || name.EndsWith("Topic", StringComparison.Ordinal)
-                    ? $"{title} {context.Tag}-{index}"
-                    : $"{title} {index} for {context.Excerpt}";
+                if (!(name is "name" or "title" or "topic" || name.EndsWith("Name", StringComparison.Ordinal) || name.EndsWith("Topic", StringComparison.Ordinal)))
+                    return $"{title} {index} for {context.Excerpt}";
+                // A name that the prompt already holds (an existing name it lists) is passed over.
+                while (context.Prompt.IndexOf($"{title} {context.Tag}-{index}", StringComparison.OrdinalIgnoreCase) >= 0) index = ++context.Sequence;
+                return $"{title} {context.Tag}-{index}";
             case "integer": return index;
             case "number": return index + 0.5;
             case "boolean": return index % 2 == 1;
@@ -212,7 +216,8 @@ public sealed class AiStandInServer : IDisposable
                     .FirstOrDefault(key => key.EndsWith("Index", StringComparison.Ordinal));
                 var indexes = indexProperty is null ? [] : Regex.Matches(context.Prompt, $"\"{indexProperty}\":(\\d+)")
                     .Cast<Match>().Select(match => int.Parse(match.Groups[1].Value)).Distinct().ToArray();
-                var count = Regex.Match(context.Prompt, $"'{name}' array with exactly (\\d+)", RegexOptions.IgnoreCase) is { Success: true } named
+                var count = schema["minItems"] is JsonValue minimum ? minimum.GetValue<int>()
+                    : Regex.Match(context.Prompt, $"'{name}' array with exactly (\\d+)", RegexOptions.IgnoreCase) is { Success: true } named
                     ? int.Parse(named.Groups[1].Value)
                     : name == "value" && Regex.Match(context.Prompt, @"\bexactly (\d+)\b") is { Success: true } exact ? int.Parse(exact.Groups[1].Value) : 3;
                 return new JsonArray([.. Enumerable.Range(0, indexes.Length > 0 ? indexes.Length : count).Select(position =>
@@ -229,6 +234,78 @@ public sealed class AiStandInServer : IDisposable
                 return result;
         }
     }
+
+    // ---- JSON asked for in words ----
+
+    private static readonly Regex Counted = new(@"\b(\d+) to \d+\b|\bexactly (\d+)\b|\b(\d+|one)-item\b", RegexOptions.IgnoreCase);
+
+    /// <summary>
+    /// For a text prompt that asks for JSON in words, a JSON schema read from those words, else null. The items are the
+    /// kind that the sentences naming JSON name (a subject of "Each/Every X must/needs ..."), with the fields listed after
+    /// "must have", "needs", "contain", "include", "containing" or "with" in those sentences and in the kind's own; a field
+    /// naming another kind is a list of that kind; "N to M" (the lower bound), "exactly N" or "one-item" is a count and
+    /// "exactly from: a, b" the choices of a field.
+    /// </summary>
+    private static JsonObject? SchemaFromWords(string prompt)
+    {
+        var clauses = Regex.Split(prompt, @"(?<=[.;])\s+|(?=\b(?:each|every)\s)", RegexOptions.IgnoreCase);
+        var kinds = new Dictionary<string, List<string>>();
+        foreach (var clause in clauses)
+        {
+            var subject = Regex.Match(clause, @"^(?:each|every)\s+(?:\w+\s+)??(\w+)(?:\s+and\s+(\w+))?(?=\s+(?:must|needs?)\b)", RegexOptions.IgnoreCase);
+            foreach (var word in new[] { subject.Groups[1], subject.Groups[2] }.Where(group => group.Success).Select(group => Singular(group.Value)))
+                (kinds.TryGetValue(word, out var texts) ? texts : kinds[word] = []).Add(clause[subject.Length..]);
+        }
+        var asking = clauses.Where(clause => clause.Contains("JSON")).ToArray();
+        if (asking.Length == 0) return null;
+        var kind = asking.SelectMany(clause => Regex.Matches(clause, @"\w+").Cast<Match>()).Select(word => Singular(word.Value)).FirstOrDefault(kinds.ContainsKey);
+        var items = DescribeObject(kind is null ? asking : [.. kinds[kind], .. asking], kind, kinds, 0);
+        if (((JsonObject)items["properties"]!).Count == 0) return null;
+        var schema = new JsonObject { ["type"] = "array", ["items"] = items };
+        if ((CountIn(string.Concat(asking)) ?? CountIn(prompt)) is int count) schema["minItems"] = count;
+        return schema;
+    }
+
+    private static JsonObject DescribeObject(IEnumerable<string> texts, string? self, Dictionary<string, List<string>> kinds, int depth)
+    {
+        var properties = new JsonObject();
+        foreach (var text in texts)
+        {
+            var list = Regex.Match(text, @"\b(?:must have|needs?|contains?|containing|includes?|with)\b\s*(.*)", RegexOptions.IgnoreCase | RegexOptions.Singleline).Groups[1].Value;
+            var choice = Regex.Match(list, @"^(.*?)\bexactly from:\s*(.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            string? field = null;
+            foreach (var piece in Regex.Split(choice.Success ? choice.Groups[1].Value : list, @",\s*(?:and\s+)?|\s+and\s+"))
+            {
+                var words = Regex.Matches(piece, @"[A-Za-z]\w*").Cast<Match>().Select(word => word.Value).ToArray();
+                var nested = words.Select(Singular).FirstOrDefault(kinds.ContainsKey);
+                if (nested is not null && nested == self) continue;
+                if (nested is not null && depth < 3)
+                {
+                    var array = new JsonObject { ["type"] = "array", ["items"] = DescribeObject(kinds[nested], nested, kinds, depth + 1) };
+                    if (CountIn(piece) is int count) array["minItems"] = count;
+                    properties[Plural(nested)] ??= array;
+                }
+                // The identifier of a piece: its camelCase word, else its last word ("a useful description").
+                else if ((words.FirstOrDefault(word => char.IsLower(word[0]) && word.Any(char.IsUpper)) ?? words.LastOrDefault()) is { } name && char.IsLower(name[0]))
+                    properties[field = name] ??= new JsonObject { ["type"] = "string" };
+            }
+            if (choice.Success && field is not null)
+                properties[field] = new JsonObject { ["enum"] = new JsonArray([.. choice.Groups[2].Value.Split(',').Select(value => (JsonNode)value.Trim(' ', '.'))]) };
+        }
+        return new JsonObject { ["type"] = "object", ["properties"] = properties };
+    }
+
+    private static int? CountIn(string text) => Counted.Match(text) is { Success: true } match
+        ? match.Groups[3].Value == "one" ? 1 : int.Parse(match.Groups[1].Value + match.Groups[2].Value + match.Groups[3].Value)
+        : null;
+
+    private static string Singular(string word)
+    {
+        word = word.ToLowerInvariant();
+        return word == "children" ? "child" : word.EndsWith("ies") ? word[..^3] + "y" : word.EndsWith("s") ? word[..^1] : word;
+    }
+
+    private static string Plural(string word) => word == "child" ? "children" : word.EndsWith("y") ? word[..^1] + "ies" : word + "s";
 
     /// <summary>For a property such as defaultStyle, the first name of the prompt's list of styles ("Styles":[{"Name":...}] or "from: A, B").</summary>
     private static string? ChooseFromList(string property, string prompt)

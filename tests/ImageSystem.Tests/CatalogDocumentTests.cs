@@ -57,43 +57,36 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
     }
 
     [Fact]
-    public void SuggestedCategoriesAreRejectedWhenANameExistsAndAddedOtherwise()
+    public void SuggestedCategoriesAreAddedThroughTheAiPromptDocumentAndRejectedWhenTheirNamesExist()
     {
         using var catalog = new CatalogSetup(fixture);
-        var existing = catalog.Store.GetCategories()[0].Name;
-        var style = catalog.Store.GetStyles()[0].Name;
-        // The answer as the AI writes it: three new categories of three children of three prompts, in a code fence.
-        string Suggestion(string first) => "```json\n" + System.Text.Json.JsonSerializer.Serialize(
-            new[] { first, "Harbours", "Deserts" }.Select(name => new
-            {
-                name, description = name + " world",
-                children = Enumerable.Range(1, 3).Select(child => new
-                {
-                    name = $"{name} situation {child}", description = "A situation", defaultStyle = style,
-                    prompts = Enumerable.Range(1, 3).Select(prompt => new
-                    {
-                        name = $"{name} {child}.{prompt}", description = "A scene", systemInstructions = "Keep the people.", editablePrompt = "Add details"
-                    })
-                })
-            })) + "\n```";
         TestUiThread.Run(() =>
         {
             Action<string>? apply = null;
+            string? answer = null;
             using var form = new TransformationCategoriesDocumentForm(catalog.Store, catalog.Completion, _ => { },
-                (_, _, _, applyResult) => apply = applyResult);
+                (prompt, instructions, image, applyResult) =>
+                {
+                    apply = applyResult;
+                    using var ai = new AiTextPromptDocumentForm(fixture.Router, fixture.Vault, catalog.AiQueue,
+                        new AiTextPromptDocumentRequest(prompt, instructions, image, text => applyResult(answer = text)));
+                    ai.Show();
+                    Click(ai, "Generate and apply");
+                    PumpUntil(() => Status(ai).Contains("Generation completed"));
+                });
             form.Show();
             Click(form, "AI prompt...");
-
-            apply!(Suggestion(existing.ToUpperInvariant()));
-            Assert.Contains("already exists", Status(form));
-            Assert.Equal(7, catalog.Store.GetCategories().Count);
-
-            apply(Suggestion("Fishing villages"));
-            Assert.Equal(10, catalog.Store.GetCategories().Count);
-            var added = catalog.Store.GetCategories().Single(category => category.Name == "Fishing villages");
-            var child = catalog.Store.GetChildren(added.Id)[0];
-            Assert.Equal(3, catalog.Store.GetChildren(added.Id).Count);
+            Assert.Contains("Added 3 categories, 9 child categories, and 27 prompts.", Status(form));
+            var added = catalog.Store.GetCategories().Skip(7).ToArray();
+            Assert.Equal(3, added.Length);
+            var child = catalog.Store.GetChildren(added[0].Id)[0];
+            Assert.Equal(3, catalog.Store.GetPrompts(child.Id).Count);
             Assert.All(catalog.Store.GetPrompts(child.Id), prompt => Assert.Contains(TransformationPromptDefaults.MandatoryInstructions, prompt.SystemInstructions));
+
+            // The same answer again, in other letter case, names categories that now exist.
+            apply!(answer!.ToUpperInvariant());
+            Assert.Contains("already exists", Status(form));
+            Assert.Equal(10, catalog.Store.GetCategories().Count);
         });
     }
 
