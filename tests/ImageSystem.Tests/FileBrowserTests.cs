@@ -103,6 +103,10 @@ public sealed class FileBrowserTests : IDisposable
         var preview = Find<PictureBox>(browser);
         Until(() => preview.Image is not null);
         Assert.Equal(new Size(40, 30), preview.Image.Size);
+
+        var specialFolders = Find<ComboBox>(browser, box => box.Items.Cast<object>().Any(item => item.ToString() == "User profile"));
+        specialFolders.SelectedItem = specialFolders.Items.Cast<object>().First(item => item.ToString() == "User profile");
+        Until(() => _remembered.Last() == Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
         Assert.Empty(_failures);
     });
 
