@@ -1,0 +1,136 @@
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using ImageSystem;
+using ImageSystem.Document.FileBrowser;
+using ImageSystem.Document.Image;
+using ImageSystem.Document.Json;
+using ImageSystem.Document.Shared;
+
+/// <summary>The program started as Program.Main starts it (AppRuntime.Run) in a fresh profile, driven through its menus.</summary>
+[Collection(nameof(OperationsDocumentTests))]
+public sealed class MainFormTests : IDisposable
+{
+    private readonly string _profile = Path.Combine(Path.GetTempPath(), "ImageSystem.MainFormTests." + Guid.NewGuid().ToString("N"));
+    private readonly string? _previousProfile = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    private readonly string _lastFolder;
+
+    public MainFormTests()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _profile);
+        _lastFolder = Directory.CreateDirectory(Path.Combine(_profile, "last")).FullName;
+        var store = new AppDataStore();
+        var settings = store.LoadSettings();
+        settings.LastBrowserFolder = _lastFolder;
+        store.SaveSettings(settings);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _previousProfile);
+        Directory.Delete(_profile, true);
+    }
+
+    [Fact]
+    public void StartOpensAFileBrowserAtTheLastFolderAndExitClosesEverything()
+    {
+        File.WriteAllText(Path.Combine(_lastFolder, "readme.txt"), "hello");
+        MainForm? main = null;
+
+        int exitCode = Run(form =>
+        {
+            main = form;
+            var list = All<ListView>(form.MdiChildren.OfType<FolderBrowserDocument>().Single()).Single();
+            PumpUntil(() => list.Items.Cast<ListViewItem>().Any(item => item.Text == "readme.txt"));
+        });
+
+        Assert.Equal(0, exitCode);
+        Assert.True(main!.IsDisposed);
+        Assert.DoesNotContain(Application.OpenForms.OfType<Form>(), form => form.Visible);
+        Assert.Equal(_lastFolder, new AppDataStore().LoadSettings().LastBrowserFolder);
+    }
+
+    [Fact]
+    public void WindowsMenuListsTheDocumentsAndClosesThemAll() => Run(main =>
+    {
+        Menu(main, "File", "Tasks...").PerformClick();
+        Menu(main, "View", "Application log").PerformClick();
+        PumpUntil(() => main.MdiChildren.Length == 3);
+        var windows = (ToolStripMenuItem)main.MainMenuStrip!.Items.Cast<ToolStripItem>().Single(item => item.Text == "Windows");
+        windows.ShowDropDown();
+        Application.DoEvents();
+
+        var listed = windows.DropDownItems.Cast<ToolStripItem>().Skip(6).Select(item => item.Text).ToArray();
+        Assert.Equal(3, listed.Length);
+        Assert.All(main.MdiChildren, child => Assert.Contains(listed, text => text.Contains(child.Text)));
+        windows.HideDropDown();
+        Menu(main, "Windows", "Cascade").PerformClick();
+        Menu(main, "Windows", "Close all documents").PerformClick();
+        PumpUntil(() => main.MdiChildren.Length == 0);
+    });
+
+    [Fact]
+    public void FilesOpenFromTheBrowserInTheirViewerAndAFailureOpensTheExceptionDocument()
+    {
+        File.WriteAllText(Path.Combine(_lastFolder, "data.json"), "{\"name\":\"fox\"}");
+        File.WriteAllText(Path.Combine(_lastFolder, "broken.png"), "not an image");
+
+        Run(main =>
+        {
+            var list = All<ListView>(main.MdiChildren.OfType<FolderBrowserDocument>().Single()).Single();
+            PumpUntil(() => list.Items.Count == 2);
+            foreach (ListViewItem item in list.Items)
+            {
+                list.SelectedItems.Clear();
+                item.Selected = true;
+                typeof(ListView).GetMethod("OnItemActivate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(list, [EventArgs.Empty]);
+            }
+
+            PumpUntil(() => main.MdiChildren.OfType<SharedExceptionDocumentForm>().Any());
+            Assert.Single(main.MdiChildren.OfType<JsonDocumentForm>());
+            Assert.Single(main.MdiChildren.OfType<ImageDocumentForm>());
+            Assert.Contains(All<TextBox>(main.MdiChildren.OfType<SharedExceptionDocumentForm>().Single()), box => box.Text == "Open image");
+        });
+    }
+
+    /// <summary>Runs the program; once its main window shows the file browser, drives it, then chooses File > Exit.</summary>
+    private static int Run(Action<MainForm> drive)
+    {
+        int exitCode = -1;
+        Exception? failure = null;
+        TestUiThread.Run(() =>
+        {
+            void Ready(object? sender, EventArgs e)
+            {
+                var main = Application.OpenForms.OfType<MainForm>().SingleOrDefault();
+                if (main is null || !main.MdiChildren.OfType<FolderBrowserDocument>().Any()) return;
+                Application.Idle -= Ready;
+                try { drive(main); }
+                catch (Exception exception) { failure = exception; }
+                Menu(main, "File", "Exit").PerformClick();
+            }
+
+            Application.Idle += Ready;
+            exitCode = AppRuntime.Run();
+        });
+        if (failure is not null) ExceptionDispatchInfo.Capture(failure).Throw();
+        return exitCode;
+    }
+
+    private static ToolStripItem Menu(MainForm main, string menu, string command)
+        => ((ToolStripMenuItem)main.MainMenuStrip!.Items.Cast<ToolStripItem>().Single(item => item.Text == menu))
+            .DropDownItems.Cast<ToolStripItem>().Single(item => item.Text == command);
+
+    private static IEnumerable<T> All<T>(Control root) where T : Control
+        => root.Controls.Cast<Control>().SelectMany(child => (child is T found ? [found] : Enumerable.Empty<T>()).Concat(All<T>(child)));
+
+    private static void PumpUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The program did not reach the expected state.");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+}
