@@ -157,5 +157,44 @@ public sealed class AiStandInFixture : IDisposable
             Assert.Single(((ImageSystem.Services.TaskProcessing.IBackgroundTaskSource)queue).GetTasks()).Status);
     }
 
+    [Fact]
+    public void CatalogBrowserShowsLiveCatalogsAndSavesDefaultsPerPurpose() => TestUiThread.Run(() =>
+    {
+        using var owner = new Form { IsMdiContainer = true };
+        owner.Show();
+        var layout = new ImageSystem.Document.Common.WindowLayoutService(Path.Combine(fixture.Profile, "layout.json"));
+        var factory = new ImageSystem.Document.Shared.LocalDocumentFactory(new ServiceCollectionProvider(layout));
+
+        ImageSystem.Document.Common.AiProviderSelectionDocuments.Open(factory, owner, fixture.Vault, fixture.Catalog, layout, "Tests");
+        var grid = AllControls(owner).OfType<DataGridView>().Single();
+        Until(() => grid.Rows.Cast<DataGridViewRow>().Any(row => row.Cells["Capabilities"].Value as string == "Text, Vision, Image generation"));
+        var openAi = grid.Rows.Cast<DataGridViewRow>().Single(row => row.Tag is AiProviderKey.OpenAI);
+        openAi.Cells["DefaultImageGeneration"].Value = true;
+        grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(row => row.Tag is AiProviderKey.OpenAI).Cells[0];
+        AllControls(owner).OfType<Button>().Single(button => button.Text == "Open provider").PerformClick();
+
+        Assert.Equal("OpenAI", fixture.Vault.Load().DefaultProviders["ImageGeneration"]);
+        Assert.Single(owner.MdiChildren.OfType<ImageSystem.Document.Common.AiProviderSelectionProviderDocumentForm>(), form => form.Provider == AiProviderKey.OpenAI);
+    });
+
+    private sealed class ServiceCollectionProvider(ImageSystem.Document.Common.WindowLayoutService layout) : IServiceProvider
+    {
+        public object? GetService(Type type) => type == typeof(ImageSystem.Document.Common.WindowLayoutService) ? layout : null;
+    }
+
+    private static IEnumerable<Control> AllControls(Control root)
+        => root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(AllControls(child)));
+
+    private static void Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The document did not reach the expected state.");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
     private static Image Decode(byte[] png) => Image.FromStream(new MemoryStream(png));
 }
