@@ -167,7 +167,7 @@ public sealed class AiStandInFixture : IDisposable
 
         ImageSystem.Document.Common.AiProviderSelectionDocuments.Open(factory, owner, fixture.Vault, fixture.Catalog, layout, "Tests");
         var grid = AllControls(owner).OfType<DataGridView>().Single();
-        Until(() => grid.Rows.Cast<DataGridViewRow>().Any(row => row.Cells["Capabilities"].Value as string == "Text, Vision, Image generation"));
+        TestUiThread.Until(() => grid.Rows.Cast<DataGridViewRow>().Any(row => row.Cells["Capabilities"].Value as string == "Text, Vision, Image generation"));
         var openAi = grid.Rows.Cast<DataGridViewRow>().Single(row => row.Tag is AiProviderKey.OpenAI);
         openAi.Cells["DefaultImageGeneration"].Value = true;
         grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(row => row.Tag is AiProviderKey.OpenAI).Cells[0];
@@ -185,16 +185,6 @@ public sealed class AiStandInFixture : IDisposable
     private static IEnumerable<Control> AllControls(Control root)
         => root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(AllControls(child)));
 
-    private static void Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("The document did not reach the expected state.");
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
 
     private static Image Decode(byte[] png) => Image.FromStream(new MemoryStream(png));
 }

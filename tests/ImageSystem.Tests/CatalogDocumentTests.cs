@@ -7,16 +7,6 @@ namespace ImageSystem.Tests;
 [Collection(AiStandInCollection.Name)]
 public sealed class CatalogDocumentTests(AiStandInFixture fixture)
 {
-    private static void PumpUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("The document did not reach the expected state.");
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
 
     private static IEnumerable<Control> All(Control root)
         => root.Controls.Cast<Control>().SelectMany(control => new[] { control }.Concat(All(control)));
@@ -40,15 +30,15 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
             var editors = All(form).OfType<TextBox>().Where(box => box.Parent is TableLayoutPanel).ToArray();
             editors[3].Text = "A rain-ready explorer look";
             Click(form, "Draft with AI");
-            PumpUntil(() => editors[0].TextLength > 0 && Status(form).Contains("AI draft ready"));
+            TestUiThread.Until(() => editors[0].TextLength > 0 && Status(form).Contains("AI draft ready"));
 
             Click(form, "Save");
-            PumpUntil(() => saved is not null);
+            TestUiThread.Until(() => saved is not null);
             var stored = Assert.Single(catalog.Store.GetClothingStyles(), style => style.Id == saved);
             Assert.Equal((editors[0].Text.Trim(), editors[2].Text.Trim()), (stored.Name, stored.Definition));
 
             Click(form, "Delete");
-            PumpUntil(() => deleted is not null);
+            TestUiThread.Until(() => deleted is not null);
             Assert.Equal(saved, deleted!.Id);
             Assert.DoesNotContain(catalog.Store.GetClothingStyles(), style => style.Id == saved);
         });
@@ -72,7 +62,7 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
                         new AiTextPromptDocumentRequest(prompt, instructions, image, text => applyResult(answer = text)));
                     ai.Show();
                     Click(ai, "Generate and apply");
-                    PumpUntil(() => Status(ai).Contains("Generation completed"));
+                    TestUiThread.Until(() => Status(ai).Contains("Generation completed"));
                 });
             form.Show();
             Click(form, "AI prompt...");
@@ -101,7 +91,7 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
                 new AiTextPromptDocumentRequest("Describe a lighthouse keeper", "Answer briefly.", null, text => applied = text));
             form.Show();
             Click(form, "Generate and apply");
-            PumpUntil(() => Status(form).Contains("Generation completed"));
+            TestUiThread.Until(() => Status(form).Contains("Generation completed"));
         });
         Assert.Contains("Describe a lighthouse keeper", applied);
     }
@@ -129,7 +119,7 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
                 (exception, _, _) => failure = exception, _ => { }, (_, _, _, _) => { }, path => opened = path);
             form.Show();
             Click(form, "Analyze and generate");
-            PumpUntil(() => opened is not null || failure is not null);
+            TestUiThread.Until(() => opened is not null || failure is not null);
         });
         Assert.Null(failure);
         Assert.Equal(Path.Combine(output, "Harbour"), Path.GetDirectoryName(opened));

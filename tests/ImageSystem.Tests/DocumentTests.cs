@@ -34,6 +34,21 @@ internal static class TestUiThread
         return work;
     }
 
+    /// <summary>Pumps the UI thread's messages until the condition holds, or fails after a minute.</summary>
+    public static void Until(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The document did not reach the expected state.");
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    public static IEnumerable<T> All<T>(Control root) where T : Control
+        => root.Controls.Cast<Control>().SelectMany(child => (child is T found ? [found] : Enumerable.Empty<T>()).Concat(All<T>(child)));
+
     public static void Run(Action action)
     {
         var done = new TaskCompletionSource<bool>();
@@ -63,16 +78,6 @@ public sealed class DocumentTests : IDisposable
 
     private static void OnUiThread(Action action) => TestUiThread.Run(action);
 
-    private static void PumpUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(15);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("The document did not reach the expected state.");
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
 
     private static T Find<T>(Control root) where T : Control => FindOrNull<T>(root) ?? throw new InvalidOperationException(typeof(T).Name + " not found.");
 
@@ -144,14 +149,14 @@ public sealed class DocumentTests : IDisposable
             using var text = new TextDocumentForm(textPath, queue, (_, action) => failures.Add(action), false);
             text.Show();
             var textBox = Find<TextBox>(text);
-            PumpUntil(() => textBox.Text.Length > 0);
+            TestUiThread.Until(() => textBox.Text.Length > 0);
             Assert.Equal("alpha" + Environment.NewLine + "beta", textBox.Text);
 
             var layout = new WindowLayoutService(Path.Combine(_folder, "layout.json"));
             using var json = new JsonDocumentForm(jsonPath, queue, (_, action) => failures.Add(action), layout);
             json.Show();
             var tree = Find<TreeView>(json);
-            PumpUntil(() => tree.Nodes.Count > 0);
+            TestUiThread.Until(() => tree.Nodes.Count > 0);
             tree.Nodes[0].Expand();
             Assert.Equal(["name: \"demo\"", "items: [3 items]"], tree.Nodes[0].Nodes.Cast<TreeNode>().Select(node => node.Text));
             tree.SelectedNode = tree.Nodes[0].Nodes[1];
@@ -198,7 +203,7 @@ public sealed class DocumentTests : IDisposable
             Assert.Contains(typeof(InvalidOperationException).FullName!, boxes[2].Text);
             var toolbar = document.Controls.OfType<ToolStrip>().First(strip => strip is not StatusStrip);
             toolbar.Items.Cast<ToolStripItem>().Single(item => item.Text == "Retry").PerformClick();
-            PumpUntil(() => retried == 1);
+            TestUiThread.Until(() => retried == 1);
         });
     }
 
@@ -217,7 +222,7 @@ public sealed class DocumentTests : IDisposable
             boxes.Single(box => box.Multiline).Text = "console.log('hi');";
             save.PerformClick();
             var scripts = Find<ListBox>(document);
-            PumpUntil(() => scripts.Items.Count == 1);
+            TestUiThread.Until(() => scripts.Items.Count == 1);
         });
         var saved = Assert.Single(store.GetDocumentsAsync().GetAwaiter().GetResult());
         Assert.Equal(("greet", "console.log('hi');"), (saved.Name, saved.Source));

@@ -62,16 +62,6 @@ public sealed class FileBrowserTests : IDisposable
 
     private static string[] Names(ListView list) => list.Items.Cast<ListViewItem>().Select(item => item.Text).ToArray();
 
-    private static void Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not reached.");
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
 
     [Fact]
     public void BrowserListsTheFolderGroupedFilteredAndSortedWithPreviewAndRemembersIt() => TestUiThread.Run(() =>
@@ -81,7 +71,7 @@ public sealed class FileBrowserTests : IDisposable
         using (var image = new Bitmap(40, 30)) image.Save(Path.Combine(folder, "picture.png"));
         using var browser = OpenBrowser(folder);
         var list = Find<ListView>(browser);
-        Until(() => Names(list).Contains("picture.png"));
+        TestUiThread.Until(() => Names(list).Contains("picture.png"));
 
         Assert.Equal(folder, _remembered.Last());
         var groups = list.Items.Cast<ListViewItem>().GroupBy(item => item.Group.Header).ToDictionary(group => group.Key, group => group.Select(item => item.Text).ToArray());
@@ -95,18 +85,18 @@ public sealed class FileBrowserTests : IDisposable
         Assert.Equal(["archive.zip", "large.txt", "picture.png", "small.txt", "photos"], Names(list));
 
         Find<CheckBox>(browser, box => box.Text == "Show hidden").Checked = true;
-        Until(() => Names(list).Contains(".secret.txt"));
+        TestUiThread.Until(() => Names(list).Contains(".secret.txt"));
         Find<ComboBox>(browser, box => box.Items.Contains("Images")).SelectedItem = "Images";
-        Until(() => Names(list).SequenceEqual(["picture.png", "photos"]));
+        TestUiThread.Until(() => Names(list).SequenceEqual(["picture.png", "photos"]));
 
         list.Items.Cast<ListViewItem>().Single(item => item.Text == "picture.png").Selected = true;
         var preview = Find<PictureBox>(browser);
-        Until(() => preview.Image is not null);
+        TestUiThread.Until(() => preview.Image is not null);
         Assert.Equal(new Size(40, 30), preview.Image.Size);
 
         var specialFolders = Find<ComboBox>(browser, box => box.Items.Cast<object>().Any(item => item.ToString() == "User profile"));
         specialFolders.SelectedItem = specialFolders.Items.Cast<object>().First(item => item.ToString() == "User profile");
-        Until(() => _remembered.Last() == Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+        TestUiThread.Until(() => _remembered.Last() == Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
         Assert.Empty(_failures);
     });
 
@@ -117,7 +107,7 @@ public sealed class FileBrowserTests : IDisposable
         Directory.CreateDirectory(Path.Combine(folder, "inner"));
         using var browser = OpenBrowser(folder);
         var list = Find<ListView>(browser);
-        Until(() => Names(list).SequenceEqual(["inner", "notes.md"]));
+        TestUiThread.Until(() => Names(list).SequenceEqual(["inner", "notes.md"]));
 
         foreach (ListViewItem item in list.Items)
         {
@@ -139,7 +129,7 @@ public sealed class FileBrowserTests : IDisposable
         using var sourceBrowser = OpenBrowser(source);
         var targetList = Find<ListView>(targetBrowser);
         var sourceList = Find<ListView>(sourceBrowser);
-        Until(() => Names(targetList).SequenceEqual(["note.txt"]) && Names(sourceList).SequenceEqual(["note.txt"]));
+        TestUiThread.Until(() => Names(targetList).SequenceEqual(["note.txt"]) && Names(sourceList).SequenceEqual(["note.txt"]));
 
         void DropAndChoose(string button)
         {
@@ -147,17 +137,17 @@ public sealed class FileBrowserTests : IDisposable
             Raise(targetList, "OnDragDrop", new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.Copy));
             var prompt = Application.OpenForms.OfType<FileTransferPromptDocument>().Single(form => form.Visible);
             Find<Button>(prompt, item => item.Text == button).PerformClick();
-            Until(() => prompt.IsDisposed);
+            TestUiThread.Until(() => prompt.IsDisposed);
         }
 
         DropAndChoose("Copy");
-        Until(() => Names(targetList).Contains("note (2).txt"));
+        TestUiThread.Until(() => Names(targetList).Contains("note (2).txt"));
         Assert.Equal(7, new FileInfo(Path.Combine(target, "note.txt")).Length);
         Assert.Equal(3, new FileInfo(Path.Combine(target, "note (2).txt")).Length);
         Assert.True(File.Exists(Path.Combine(source, "note.txt")));
 
         DropAndChoose("Move");
-        Until(() => Names(targetList).Contains("note (3).txt") && sourceList.Items.Count == 0);
+        TestUiThread.Until(() => Names(targetList).Contains("note (3).txt") && sourceList.Items.Count == 0);
         Assert.False(File.Exists(Path.Combine(source, "note.txt")));
         Assert.Empty(_failures);
     });

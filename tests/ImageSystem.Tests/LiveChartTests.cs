@@ -22,7 +22,7 @@ public sealed class LiveChartTests
     }
 
     [Fact]
-    public void ChartZoomsWithTheWheelPansByDragAndResetsOnDoubleClick()
+    public void ChartZoomsWithTheWheelPansByDragAndResetsOnDoubleClick() => TestUiThread.Run(() =>
     {
         using var chart = new LiveChartControl("CPU", "%", 100, "Total", "Process");
         for (int index = 0; index < 30; index++) chart.AddSample(index * 3, 90 - index * 2);
@@ -40,10 +40,10 @@ public sealed class LiveChartTests
         Assert.False(Same(original, zoomed));
         Assert.False(Same(zoomed, panned));
         Assert.True(Same(original, reset));
-    }
+    });
 
     [Fact]
-    public void ViewportZoomsAboutThePointerAndNotBelowTheWholeChart()
+    public void ViewportZoomsAboutThePointerAndNotBelowTheWholeChart() => TestUiThread.Run(() =>
     {
         using var surface = new Control();
         using var viewport = new PanZoomViewport();
@@ -59,5 +59,5 @@ public sealed class LiveChartTests
         for (int step = 0; step < 5; step++) Raise(surface, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 50, 50, -120));
         Assert.Equal(new RectangleF(0, 0, 100, 100), viewport.Transform(bounds));
         Assert.Equal(6, invalidations);
-    }
+    });
 }

@@ -39,8 +39,8 @@ public sealed class MainFormTests : IDisposable
         int exitCode = Run(form =>
         {
             main = form;
-            var list = All<ListView>(form.MdiChildren.OfType<FolderBrowserDocument>().Single()).Single();
-            PumpUntil(() => list.Items.Cast<ListViewItem>().Any(item => item.Text == "readme.txt"));
+            var list = TestUiThread.All<ListView>(form.MdiChildren.OfType<FolderBrowserDocument>().Single()).Single();
+            TestUiThread.Until(() => list.Items.Cast<ListViewItem>().Any(item => item.Text == "readme.txt"));
         });
 
         Assert.Equal(0, exitCode);
@@ -54,7 +54,7 @@ public sealed class MainFormTests : IDisposable
     {
         Menu(main, "File", "Tasks...").PerformClick();
         Menu(main, "View", "Application log").PerformClick();
-        PumpUntil(() => main.MdiChildren.Length == 3);
+        TestUiThread.Until(() => main.MdiChildren.Length == 3);
         var windows = (ToolStripMenuItem)main.MainMenuStrip!.Items.Cast<ToolStripItem>().Single(item => item.Text == "Windows");
         windows.ShowDropDown();
         Application.DoEvents();
@@ -65,7 +65,7 @@ public sealed class MainFormTests : IDisposable
         windows.HideDropDown();
         Menu(main, "Windows", "Cascade").PerformClick();
         Menu(main, "Windows", "Close all documents").PerformClick();
-        PumpUntil(() => main.MdiChildren.Length == 0);
+        TestUiThread.Until(() => main.MdiChildren.Length == 0);
     });
 
     [Fact]
@@ -76,8 +76,8 @@ public sealed class MainFormTests : IDisposable
 
         Run(main =>
         {
-            var list = All<ListView>(main.MdiChildren.OfType<FolderBrowserDocument>().Single()).Single();
-            PumpUntil(() => list.Items.Count == 2);
+            var list = TestUiThread.All<ListView>(main.MdiChildren.OfType<FolderBrowserDocument>().Single()).Single();
+            TestUiThread.Until(() => list.Items.Count == 2);
             foreach (ListViewItem item in list.Items)
             {
                 list.SelectedItems.Clear();
@@ -85,10 +85,10 @@ public sealed class MainFormTests : IDisposable
                 typeof(ListView).GetMethod("OnItemActivate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(list, [EventArgs.Empty]);
             }
 
-            PumpUntil(() => main.MdiChildren.OfType<SharedExceptionDocumentForm>().Any());
+            TestUiThread.Until(() => main.MdiChildren.OfType<SharedExceptionDocumentForm>().Any());
             Assert.Single(main.MdiChildren.OfType<JsonDocumentForm>());
             Assert.Single(main.MdiChildren.OfType<ImageDocumentForm>());
-            Assert.Contains(All<TextBox>(main.MdiChildren.OfType<SharedExceptionDocumentForm>().Single()), box => box.Text == "Open image");
+            Assert.Contains(TestUiThread.All<TextBox>(main.MdiChildren.OfType<SharedExceptionDocumentForm>().Single()), box => box.Text == "Open image");
         });
     }
 
@@ -120,17 +120,5 @@ public sealed class MainFormTests : IDisposable
         => ((ToolStripMenuItem)main.MainMenuStrip!.Items.Cast<ToolStripItem>().Single(item => item.Text == menu))
             .DropDownItems.Cast<ToolStripItem>().Single(item => item.Text == command);
 
-    private static IEnumerable<T> All<T>(Control root) where T : Control
-        => root.Controls.Cast<Control>().SelectMany(child => (child is T found ? [found] : Enumerable.Empty<T>()).Concat(All<T>(child)));
 
-    private static void PumpUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(20);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("The program did not reach the expected state.");
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
 }

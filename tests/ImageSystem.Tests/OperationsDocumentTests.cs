@@ -37,25 +37,13 @@ public sealed class OperationsDocumentTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    private static void PumpUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(15);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("The document did not reach the expected state.");
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
 
-    private static IEnumerable<T> All<T>(Control root) where T : Control
-        => root.Controls.Cast<Control>().SelectMany(child => (child is T found ? [found] : Enumerable.Empty<T>()).Concat(All<T>(child)));
 
     private static ComboBox HostedCombo(Form document)
-        => All<ToolStrip>(document).SelectMany(strip => strip.Items.OfType<ToolStripControlHost>()).Select(host => host.Control).OfType<ComboBox>().Single();
+        => TestUiThread.All<ToolStrip>(document).SelectMany(strip => strip.Items.OfType<ToolStripControlHost>()).Select(host => host.Control).OfType<ComboBox>().Single();
 
     private static void Click(Form document, string text)
-        => All<ToolStrip>(document).SelectMany(strip => strip.Items.Cast<ToolStripItem>()).Single(item => item.Text == text).PerformClick();
+        => TestUiThread.All<ToolStrip>(document).SelectMany(strip => strip.Items.Cast<ToolStripItem>()).Single(item => item.Text == text).PerformClick();
 
     [Fact]
     public async Task TasksDocumentListsBothQueuesFiltersOpensDetailsAndRetriesAFailedTask()
@@ -71,7 +59,7 @@ public sealed class OperationsDocumentTests : IDisposable
         {
             using var tasks = _factory.Create<TasksDocumentForm>(new IBackgroundTaskSource[] { queue, aiQueue }, _layout, _factory, (Func<int>)(() => 120));
             tasks.Show();
-            var grid = All<DataGridView>(tasks).First(view => view.Columns.Contains("Name"));
+            var grid = TestUiThread.All<DataGridView>(tasks).First(view => view.Columns.Contains("Name"));
             string[] Names() => grid.Rows.Cast<DataGridViewRow>().Select(row => (string)row.Cells["Name"].Value).OrderBy(name => name).ToArray();
             Assert.Equal(["Describe", "Flaky"], Names());
 
@@ -82,7 +70,7 @@ public sealed class OperationsDocumentTests : IDisposable
             Assert.Equal(("Flaky", queue.GetTasks().Single().Id), (details.Text, details.TaskId));
 
             Click(tasks, "Retry failed tasks");
-            PumpUntil(() => queue.GetTasks().Single().Status == BackgroundTaskStatus.Completed);
+            TestUiThread.Until(() => queue.GetTasks().Single().Status == BackgroundTaskStatus.Completed);
             tasks.Close();
         });
         Assert.Equal(2, attempts);
@@ -100,8 +88,8 @@ public sealed class OperationsDocumentTests : IDisposable
             using var tasks = _factory.Create<TasksDocumentForm>(new IBackgroundTaskSource[] { queue }, _layout, _factory, (Func<int>)(() => 0));
             tasks.Show();
             var prompt = Application.OpenForms.OfType<TaskCancellationPromptForm>().Single();
-            All<Button>(prompt).Single(button => button.Text == "Cancel task").PerformClick();
-            PumpUntil(() => queue.GetTasks().Single().Status == BackgroundTaskStatus.Cancelled);
+            TestUiThread.All<Button>(prompt).Single(button => button.Text == "Cancel task").PerformClick();
+            TestUiThread.Until(() => queue.GetTasks().Single().Status == BackgroundTaskStatus.Cancelled);
             tasks.Close();
         });
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
@@ -121,7 +109,7 @@ public sealed class OperationsDocumentTests : IDisposable
         {
             using var log = _factory.Create<ApplicationLogDocumentForm>(buffer);
             log.Show();
-            var grid = All<DataGridView>(log).Single();
+            var grid = TestUiThread.All<DataGridView>(log).Single();
             string[] Messages() => grid.Rows.Cast<DataGridViewRow>().Select(row => (string)row.Cells["Details"].Value).ToArray();
             Assert.Equal(["Disk almost full", "Opened \"a.png\""], Messages());
 
@@ -151,14 +139,14 @@ public sealed class OperationsDocumentTests : IDisposable
             var document = _factory.Create<SettingsDocumentForm>(store, queue, vault, settings,
                 (Action<AppSettings>)(applied => levelSwitch.MinimumLevel = (LogEventLevel)Enum.Parse(typeof(LogEventLevel), applied.LogLevel, true)));
             document.Show();
-            All<ComboBox>(document).Single(combo => combo.Items.Contains("Fatal")).SelectedItem = "Warning";
-            All<TextBox>(document).First().Text = output;
-            foreach (var useOpenAi in All<RadioButton>(document).Where(radio => radio.AccessibleName.StartsWith("Use OpenAI", StringComparison.Ordinal)))
+            TestUiThread.All<ComboBox>(document).Single(combo => combo.Items.Contains("Fatal")).SelectedItem = "Warning";
+            TestUiThread.All<TextBox>(document).First().Text = output;
+            foreach (var useOpenAi in TestUiThread.All<RadioButton>(document).Where(radio => radio.AccessibleName.StartsWith("Use OpenAI", StringComparison.Ordinal)))
                 useOpenAi.Checked = true;
-            foreach (var key in All<ComboBox>(document).Where(combo => combo.Items.Cast<object>().Any(item => item.ToString() == "first")))
+            foreach (var key in TestUiThread.All<ComboBox>(document).Where(combo => combo.Items.Cast<object>().Any(item => item.ToString() == "first")))
                 key.SelectedIndex = key.FindStringExact("first");
             document.Close();
-            PumpUntil(() => document.IsDisposed);
+            TestUiThread.Until(() => document.IsDisposed);
         });
 
         Assert.Equal(LogEventLevel.Warning, levelSwitch.MinimumLevel);
@@ -180,12 +168,12 @@ public sealed class OperationsDocumentTests : IDisposable
         {
             var document = _factory.Create<AiEnginesDocumentForm>(queue, vault, vault.LoadDocument());
             document.Show();
-            var pages = All<TabPage>(document).ToDictionary(page => page.Text);
-            var copilotStatus = All<Label>(pages["Copilot"]).Last();
-            PumpUntil(() => copilotStatus.Text.StartsWith("Not signed in", StringComparison.Ordinal));
-            All<ComboBox>(pages["OpenAI"]).Single(combo => combo.Items.Contains("second")).SelectedItem = "second";
+            var pages = TestUiThread.All<TabPage>(document).ToDictionary(page => page.Text);
+            var copilotStatus = TestUiThread.All<Label>(pages["Copilot"]).Last();
+            TestUiThread.Until(() => copilotStatus.Text.StartsWith("Not signed in", StringComparison.Ordinal));
+            TestUiThread.All<ComboBox>(pages["OpenAI"]).Single(combo => combo.Items.Contains("second")).SelectedItem = "second";
             document.Close();
-            PumpUntil(() => document.IsDisposed);
+            TestUiThread.Until(() => document.IsDisposed);
         });
 
         Assert.Equal("second", vault.LoadDocument().SelectedKeys["OpenAI"]);

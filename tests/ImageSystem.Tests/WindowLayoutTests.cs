@@ -3,7 +3,7 @@ using ImageSystem.Document.Common;
 public class WindowLayoutTests
 {
     [Fact]
-    public void PlacementIsSavedOnCloseAndRestoredByTheNextSession()
+    public void PlacementIsSavedOnCloseAndRestoredByTheNextSession() => TestUiThread.Run(() =>
     {
         var folder = Path.Combine(Path.GetTempPath(), "ImageSystemTests-" + Guid.NewGuid().ToString("N"));
         var path = Path.Combine(folder, "window-layout.json");
@@ -29,5 +29,5 @@ public class WindowLayoutTests
         {
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
         }
-    }
+    });
 }

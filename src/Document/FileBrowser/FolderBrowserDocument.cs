@@ -572,7 +572,7 @@ public sealed class FolderBrowserDocument : Form
                     .ToArray()),
                 "File browser",
                 cancellationToken: _lifetime.Token);
-            if (IsDisposed || node.TreeView != _tree) return;
+            if (IsDisposed || node.TreeView != _tree || !node.Nodes.Cast<TreeNode>().Any(child => child.Text == "Loading...")) return;
             node.Nodes.Clear();
             foreach (var directory in children)
             {
