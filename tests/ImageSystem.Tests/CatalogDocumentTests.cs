@@ -107,6 +107,24 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
     }
 
     [Fact]
+    public void ImageDocumentShowsTheDecodedImageFittedInItsImageTab()
+    {
+        using var catalog = new CatalogSetup(fixture);
+        string path = Path.Combine(catalog.Folder, "harbour.png");
+        using (var bitmap = new Bitmap(60, 40)) bitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+        TestUiThread.Run(() =>
+        {
+            using var form = new ImageSystem.Document.Image.ImageDocumentForm(path, catalog.Queue, (_, _) => { }, catalog.Store,
+                new ImageTransformationRunner(catalog.Store, fixture.Router, fixture.Vault, catalog.Queue), () => catalog.Folder,
+                _ => { }, _ => { }, (_, _, _) => { }, null, _ => { });
+            form.Show();
+            PumpUntil(() => Status(form).Contains("60 × 40 px"));
+            Control canvas = form.Controls.OfType<TabControl>().Single().TabPages[0].Controls[0];
+            Assert.True(canvas.Width > 60 && canvas.Height > 40);
+        });
+    }
+
+    [Fact]
     public void ImageTransformationDocumentSavesTheGeneratedPngAndOpensIt()
     {
         using var catalog = new CatalogSetup(fixture);

@@ -17,7 +17,7 @@ namespace ImageSystem.Document.Image;
 
 public sealed class ImageDocumentForm : SharedFileDocumentForm
 {
-    private readonly ImageCanvas _canvas = new();
+    private readonly ImageCanvas _canvas = new() { Dock = DockStyle.Fill };
     private readonly RichTextBox _imageProperties = new() { Multiline = true, ReadOnly = true, ScrollBars = RichTextBoxScrollBars.Both, DetectUrls = false, WordWrap = false, Dock = DockStyle.Fill };
     private readonly ToolStripStatusLabel _status = new();
 
@@ -150,7 +150,7 @@ public sealed class ImageDocumentForm : SharedFileDocumentForm
                 bool imageTransferred = false;
                 try
                 {
-                    string metadata = ReadImageMetadata(data, image, _imageExtension);
+                    string metadata = ReadImageMetadata(data, image, _imageExtension, _loadImageBytes is null ? FilePath : null);
                     await this.InvokeAsync(() =>
                     {
                         if (IsDisposed || cancellationToken.IsCancellationRequested) return;
@@ -244,7 +244,7 @@ public sealed class ImageDocumentForm : SharedFileDocumentForm
         return new Bitmap(source);
     }
 
-    private static string ReadImageMetadata(byte[] data, System.Drawing.Image image, string extension)
+    private static string ReadImageMetadata(byte[] data, System.Drawing.Image image, string extension, string? path)
     {
         if (extension.Equals(".svg", StringComparison.OrdinalIgnoreCase))
             return $"{Environment.NewLine}Dimensions: {image.Width:N0} × {image.Height:N0} pixels{Environment.NewLine}Format: SVG vector image rasterized for interactive viewing.";
@@ -252,7 +252,7 @@ public sealed class ImageDocumentForm : SharedFileDocumentForm
         if (extension.Equals(".webp", StringComparison.OrdinalIgnoreCase))
             return $"{Environment.NewLine}Dimensions: {image.Width:N0} × {image.Height:N0} pixels{Environment.NewLine}Format: WebP decoded with the native image decoder. EXIF metadata is not exposed by this decoder.";
 
-        return ReadRasterImageMetadata(data);
+        return ReadRasterImageMetadata(data, path);
     }
 
     private static readonly Dictionary<int, string> ExifNames = new()
@@ -275,12 +275,13 @@ public sealed class ImageDocumentForm : SharedFileDocumentForm
         return _imageProperties;
     }
 
-    private static string ReadRasterImageMetadata(byte[] data)
+    private static string ReadRasterImageMetadata(byte[] data, string? path)
     {
         try
         {
             using var stream = new MemoryStream(data);
-            using var image = System.Drawing.Image.FromStream(stream, true, true);
+            // libgdiplus (Mono) reads a JPEG's EXIF only when it loads the image from a file.
+            using var image = path is null ? System.Drawing.Image.FromStream(stream, true, true) : System.Drawing.Image.FromFile(path);
             var builder = new StringBuilder($"{Environment.NewLine}Dimensions: {image.Width:N0} × {image.Height:N0} pixels{Environment.NewLine}Resolution: {image.HorizontalResolution:N2} × {image.VerticalResolution:N2} DPI");
             foreach (var item in image.PropertyItems.Where(item => item is not null).OrderBy(item => item.Id))
             {
