@@ -108,7 +108,7 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
                 new ImageTransformationRunner(catalog.Store, fixture.Router, fixture.Vault, catalog.Queue), () => catalog.Folder,
                 _ => { }, _ => { }, (_, _, _) => { }, null, _ => { });
             form.Show();
-            PumpUntil(() => Status(form).Contains("60 × 40 px"));
+            TestUiThread.Until(() => Status(form).Contains("60 × 40 px"));
             Control canvas = form.Controls.OfType<TabControl>().Single().TabPages[0].Controls[0];
             Assert.True(canvas.Width > 60 && canvas.Height > 40);
         });

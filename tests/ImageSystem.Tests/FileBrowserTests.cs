@@ -7,7 +7,8 @@ using Microsoft.Extensions.DependencyInjection;
 
 public sealed class FileBrowserTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "FileBrowserTests-" + Guid.NewGuid().ToString("N"));
+    // Outside the temporary folder, which the parallel tests keep changing while the browser walks its tree.
+    private readonly string _root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FileBrowserTests-" + Guid.NewGuid().ToString("N"));
     private readonly BackgroundTaskQueue _queue = new(30);
     private readonly IDocumentFactory _factory;
     private readonly List<string> _openedFiles = [], _openedFolders = [], _remembered = [];

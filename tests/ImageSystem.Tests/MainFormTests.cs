@@ -10,7 +10,7 @@ using ImageSystem.Document.Shared;
 [Collection(nameof(OperationsDocumentTests))]
 public sealed class MainFormTests : IDisposable
 {
-    private readonly string _profile = Path.Combine(Path.GetTempPath(), "ImageSystem.MainFormTests." + Guid.NewGuid().ToString("N"));
+    private readonly string _profile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MainFormTests-" + Guid.NewGuid().ToString("N"));
     private readonly string? _previousProfile = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly string _lastFolder;
 
