@@ -92,6 +92,23 @@ public sealed class MainFormTests : IDisposable
         });
     }
 
+    [Fact]
+    public void SettingsKeepTheirRulesOnSaveAndLoad()
+    {
+        var store = new AppDataStore();
+        Assert.Throws<ArgumentOutOfRangeException>(() => store.SaveSettings(new AppSettings { OutputFolder = _lastFolder, LogLevel = "Verbose" }));
+        Assert.Throws<InvalidDataException>(() => store.SaveSettings(new AppSettings { OutputFolder = _lastFolder, LongRunningTaskPromptSeconds = 14 }));
+        Assert.Throws<InvalidDataException>(() => store.SaveSettings(new AppSettings { OutputFolder = _lastFolder, LongRunningTaskPromptSeconds = 601 }));
+
+        store.SaveSettings(new AppSettings { OutputFolder = Path.Combine(_lastFolder, "out"), LogLevel = "Warning", LongRunningTaskPromptSeconds = 600 });
+        var saved = store.LoadSettings();
+        Assert.Equal(("Warning", 600), (saved.LogLevel, saved.LongRunningTaskPromptSeconds));
+        Assert.True(Directory.Exists(saved.OutputFolder));
+
+        File.WriteAllText(store.SettingsPath, File.ReadAllText(store.SettingsPath).Replace("Warning", "Verbose"));
+        Assert.Throws<InvalidDataException>(() => store.LoadSettings());
+    }
+
     /// <summary>Runs the program; once its main window shows the file browser, drives it, then chooses File > Exit.</summary>
     private static int Run(Action<MainForm> drive)
     {
