@@ -144,6 +144,81 @@ public sealed class AiStandInFixture : IDisposable
     }
 
     [Fact]
+    public void VaultExportsAndImportsWithoutAPassword()
+    {
+        var export = Path.Combine(fixture.Profile, "plain.json");
+        fixture.Vault.Export(export);
+        var copy = new AiProviderVaultService(Path.Combine(fixture.Profile, "plain"));
+
+        copy.Import(export);
+        Assert.Contains(copy.LoadDocument().Keys, key => key.Name == "groq" && key.Value == "key-groq");
+    }
+
+    [Fact]
+    public void LegacyAiSettingsAreImportedOnce()
+    {
+        var settings = Path.Combine(fixture.Profile, "ai-settings.json");
+        File.WriteAllText(settings, """
+            {"PreferFreeEngines":true,
+             "ChatGPT":{"IsEnabled":true,"Models":["gpt-4o-mini"],"Keys":[{"Name":"old","Key":"key-old"}],"SelectedKeyName":"old","PreferredModel":"gpt-4o-mini"},
+             "AdditionalEngines":{"Mistral":{"EndpointUrl":"http://127.0.0.1:9/v1","Models":[{"Id":"mistral-small"}]}}}
+            """);
+        var vault = new AiProviderVaultService(Path.Combine(fixture.Profile, "legacy"));
+
+        Assert.True(LegacyAiSettingsImporter.ImportIfNeeded(vault, settings));
+        var document = vault.LoadDocument();
+        Assert.Contains(document.Keys, key => key.ProviderId == "OpenAI" && key.Name == "old" && key.Value == "key-old");
+        Assert.Equal("old", document.SelectedKeys["OpenAI"]);
+        Assert.Equal("gpt-4o-mini", document.DefaultTextModels["OpenAI"]);
+        Assert.Equal("http://127.0.0.1:9/v1", document.Providers.Single(provider => provider.Id == "Mistral").Endpoint);
+        Assert.Contains(document.Models, model => model.ProviderId == "Mistral" && model.Id == "mistral-small");
+        Assert.False(LegacyAiSettingsImporter.ImportIfNeeded(vault, settings));
+    }
+
+    [Fact]
+    public async Task PageTextDefinitionsAnswerFromTheirInput()
+    {
+        var concept = await fixture.Router.RewritePageConceptAsync("Tide Watchers", "Coastal notes", ["Low tide today"], AiTextProvider.ChatGPT);
+        var style = await fixture.Router.DefineWritingStyleAsync("Plainspoken", string.Empty, AiTextProvider.ChatGPT);
+        var tone = await fixture.Router.DefinePostToneAsync("Wistful", "Quiet longing", AiTextProvider.ChatGPT);
+        var imageStyle = await fixture.Router.DefineImageStyleAsync("Linocut", string.Empty, AiTextProvider.ChatGPT);
+        var prompt = await fixture.Router.GenerateImagePromptFromCaptionAsync("Gulls over the harbour wall", AiTextProvider.ChatGPT);
+
+        Assert.Contains("Tide Watchers", concept);
+        Assert.Contains("Plainspoken", style);
+        Assert.Contains("Wistful", tone);
+        Assert.Contains("Linocut", imageStyle);
+        Assert.False(string.IsNullOrWhiteSpace(prompt));
+        Assert.Contains("Gulls over the harbour wall", fixture.Server.Requests.Last(request => request.Path == "/v1/responses").Body);
+    }
+
+    [Fact]
+    public async Task PageTopicsAreReadFromAJsonList()
+    {
+        var topics = await fixture.Router.SuggestPageTopicsAsync("Tide Watchers", "1234", "Coastal notes", ["Storms"], [], AiTextProvider.Groq);
+
+        Assert.Equal(3, topics.Distinct().Count());
+        Assert.Contains("Tide Watchers", fixture.Server.Requests.Last(request => request.Path == "/openai/v1/chat/completions").Body);
+    }
+
+    [Fact]
+    public async Task ImageBearingRequestsSendTheImageToAVisionModel()
+    {
+        using var bitmap = new Bitmap(40, 20);
+        using var png = new MemoryStream();
+        bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        var options = new PostGenerationOptions("Tide Watchers", "Harbour mornings", "Warm", "Short (<100 words)", "Plain", string.Empty, AiTextProvider.Groq);
+        var article = new AiArticle("Coast News", "Spring tides", "Tides run high", string.Empty, "Ann", "http://127.0.0.1/tides", string.Empty);
+
+        var post = await fixture.Router.GenerateImagePostContentAsync(options, png.ToArray());
+        var instructions = await fixture.Router.SuggestRssArticleInstructionsAsync(article, forImage: true, string.Empty, null, png.ToArray(), AiTextProvider.Groq);
+
+        Assert.Contains("Harbour mornings", post.Caption);
+        Assert.Empty(post.ClarifyingQuestion);
+        Assert.Contains("The attached image is 40x20 pixels.", instructions);
+    }
+
+    [Fact]
     public async Task AnalysisRunsThroughTheAiTaskQueue()
     {
         using var queue = new ImageSystem.Services.TaskProcessing.AiTaskQueueService();
