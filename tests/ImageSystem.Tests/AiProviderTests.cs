@@ -105,6 +105,8 @@ public sealed class AiStandInFixture : IDisposable
         settings.DefaultVisionModels["OpenAI"] = "vision-default";
         fixture.Vault.SaveDefaults(settings);
         Assert.Equal("vision-default", await fixture.Catalog.ResolveModelAsync(AiProviderKey.OpenAI, AiModelCapability.ImageInput));
+        settings.DefaultVisionModels.Remove("OpenAI");
+        fixture.Vault.SaveDefaults(settings);
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => fixture.Catalog.ResolveModelAsync(AiProviderKey.Anthropic, AiModelCapability.TextGeneration));
     }
