@@ -5,10 +5,11 @@ using ImageSystem.Document.Shared;
 using ImageSystem.Services.TaskProcessing;
 using Microsoft.Extensions.DependencyInjection;
 
+/// <summary>Runs apart from the parallel tests, which keep changing the temporary folder while the browser walks its tree.</summary>
+[Collection(nameof(OperationsDocumentTests))]
 public sealed class FileBrowserTests : IDisposable
 {
-    // Outside the temporary folder, which the parallel tests keep changing while the browser walks its tree.
-    private readonly string _root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FileBrowserTests-" + Guid.NewGuid().ToString("N"));
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "FileBrowserTests-" + Guid.NewGuid().ToString("N"));
     private readonly BackgroundTaskQueue _queue = new(30);
     private readonly IDocumentFactory _factory;
     private readonly List<string> _openedFiles = [], _openedFolders = [], _remembered = [];

@@ -10,7 +10,7 @@ using ImageSystem.Document.Shared;
 [Collection(nameof(OperationsDocumentTests))]
 public sealed class MainFormTests : IDisposable
 {
-    private readonly string _profile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MainFormTests-" + Guid.NewGuid().ToString("N"));
+    private readonly string _profile = Path.Combine(Path.GetTempPath(), "ImageSystem.MainFormTests." + Guid.NewGuid().ToString("N"));
     private readonly string? _previousProfile = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
     private readonly string _lastFolder;
 
@@ -88,7 +88,9 @@ public sealed class MainFormTests : IDisposable
             TestUiThread.Until(() => main.MdiChildren.OfType<SharedExceptionDocumentForm>().Any());
             Assert.Single(main.MdiChildren.OfType<JsonDocumentForm>());
             Assert.Single(main.MdiChildren.OfType<ImageDocumentForm>());
-            Assert.Contains(TestUiThread.All<TextBox>(main.MdiChildren.OfType<SharedExceptionDocumentForm>().Single()), box => box.Text == "Open image");
+            var reports = main.MdiChildren.OfType<SharedExceptionDocumentForm>().Select(form => string.Join(" | ", TestUiThread.All<TextBox>(form).Select(box => box.Text.Split('\n')[0]))).ToArray();
+            Assert.True(reports.Length == 1, string.Join(" || ", reports));
+            Assert.StartsWith("Open image", reports[0]);
         });
     }
 
@@ -114,6 +116,9 @@ public sealed class MainFormTests : IDisposable
     {
         int exitCode = -1;
         Exception? failure = null;
+        // Earlier tests' unobserved task exceptions surface before the program installs its handler for them.
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
         TestUiThread.Run(() =>
         {
             void Ready(object? sender, EventArgs e)
