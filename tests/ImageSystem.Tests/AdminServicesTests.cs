@@ -26,10 +26,11 @@ public sealed class AdminServicesTests : IDisposable
     [Fact]
     public async Task AnalysisWithoutTitleOrMarkdownIsRefused()
     {
-        var service = new AdminDataService(new AdminDbContextFactory(Path.Combine(_folder, "admin.db")));
+        var service = new AdminDataService(new AdminDbContextFactory());
         await Assert.ThrowsAnyAsync<ArgumentException>(() => service.SaveAnalysisAsync(new AiAnalysisHistory { SourceModule = "DNS", Title = " ", Markdown = "x" }));
         await Assert.ThrowsAnyAsync<ArgumentException>(() => service.SaveAnalysisAsync(new AiAnalysisHistory { SourceModule = "DNS", Title = "t" }));
-        Assert.Empty(await service.GetAnalysisHistoryAsync());
+        await service.SaveAnalysisAsync(new AiAnalysisHistory { SourceModule = "DNS", Title = "t", Markdown = "x" });
+        Assert.Equal("t", Assert.Single(await service.GetAnalysisHistoryAsync()).Title);
     }
 
     [Fact]

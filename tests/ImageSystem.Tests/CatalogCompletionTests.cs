@@ -90,13 +90,16 @@ public sealed class CatalogCompletionTests(AiStandInFixture fixture)
         var removed = store.GetPrompts(child.Id)[0];
         store.DeletePrompt(removed.Id);
         var kept = store.GetPrompts(child.Id).Select(item => item.Id).ToArray();
+        foreach (var other in store.GetChildren(category.Id).Skip(1)) store.DeleteChild(other.Id);
 
         var result = await catalog.Completion.CompleteChildrenAsync(category.Id);
 
-        Assert.Equal(1, result.QueuedTaskCount);
+        Assert.Equal(2, result.QueuedTaskCount);
         await catalog.WaitForAiTasksAsync();
-        var followUp = Assert.Single(catalog.AiQueue.GetTasks(), task => task.ParentTaskName is not null);
-        Assert.Equal(BackgroundTaskStatus.Completed, followUp.Status);
+        Assert.All(catalog.AiQueue.GetTasks().Where(task => task.ParentTaskName is not null),
+            followUp => Assert.Equal(BackgroundTaskStatus.Completed, followUp.Status));
+        Assert.Equal(3, store.GetChildren(category.Id).Count);
+        Assert.All(store.GetChildren(category.Id).Skip(1), added => Assert.InRange(store.GetPrompts(added.Id).Count, 3, 5));
         var prompts = store.GetPrompts(child.Id);
         Assert.Equal(3, prompts.Count);
         var added = Assert.Single(prompts, item => !kept.Contains(item.Id));

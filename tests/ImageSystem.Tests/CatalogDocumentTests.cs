@@ -81,6 +81,27 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
     }
 
     [Fact]
+    public void ChildCategoryDocumentSavesAndReopensWithItsDefaultImageStyle()
+    {
+        using var catalog = new CatalogSetup(fixture);
+        var category = catalog.Store.GetCategories()[0];
+        TestUiThread.Run(() =>
+        {
+            foreach (var pick in new[] { true, false })
+            {
+                using var form = new TransformationChildCategoryDocumentForm(catalog.Store, catalog.Completion, category,
+                    new TransformationChildCategoryDocumentRequest(catalog.Store.GetChildren(category.Id)[0]), (_, _) => { }, (_, _, _, _) => { });
+                form.Show();
+                var style = All(form).OfType<ComboBox>().Single();
+                if (pick) style.SelectedIndex = style.FindStringExact("Comic");
+                else Assert.Equal("Comic", style.Text);
+                form.Close();
+            }
+        });
+        Assert.Equal("Comic", catalog.Store.GetStyles().Single(style => style.Id == catalog.Store.GetChildren(category.Id)[0].DefaultStyleId).Name);
+    }
+
+    [Fact]
     public void AiPromptDocumentAppliesTheGeneratedTextToItsCaller()
     {
         using var catalog = new CatalogSetup(fixture);

@@ -147,6 +147,13 @@ public sealed class OperationsDocumentTests : IDisposable
                 key.SelectedIndex = key.FindStringExact("first");
             document.Close();
             TestUiThread.Until(() => document.IsDisposed);
+
+            var reopened = _factory.Create<SettingsDocumentForm>(store, queue, vault, store.LoadSettings(), (Action<AppSettings>)(_ => { }));
+            reopened.Show();
+            Assert.All(TestUiThread.All<RadioButton>(reopened).Where(radio => radio.AccessibleName.StartsWith("Use OpenAI", StringComparison.Ordinal)), radio => Assert.True(radio.Checked));
+            Assert.Equal(["first", "first"], TestUiThread.All<ComboBox>(reopened).Where(combo => combo.Items.Count > 1 && combo.Items[1].ToString() == "first").Select(combo => combo.Text));
+            reopened.Close();
+            TestUiThread.Until(() => reopened.IsDisposed);
         });
 
         Assert.Equal(LogEventLevel.Warning, levelSwitch.MinimumLevel);

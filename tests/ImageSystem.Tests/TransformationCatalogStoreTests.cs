@@ -127,6 +127,9 @@ public sealed class TransformationCatalogStoreTests : IDisposable
 
         store.RestoreStyle(deleted);
         Assert.All(store.GetAllChildren(), child => Assert.Equal(oldDefault.Id, child.DefaultStyleId));
+
+        store.RestoreStyle(store.DeleteStyleForUndo(added.Id));
+        Assert.Equal(added.Id, Assert.Single(store.GetStyles(), style => style.IsDefault).Id);
     }
 
     [Fact]

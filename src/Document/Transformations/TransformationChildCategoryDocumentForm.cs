@@ -19,7 +19,7 @@ public sealed class TransformationChildCategoryDocumentForm : Form
     private readonly DataGridView _prompts = CatalogDocumentSupport.CreateGrid(("Name", "Transformation prompt"), ("Description", "Description"));
     private readonly System.Collections.Generic.List<ImageTransformationPrompt> _undoItems = [];
     private readonly TextBox _name = CatalogDocumentSupport.CreateEditor(false, false), _description = CatalogDocumentSupport.CreateEditor(true, false);
-    private readonly ComboBox _defaultStyle = new() { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList };
+    private readonly ComboBox _defaultStyle = new() { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, BindingContext = new() };
     private readonly Label _status = new() { AutoSize = true };
     public TransformationChildCategoryDocumentForm(TransformationCatalogStore store, TransformationCatalogCompletionService completionService, TransformationCategory parent, TransformationChildCategoryDocumentRequest request, Action<Guid?, ImageTransformationPrompt> openPrompt, OpenAiPromptDocument openAiPrompt)
     {

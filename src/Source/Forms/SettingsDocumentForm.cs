@@ -173,11 +173,12 @@ internal sealed class SettingsDocumentForm : Form
             {
                 DropDownStyle = ComboBoxStyle.DropDownList,
                 Dock = DockStyle.Fill,
-                Enabled = models.Length > 0
+                Enabled = models.Length > 0,
+                BindingContext = new BindingContext()
             };
             model.DataSource = models;
             model.DisplayMember = nameof(AiProviderVaultModel.DisplayName);
-            var key = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill };
+            var key = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill, BindingContext = new BindingContext() };
             var keys = _vault.Keys
                 .Where(item => item.ProviderId.Equals(provider.Id, StringComparison.OrdinalIgnoreCase))
                 .Select(item => new KeyChoice(item.Name, item.Name))

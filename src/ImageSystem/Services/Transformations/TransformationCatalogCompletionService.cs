@@ -455,7 +455,7 @@ public sealed class TransformationCatalogCompletionService
         var generated = suggestions.Select(child => new GeneratedTransformationChildCategory(child.Name,
                 child.Description, ResolveStyleId(child.DefaultStyle, styles),
                 ParseGeneratedPrompts(child.Prompts, child.Name))).ToArray();
-        _store.AddGeneratedChildren(category.Id, generated);
+        _store.AddGeneratedChildren(category.Id, generated, suggestions.Length);
     }
 
     private void RepairChild(CatalogCandidate candidate, CatalogChildRepair suggestion)

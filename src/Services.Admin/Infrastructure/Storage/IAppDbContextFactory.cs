@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Design;
 
@@ -6,10 +7,14 @@ namespace ImageSystem.Services.Admin.Infrastructure.Storage;
 public sealed class AdminDbContextFactory : IDesignTimeDbContextFactory<AdminDbContext>, IDbContextFactory<AdminDbContext>
 {
     private readonly string _databasePath = ":memory:";
+    private readonly SqliteConnection? _memory;
     private int _migrated;
 
+    /// <summary>Creates contexts over one in-memory SQLite database, kept open as long as this factory.</summary>
     public AdminDbContextFactory()
     {
+        _memory = new SqliteConnection("Data Source=:memory:");
+        _memory.Open();
     }
 
     /// <summary>Creates contexts over a SQLite file whose admin schema is brought up to date on first use.</summary>
@@ -29,11 +34,12 @@ public sealed class AdminDbContextFactory : IDesignTimeDbContextFactory<AdminDbC
     public AdminDbContext CreateDbContext()
     {
         DbContextOptionsBuilder<AdminDbContext> builder = new();
-        builder.UseSqlite("Data Source=" + _databasePath);
+        if (_memory is null) builder.UseSqlite("Data Source=" + _databasePath);
+        else builder.UseSqlite(_memory);
         AdminDbContext context = new(builder.Options);
         if (Interlocked.Exchange(ref _migrated, 1) == 0)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_databasePath)!);
+            if (_memory is null) Directory.CreateDirectory(Path.GetDirectoryName(_databasePath)!);
             context.Database.Migrate();
         }
 

@@ -291,17 +291,18 @@ public sealed class TransformationCatalogStore
 
     public IReadOnlyList<TransformationChildCategory> AddGeneratedChildren(
         Guid categoryId,
-        IReadOnlyList<GeneratedTransformationChildCategory> children)
+        IReadOnlyList<GeneratedTransformationChildCategory> children,
+        int minimumCount = 3)
     {
         ArgumentNullException.ThrowIfNull(children);
-        ValidateGeneratedChildren(children);
+        ValidateGeneratedChildren(children, minimumCount);
 
         using var db = CreateContext();
         using var transaction = db.Database.BeginTransaction();
         var category = db.Categories.SingleOrDefault(item => item.Id == categoryId)
                        ?? throw Missing("Category", categoryId);
         var styles = db.Styles.AsNoTracking().ToDictionary(item => item.Id);
-        var created = AddGeneratedChildren(db, category, children, styles);
+        var created = AddGeneratedChildren(db, category, children, styles, minimumCount);
         db.SaveChanges();
         transaction.Commit();
         return created.Select(child => new TransformationChildCategory(
@@ -438,10 +439,7 @@ public sealed class TransformationCatalogStore
         using var transaction = db.Database.BeginTransaction();
         if (isDefault)
         {
-            foreach (var existing in db.Styles.Where(item => item.IsDefault))
-            {
-                existing.IsDefault = false;
-            }
+            ClearDefaultStyles(db);
         }
 
         var entity = id is null
@@ -678,6 +676,11 @@ public sealed class TransformationCatalogStore
             throw new InvalidOperationException($"An image style named '{deleted.Style.Name}' already exists.");
         }
 
+        if (deleted.Style.IsDefault)
+        {
+            ClearDefaultStyles(db);
+        }
+
         db.Styles.Add(new ImageTransformationStyleEntity
         {
             Id = deleted.Style.Id,
@@ -698,13 +701,22 @@ public sealed class TransformationCatalogStore
         transaction.Commit();
     }
 
+    private static void ClearDefaultStyles(TransformationCatalogDbContext db)
+    {
+        foreach (var existing in db.Styles.Where(item => item.IsDefault))
+        {
+            existing.IsDefault = false;
+        }
+    }
+
     private static List<TransformationChildCategoryEntity> AddGeneratedChildren(
         TransformationCatalogDbContext db,
         TransformationCategoryEntity category,
         IReadOnlyList<GeneratedTransformationChildCategory> children,
-        IReadOnlyDictionary<Guid, ImageTransformationStyleEntity> styles)
+        IReadOnlyDictionary<Guid, ImageTransformationStyleEntity> styles,
+        int minimumCount = 3)
     {
-        ValidateGeneratedCollectionCount(children.Count, $"Child categories for '{category.Name}'");
+        ValidateGeneratedCollectionCount(children.Count, $"Child categories for '{category.Name}'", minimumCount);
         var existing = db.Children.Where(item => item.CategoryId == category.Id)
             .Select(item => item.Name).ToArray();
         ValidateUniqueNames(children.Select(item => item.Name), existing, "Child category");
@@ -753,10 +765,11 @@ public sealed class TransformationCatalogStore
         return created;
     }
 
-    private static void ValidateGeneratedChildren(IReadOnlyList<GeneratedTransformationChildCategory> children)
+    private static void ValidateGeneratedChildren(IReadOnlyList<GeneratedTransformationChildCategory> children,
+        int minimumCount = 3)
     {
         ArgumentNullException.ThrowIfNull(children);
-        ValidateGeneratedCollectionCount(children.Count, "Child categories");
+        ValidateGeneratedCollectionCount(children.Count, "Child categories", minimumCount);
         ValidateUniqueNames(children.Select(item => item.Name), [], "Child category");
         foreach (var child in children)
         {
@@ -782,12 +795,12 @@ public sealed class TransformationCatalogStore
         }
     }
 
-    private static void ValidateGeneratedCollectionCount(int count, string collectionName)
+    private static void ValidateGeneratedCollectionCount(int count, string collectionName, int minimumCount = 3)
     {
-        if (count is < 3 or > 5)
+        if (count < minimumCount || count > 5)
         {
             throw new InvalidDataException(
-                $"AI must provide 3 to 5 {collectionName.ToLowerInvariant()}; received {count}.");
+                $"AI must provide {minimumCount} to 5 {collectionName.ToLowerInvariant()}; received {count}.");
         }
     }
 
