@@ -3,6 +3,8 @@ using ImageSystem.Services.Admin.Core.Models;
 using ImageSystem.Services.Admin.Infrastructure.Security;
 using ImageSystem.Services.Admin.Infrastructure.Storage;
 
+namespace ImageSystem.Tests;
+
 public sealed class AdminServicesTests : IDisposable
 {
     private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "admin-" + Guid.NewGuid().ToString("N"))).FullName;

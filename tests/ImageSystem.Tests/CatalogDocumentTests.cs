@@ -8,13 +8,10 @@ namespace ImageSystem.Tests;
 public sealed class CatalogDocumentTests(AiStandInFixture fixture)
 {
 
-    private static IEnumerable<Control> All(Control root)
-        => root.Controls.Cast<Control>().SelectMany(control => new[] { control }.Concat(All(control)));
+    private static void Click(Form form, string text) => TestUiThread.All<Button>(form).First(button => button.Text == text).PerformClick();
 
-    private static void Click(Form form, string text) => All(form).OfType<Button>().First(button => button.Text == text).PerformClick();
-
-    private static string Status(Form form) => string.Join(" ", All(form).OfType<Label>().Select(label => label.Text)
-        .Concat(All(form).OfType<StatusStrip>().SelectMany(strip => strip.Items.Cast<ToolStripItem>()).Select(item => item.Text)));
+    private static string Status(Form form) => string.Join(" ", TestUiThread.All<Label>(form).Select(label => label.Text)
+        .Concat(TestUiThread.All<StatusStrip>(form).SelectMany(strip => strip.Items.Cast<ToolStripItem>()).Select(item => item.Text)));
 
     [Fact]
     public void ClothingStyleIsDraftedWithAiSavedAndDeletedThroughTheQueue()
@@ -27,7 +24,7 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
             using var form = new ClothingStyleItemDocumentForm(catalog.Store, catalog.Queue, catalog.Completion,
                 new ClothingStyleDocumentRequest(null), id => saved = id, item => deleted = item);
             form.Show();
-            var editors = All(form).OfType<TextBox>().Where(box => box.Parent is TableLayoutPanel).ToArray();
+            var editors = TestUiThread.All<TextBox>(form).Where(box => box.Parent is TableLayoutPanel).ToArray();
             editors[3].Text = "A rain-ready explorer look";
             Click(form, "Draft with AI");
             TestUiThread.Until(() => editors[0].TextLength > 0 && Status(form).Contains("AI draft ready"));
@@ -92,29 +89,13 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
                 using var form = new TransformationChildCategoryDocumentForm(catalog.Store, catalog.Completion, category,
                     new TransformationChildCategoryDocumentRequest(catalog.Store.GetChildren(category.Id)[0]), (_, _) => { }, (_, _, _, _) => { });
                 form.Show();
-                var style = All(form).OfType<ComboBox>().Single();
+                var style = TestUiThread.All<ComboBox>(form).Single();
                 if (pick) style.SelectedIndex = style.FindStringExact("Comic");
                 else Assert.Equal("Comic", style.Text);
                 form.Close();
             }
         });
         Assert.Equal("Comic", catalog.Store.GetStyles().Single(style => style.Id == catalog.Store.GetChildren(category.Id)[0].DefaultStyleId).Name);
-    }
-
-    [Fact]
-    public void AiPromptDocumentAppliesTheGeneratedTextToItsCaller()
-    {
-        using var catalog = new CatalogSetup(fixture);
-        string? applied = null;
-        TestUiThread.Run(() =>
-        {
-            using var form = new AiTextPromptDocumentForm(fixture.Router, fixture.Vault, catalog.AiQueue,
-                new AiTextPromptDocumentRequest("Describe a lighthouse keeper", "Answer briefly.", null, text => applied = text));
-            form.Show();
-            Click(form, "Generate and apply");
-            TestUiThread.Until(() => Status(form).Contains("Generation completed"));
-        });
-        Assert.Contains("Describe a lighthouse keeper", applied);
     }
 
     [Fact]

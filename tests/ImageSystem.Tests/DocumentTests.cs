@@ -8,6 +8,8 @@ using ImageSystem.Document.Text;
 using ImageSystem.Services.JavaScript;
 using ImageSystem.Services.TaskProcessing;
 
+namespace ImageSystem.Tests;
+
 /// <summary>
 /// A UI thread for the document tests. Mono's WindowsFormsSynchronizationContext posts every continuation to one
 /// static control, made on whichever thread first created a control, and creating a control installs it; this
@@ -49,6 +51,10 @@ internal static class TestUiThread
     public static IEnumerable<T> All<T>(Control root) where T : Control
         => root.Controls.Cast<Control>().SelectMany(child => (child is T found ? [found] : Enumerable.Empty<T>()).Concat(All<T>(child)));
 
+    /// <summary>Calls the control's protected event method, as Windows Forms does on input.</summary>
+    public static void Raise(Control control, string method, EventArgs args)
+        => control.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, [args.GetType()], null)!.Invoke(control, [args]);
+
     public static void Run(Action action)
     {
         var done = new TaskCompletionSource<bool>();
@@ -76,20 +82,12 @@ public sealed class DocumentTests : IDisposable
 
     public void Dispose() => Directory.Delete(_folder, true);
 
-    private static void OnUiThread(Action action) => TestUiThread.Run(action);
-
-
-    private static T Find<T>(Control root) where T : Control => FindOrNull<T>(root) ?? throw new InvalidOperationException(typeof(T).Name + " not found.");
-
-    private static T? FindOrNull<T>(Control root) where T : Control
-        => root.Controls.OfType<T>().FirstOrDefault() ?? root.Controls.Cast<Control>().Select(FindOrNull<T>).FirstOrDefault(found => found is not null);
-
     [Fact]
     public void MarkdownRendersHeadingsEmphasisListsAndCode()
     {
         string rtf = MarkdownDocumentForm.RenderMarkdownToRtf(
             "# Title\n\nSome **bold**, *italic* and `code` with a [link](https://example.org) {braces}.\n\n- first\n- second\n1. one\n\n```\nvar x = 1;\n```");
-        OnUiThread(() =>
+        TestUiThread.Run(() =>
         {
             using var form = new Form();
             var box = new RichTextBox { Dock = DockStyle.Fill };
@@ -125,7 +123,7 @@ public sealed class DocumentTests : IDisposable
             "ImageTransformation", "AiProviderSelection", "AiProviderSelectionProvider", "FileTransfer"];
         var resources = typeof(ApplicationHelpDocumentForm).Assembly.GetManifestResourceNames();
         Assert.Equal([], manuals.Where(name => !resources.Contains($"ImageSystem.Manuals.{name}.md")));
-        OnUiThread(() =>
+        TestUiThread.Run(() =>
         {
             using var help = new ApplicationHelpDocumentForm();
             help.Show();
@@ -144,23 +142,23 @@ public sealed class DocumentTests : IDisposable
         File.WriteAllText(jsonPath, "{\"name\":\"demo\",\"items\":[1,2,3]}");
         var failures = new List<string>();
         using var queue = new BackgroundTaskQueue(30);
-        OnUiThread(() =>
+        TestUiThread.Run(() =>
         {
             using var text = new TextDocumentForm(textPath, queue, (_, action) => failures.Add(action), false);
             text.Show();
-            var textBox = Find<TextBox>(text);
+            var textBox = TestUiThread.All<TextBox>(text).First();
             TestUiThread.Until(() => textBox.Text.Length > 0);
             Assert.Equal("alpha" + Environment.NewLine + "beta", textBox.Text);
 
             var layout = new WindowLayoutService(Path.Combine(_folder, "layout.json"));
             using var json = new JsonDocumentForm(jsonPath, queue, (_, action) => failures.Add(action), layout);
             json.Show();
-            var tree = Find<TreeView>(json);
+            var tree = TestUiThread.All<TreeView>(json).First();
             TestUiThread.Until(() => tree.Nodes.Count > 0);
             tree.Nodes[0].Expand();
             Assert.Equal(["name: \"demo\"", "items: [3 items]"], tree.Nodes[0].Nodes.Cast<TreeNode>().Select(node => node.Text));
             tree.SelectedNode = tree.Nodes[0].Nodes[1];
-            Assert.Contains("3", Find<TextBox>(json).Text);
+            Assert.Contains("3", TestUiThread.All<TextBox>(json).First().Text);
         });
         Assert.Empty(failures);
     }
@@ -189,7 +187,7 @@ public sealed class DocumentTests : IDisposable
         var factory = new LocalDocumentFactory(services);
         services.Add<IDocumentFactory>(factory);
         var retried = 0;
-        OnUiThread(() =>
+        TestUiThread.Run(() =>
         {
             using var owner = new Form { IsMdiContainer = true };
             owner.Show();
@@ -212,16 +210,16 @@ public sealed class DocumentTests : IDisposable
     {
         var store = new JavaScriptDocumentStore(Path.Combine(_folder, "scripts.db"));
         using var queue = new BackgroundTaskQueue(30);
-        OnUiThread(() =>
+        TestUiThread.Run(() =>
         {
             using var document = new JavaScriptDocumentForm(store, queue);
             document.Show();
-            var boxes = Find<SplitContainer>(document).Panel2.Controls[0].Controls.OfType<TextBox>().ToArray();
+            var boxes = TestUiThread.All<SplitContainer>(document).First().Panel2.Controls[0].Controls.OfType<TextBox>().ToArray();
             var save = document.Controls.OfType<ToolStrip>().First(strip => strip is not StatusStrip).Items.Cast<ToolStripItem>().Single(item => item.Text == "Save");
             boxes.Single(box => !box.Multiline).Text = "greet";
             boxes.Single(box => box.Multiline).Text = "console.log('hi');";
             save.PerformClick();
-            var scripts = Find<ListBox>(document);
+            var scripts = TestUiThread.All<ListBox>(document).First();
             TestUiThread.Until(() => scripts.Items.Count == 1);
         });
         var saved = Assert.Single(store.GetDocumentsAsync().GetAwaiter().GetResult());
@@ -243,7 +241,7 @@ public sealed class DocumentTests : IDisposable
         services.Add<IDocumentFactory>(factory);
         services.Add(new WindowLayoutService(Path.Combine(_folder, "layout.json")));
         var buffer = new ImageSystem.Services.Logging.ApplicationLogBuffer();
-        OnUiThread(() =>
+        TestUiThread.Run(() =>
         {
             using var log = factory.Create<ApplicationLogDocumentForm>(buffer);
             Assert.Throws<InvalidOperationException>(() => factory.Create<ApplicationLogDocumentForm>("not a log buffer"));

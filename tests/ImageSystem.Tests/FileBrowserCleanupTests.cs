@@ -1,5 +1,7 @@
 using ImageSystem.Document.FileBrowser;
 
+namespace ImageSystem.Tests;
+
 public sealed class FileBrowserCleanupTests : IDisposable
 {
     private readonly string _folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cleanup-" + Guid.NewGuid().ToString("N"))).FullName;

@@ -1,9 +1,10 @@
-using System.Reflection;
 using ImageSystem.Document.Common;
 using ImageSystem.Document.FileBrowser;
 using ImageSystem.Document.Shared;
 using ImageSystem.Services.TaskProcessing;
 using Microsoft.Extensions.DependencyInjection;
+
+namespace ImageSystem.Tests;
 
 /// <summary>Runs apart from the parallel tests, which keep changing the temporary folder while the browser walks its tree.</summary>
 [Collection(nameof(OperationsDocumentTests))]
@@ -55,15 +56,7 @@ public sealed class FileBrowserTests : IDisposable
         return browser;
     }
 
-    private static T Find<T>(Control parent, Func<T, bool>? match = null) where T : Control
-        => parent.Controls.OfType<T>().FirstOrDefault(control => match?.Invoke(control) ?? true)
-            ?? parent.Controls.Cast<Control>().Select(child => Find(child, match)).FirstOrDefault(found => found is not null)!;
-
-    private static void Raise(Control control, string method, EventArgs args)
-        => control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, [args.GetType()], null)!.Invoke(control, [args]);
-
     private static string[] Names(ListView list) => list.Items.Cast<ListViewItem>().Select(item => item.Text).ToArray();
-
 
     [Fact]
     public void BrowserListsTheFolderGroupedFilteredAndSortedWithPreviewAndRemembersIt() => TestUiThread.Run(() =>
@@ -72,7 +65,7 @@ public sealed class FileBrowserTests : IDisposable
         Directory.CreateDirectory(Path.Combine(folder, "photos"));
         using (var image = new Bitmap(40, 30)) image.Save(Path.Combine(folder, "picture.png"));
         using var browser = OpenBrowser(folder);
-        var list = Find<ListView>(browser);
+        var list = TestUiThread.All<ListView>(browser).First();
         TestUiThread.Until(() => Names(list).Contains("picture.png"));
 
         Assert.Equal(folder, _remembered.Last());
@@ -82,21 +75,21 @@ public sealed class FileBrowserTests : IDisposable
         Assert.Equal(["large.txt", "small.txt"], groups["Documents"]);
         Assert.Equal(["archive.zip"], groups["Archives"]);
 
-        Raise(list, "OnColumnClick", new ColumnClickEventArgs(2));
-        Raise(list, "OnColumnClick", new ColumnClickEventArgs(2));
+        TestUiThread.Raise(list, "OnColumnClick", new ColumnClickEventArgs(2));
+        TestUiThread.Raise(list, "OnColumnClick", new ColumnClickEventArgs(2));
         Assert.Equal(["archive.zip", "large.txt", "picture.png", "small.txt", "photos"], Names(list));
 
-        Find<CheckBox>(browser, box => box.Text == "Show hidden").Checked = true;
+        TestUiThread.All<CheckBox>(browser).First(box => box.Text == "Show hidden").Checked = true;
         TestUiThread.Until(() => Names(list).Contains(".secret.txt"));
-        Find<ComboBox>(browser, box => box.Items.Contains("Images")).SelectedItem = "Images";
+        TestUiThread.All<ComboBox>(browser).First(box => box.Items.Contains("Images")).SelectedItem = "Images";
         TestUiThread.Until(() => Names(list).SequenceEqual(["picture.png", "photos"]));
 
         list.Items.Cast<ListViewItem>().Single(item => item.Text == "picture.png").Selected = true;
-        var preview = Find<PictureBox>(browser);
+        var preview = TestUiThread.All<PictureBox>(browser).First();
         TestUiThread.Until(() => preview.Image is not null);
         Assert.Equal(new Size(40, 30), preview.Image.Size);
 
-        var specialFolders = Find<ComboBox>(browser, box => box.Items.Cast<object>().Any(item => item.ToString() == "User profile"));
+        var specialFolders = TestUiThread.All<ComboBox>(browser).First(box => box.Items.Cast<object>().Any(item => item.ToString() == "User profile"));
         specialFolders.SelectedItem = specialFolders.Items.Cast<object>().First(item => item.ToString() == "User profile");
         TestUiThread.Until(() => _remembered.Last() == Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
         Assert.Empty(_failures);
@@ -108,14 +101,14 @@ public sealed class FileBrowserTests : IDisposable
         string folder = Folder("open", ("notes.md", 5));
         Directory.CreateDirectory(Path.Combine(folder, "inner"));
         using var browser = OpenBrowser(folder);
-        var list = Find<ListView>(browser);
+        var list = TestUiThread.All<ListView>(browser).First();
         TestUiThread.Until(() => Names(list).SequenceEqual(["inner", "notes.md"]));
 
         foreach (ListViewItem item in list.Items)
         {
             list.SelectedItems.Clear();
             item.Selected = true;
-            Raise(list, "OnItemActivate", EventArgs.Empty);
+            TestUiThread.Raise(list, "OnItemActivate", EventArgs.Empty);
         }
 
         Assert.Equal([Path.Combine(folder, "notes.md")], _openedFiles);
@@ -129,16 +122,16 @@ public sealed class FileBrowserTests : IDisposable
         string target = Folder("target", ("note.txt", 7));
         using var targetBrowser = OpenBrowser(target);
         using var sourceBrowser = OpenBrowser(source);
-        var targetList = Find<ListView>(targetBrowser);
-        var sourceList = Find<ListView>(sourceBrowser);
+        var targetList = TestUiThread.All<ListView>(targetBrowser).First();
+        var sourceList = TestUiThread.All<ListView>(sourceBrowser).First();
         TestUiThread.Until(() => Names(targetList).SequenceEqual(["note.txt"]) && Names(sourceList).SequenceEqual(["note.txt"]));
 
         void DropAndChoose(string button)
         {
             var data = new DataObject(DataFormats.FileDrop, new[] { Path.Combine(source, "note.txt") });
-            Raise(targetList, "OnDragDrop", new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.Copy));
+            TestUiThread.Raise(targetList, "OnDragDrop", new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.Copy));
             var prompt = Application.OpenForms.OfType<FileTransferPromptDocument>().Single(form => form.Visible);
-            Find<Button>(prompt, item => item.Text == button).PerformClick();
+            TestUiThread.All<Button>(prompt).First(item => item.Text == button).PerformClick();
             TestUiThread.Until(() => prompt.IsDisposed);
         }
 

@@ -1,6 +1,8 @@
 using ImageSystem.Services.JavaScript;
 using Microsoft.EntityFrameworkCore;
 
+namespace ImageSystem.Tests;
+
 public sealed class JavaScriptDocumentStoreTests : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "scripts-" + Guid.NewGuid().ToString("N"));

@@ -4,6 +4,8 @@ using Serilog;
 using Serilog.Core;
 using Serilog.Events;
 
+namespace ImageSystem.Tests;
+
 /// <summary>Runs apart from the parallel tests: the logger it configures is the process-wide one.</summary>
 [Collection(nameof(OperationsDocumentTests))]
 public class LoggingTests

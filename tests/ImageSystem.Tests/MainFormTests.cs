@@ -6,6 +6,8 @@ using ImageSystem.Document.Image;
 using ImageSystem.Document.Json;
 using ImageSystem.Document.Shared;
 
+namespace ImageSystem.Tests;
+
 /// <summary>The program started as Program.Main starts it (AppRuntime.Run) in a fresh profile, driven through its menus.</summary>
 [Collection(nameof(OperationsDocumentTests))]
 public sealed class MainFormTests : IDisposable

@@ -9,6 +9,8 @@ using Serilog;
 using Serilog.Core;
 using Serilog.Events;
 
+namespace ImageSystem.Tests;
+
 /// <summary>Runs on its own after the parallel tests: it changes the profile folder and Mono's DPAPI key must not be
 /// created by two threads at once.</summary>
 [CollectionDefinition(nameof(OperationsDocumentTests), DisableParallelization = true)]
@@ -81,7 +83,7 @@ public sealed class OperationsDocumentTests : IDisposable
     {
         using var queue = new BackgroundTaskQueue(30);
         var running = queue.EnqueueAsync("Wait", "Wait until cancelled.", context => Task.Delay(Timeout.Infinite, context.CancellationToken), "Tests");
-        TaskQueueTests.WaitUntil(() => queue.GetTasks().Single().Status == BackgroundTaskStatus.Running);
+        TestUiThread.Until(() => queue.GetTasks().Single().Status == BackgroundTaskStatus.Running);
 
         TestUiThread.Run(() =>
         {

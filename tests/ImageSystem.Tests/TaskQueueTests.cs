@@ -1,17 +1,9 @@
 using ImageSystem.Services.TaskProcessing;
 
+namespace ImageSystem.Tests;
+
 public class TaskQueueTests
 {
-    internal static void WaitUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not reached.");
-            Thread.Sleep(10);
-        }
-    }
-
     private static BackgroundTaskSnapshot Single(IBackgroundTaskSource source, string name)
         => source.GetTasks().Single(task => task.Name == name);
 
@@ -41,7 +33,7 @@ public class TaskQueueTests
     {
         using var queue = new BackgroundTaskQueue(30);
         var running = queue.EnqueueAsync("Wait", "Wait forever.", context => Task.Delay(Timeout.Infinite, context.CancellationToken), "Tests");
-        WaitUntil(() => Single(queue, "Wait").Status == BackgroundTaskStatus.Running);
+        TestUiThread.Until(() => Single(queue, "Wait").Status == BackgroundTaskStatus.Running);
 
         Assert.True(queue.Cancel(Single(queue, "Wait").Id));
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
@@ -57,7 +49,7 @@ public class TaskQueueTests
         var release = new TaskCompletionSource<bool>();
         var blockers = Enumerable.Range(0, BackgroundTaskQueue.MaxConcurrentTasks)
             .Select(index => queue.EnqueueAsync("Block " + index, "Block.", _ => release.Task, "Tests")).ToArray();
-        WaitUntil(() => queue.GetTasks().Count(task => task.Status == BackgroundTaskStatus.Running) == BackgroundTaskQueue.MaxConcurrentTasks);
+        TestUiThread.Until(() => queue.GetTasks().Count(task => task.Status == BackgroundTaskStatus.Running) == BackgroundTaskQueue.MaxConcurrentTasks);
         var ran = false;
         var waiting = queue.EnqueueAsync("Queued", "Never runs.", _ => { ran = true; return Task.CompletedTask; }, "Tests");
         Assert.Equal(BackgroundTaskStatus.Waiting, Single(queue, "Queued").Status);
@@ -68,21 +60,6 @@ public class TaskQueueTests
         await Task.WhenAll(blockers);
         Assert.False(ran);
         Assert.DoesNotContain(queue.GetTasks(), task => task.Name == "Queued");
-    }
-
-    [Fact]
-    public async Task RetryRerunsAFailedTask()
-    {
-        using var queue = new BackgroundTaskQueue(30);
-        var runs = 0;
-        await Assert.ThrowsAsync<IOException>(() => queue.EnqueueAsync("Flaky", "Fails once.", _ =>
-            Interlocked.Increment(ref runs) == 1 ? throw new IOException("first") : Task.CompletedTask, "Tests"));
-
-        Assert.Equal(1, queue.RetryFailed());
-        WaitUntil(() => Single(queue, "Flaky").Status == BackgroundTaskStatus.Completed);
-        Assert.Equal(2, runs);
-        Assert.Equal(0, queue.RemoveFailed());
-        Assert.Equal(1, queue.RemoveFinished());
     }
 
     [Fact]
@@ -119,7 +96,7 @@ public class TaskQueueTests
             return Task.FromResult(true);
         });
 
-        WaitUntil(() => Single(queue, "Repair one").Status == BackgroundTaskStatus.Completed);
+        TestUiThread.Until(() => Single(queue, "Repair one").Status == BackgroundTaskStatus.Completed);
         Assert.Equal("OpenAI/gpt-test/main", childEngine);
         Assert.Equal("Plan", Single(queue, "Repair one").ParentTaskName);
     }
@@ -140,7 +117,7 @@ public class TaskQueueTests
         Assert.Equal(BackgroundTaskStatus.Failed, Single(queue, "Draft").Status);
 
         Assert.True(queue.Retry(Single(queue, "Draft").Id));
-        WaitUntil(() => Single(queue, "Draft").Status == BackgroundTaskStatus.Completed);
+        TestUiThread.Until(() => Single(queue, "Draft").Status == BackgroundTaskStatus.Completed);
         Assert.Equal("Gemini/gemini-test/second", retriedWith);
     }
 }

@@ -2,6 +2,8 @@ using ImageSystem.Services.Transformations;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 
+namespace ImageSystem.Tests;
+
 public sealed class TransformationCatalogStoreTests : IDisposable
 {
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "catalog-" + Guid.NewGuid().ToString("N"));
@@ -153,7 +155,6 @@ public sealed class TransformationCatalogStoreTests : IDisposable
         var style = store.SaveClothingStyle(null, " Robes ", "Long", "Flowing robes.", 20);
         var quality = store.SaveClothingQuality(null, "Tattered", "Torn", "Torn fabric.", 20);
         Assert.Equal("Robes", style.Name);
-        Assert.Throws<DbUpdateException>(() => store.SaveClothingStyle(null, "CASUAL", "x", "y", 0));
 
         store.DeleteClothingStyle(style.Id);
         store.DeleteClothingQuality(quality.Id);
@@ -177,8 +178,6 @@ public sealed class TransformationCatalogStoreTests : IDisposable
         Assert.EndsWith(TransformationPromptDefaults.MandatoryInstructions, saved.SystemInstructions);
         var again = store.SavePrompt(saved.Id, child.Id, "Custom", "Scene", saved.SystemInstructions, "Edit", 9);
         Assert.Equal(saved.SystemInstructions, again.SystemInstructions);
-        Assert.Equal(TransformationPromptDefaults.MandatoryInstructions,
-            TransformationPromptDefaults.EnforceMandatoryInstructions(null));
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using ImageSystem.Document.Common;
 
+namespace ImageSystem.Tests;
+
 public class WindowLayoutTests
 {
     [Fact]

@@ -56,15 +56,6 @@ public sealed class JavaScriptDocumentForm : Form
             if (_scripts.SelectedItem is JavaScriptDocumentRecord record && record.Id != _id)
                 ShowScript(record);
         };
-        KeyPreview = true;
-        KeyDown += async (_, e) =>
-        {
-            if (e.Control && e.KeyCode == Keys.S)
-            {
-                e.SuppressKeyPress = true;
-                await SaveAsync();
-            }
-        };
         Shown += async (_, _) => await LoadScriptsAsync(null);
     }
 

@@ -5,10 +5,6 @@ namespace ImageSystem.Services.Admin.Infrastructure.Settings;
 /// <summary>The AI provider settings the admin analysis adapter works with: the shared settings plus the analysis provider.</summary>
 public sealed class GalvazaAiProviderSettings : IAiProviderSettings
 {
-    public GalvazaAiProviderSettings()
-    {
-    }
-
     /// <summary>Copies shared settings; the analysis provider is the default text-generation provider.</summary>
     public GalvazaAiProviderSettings(IAiProviderSettings settings)
     {
