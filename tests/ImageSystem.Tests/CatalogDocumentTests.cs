@@ -99,6 +99,27 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
     }
 
     [Fact]
+    public void ImageStylesDocumentDeletesAStyleAndClosesWithoutBringingItBack()
+    {
+        using var catalog = new CatalogSetup(fixture);
+        var styles = catalog.Store.GetStyles().Count;
+        TestUiThread.Run(() =>
+        {
+            using var form = new ImageStylesDocumentForm(catalog.Store, catalog.Completion);
+            form.Show();
+            var grid = TestUiThread.All<DataGridView>(form).Single();
+            grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(row => ((ImageTransformationStyle)row.Tag).Name == "Comic").Cells[0];
+            form.Controls.OfType<TabControl>().Single().SelectedIndex = 1;
+            Click(form, "Delete");
+            Click(form, "Save");
+            form.Close();
+            Assert.True(form.IsDisposed);
+        });
+        Assert.Equal(styles - 1, catalog.Store.GetStyles().Count);
+        Assert.DoesNotContain(catalog.Store.GetStyles(), style => style.Name == "Comic");
+    }
+
+    [Fact]
     public void ImageDocumentShowsTheDecodedImageFittedInItsImageTab()
     {
         using var catalog = new CatalogSetup(fixture);

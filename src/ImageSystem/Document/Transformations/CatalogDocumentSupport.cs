@@ -45,8 +45,9 @@ internal static class CatalogDocumentSupport
         DataGridViewRow? selected = null;
         foreach (var item in items)
         {
-            var row = grid.Rows[grid.Rows.Add(properties.Select(property => property?.GetValue(item)).ToArray())];
-            row.Tag = item;
+            var row = new DataGridViewRow { Tag = item };
+            row.CreateCells(grid, properties.Select(property => property?.GetValue(item)).ToArray());
+            grid.Rows.Add(row);
             if (selected is null && isSelected(item))
             {
                 selected = row;
