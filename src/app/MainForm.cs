@@ -106,7 +106,12 @@ internal sealed class MainForm : Form
 
             e.Cancel = true;
             if (_closingDocuments)
+            {
+                // A document that refused to close is asked again; the pending exit completes once all are gone.
+                foreach (Form child in MdiChildren)
+                    child.Close();
                 return;
+            }
 
             _closingDocuments = true;
             Serilog.Log.Information("ImageSystem application shutdown requested; waiting for documents to save and close");

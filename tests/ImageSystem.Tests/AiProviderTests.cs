@@ -48,6 +48,11 @@ public sealed class AiStandInFixture : IDisposable
 
         Assert.Contains("Describe a red fox", text);
         Assert.Equal("Bearer key-two", fixture.Server.Requests.Last(request => request.Path == "/v1/responses").Authorization);
+
+        // A request without system instructions carries only the provider context.
+        var plain = await ImageSystem.AIProvider.Providers.AiProviderFactory.Get(AiProviderKey.Groq)
+            .GenerateResponseAsync(fixture.Vault.Load(), "gpt-4o-mini", null!, "Name a harbour bird");
+        Assert.Contains("Name a harbour bird", plain);
     }
 
     [Fact]
@@ -71,6 +76,9 @@ public sealed class AiStandInFixture : IDisposable
         using var first = Decode(generated);
         using var second = Decode(edited);
         Assert.True(first.Width > first.Height);
+        Assert.Equal("hd", System.Text.Json.Nodes.JsonNode.Parse(fixture.Server.Requests.Last(request => request.Path == "/v1/images/generations").Body)!["quality"]!.GetValue<string>());
+        using var gemini = Decode(await Router.GenerateImageBytesAsync("A lighthouse at dusk", AiImageProvider.GoogleImage, aspectRatio: "3:2"));
+        Assert.True(gemini.Width > gemini.Height);
         Assert.Contains(fixture.Server.Requests, request => request.Path == "/v1/images/edits");
     }
 
@@ -163,6 +171,7 @@ public sealed class AiStandInFixture : IDisposable
         File.WriteAllText(settings, """
             {"PreferFreeEngines":true,
              "ChatGPT":{"IsEnabled":true,"Models":["gpt-4o-mini"],"Keys":[{"Name":"old","Key":"key-old"}],"SelectedKeyName":"old","PreferredModel":"gpt-4o-mini"},
+             "Imagen":{"Models":["imagen-3.0-generate-002"],"PreferredModel":"imagen-3.0-generate-002"},
              "AdditionalEngines":{"Mistral":{"EndpointUrl":"http://127.0.0.1:9/v1","Models":[{"Id":"mistral-small"}]}}}
             """);
         var vault = new AiProviderVaultService(Path.Combine(fixture.Profile, "legacy"));
@@ -172,6 +181,8 @@ public sealed class AiStandInFixture : IDisposable
         Assert.Contains(document.Keys, key => key.ProviderId == "OpenAI" && key.Name == "old" && key.Value == "key-old");
         Assert.Equal("old", document.SelectedKeys["OpenAI"]);
         Assert.Equal("gpt-4o-mini", document.DefaultTextModels["OpenAI"]);
+        Assert.Equal("imagen-3.0-generate-002", document.DefaultImageModels["Gemini"]);
+        Assert.False(document.DefaultTextModels.ContainsKey("Gemini"));
         Assert.Equal("http://127.0.0.1:9/v1", document.Providers.Single(provider => provider.Id == "Mistral").Endpoint);
         Assert.Contains(document.Models, model => model.ProviderId == "Mistral" && model.Id == "mistral-small");
         Assert.False(LegacyAiSettingsImporter.ImportIfNeeded(vault, settings));

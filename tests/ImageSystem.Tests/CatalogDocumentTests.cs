@@ -44,6 +44,47 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
     }
 
     [Fact]
+    public void ClothingItemDocumentsCloseUntouchedOrAfterARefusedSaveAndSaveTheFixedEntry()
+    {
+        using var catalog = new CatalogSetup(fixture);
+        var counts = (catalog.Store.GetClothingStyles().Count, catalog.Store.GetClothingQualities().Count);
+        TestUiThread.Run(() =>
+        {
+            foreach (var style in new[] { true, false })
+            {
+                Form Open()
+                {
+                    Form form = style
+                        ? new ClothingStyleItemDocumentForm(catalog.Store, catalog.Queue, catalog.Completion, new ClothingStyleDocumentRequest(null), _ => { }, _ => { })
+                        : new ClothingQualityItemDocumentForm(catalog.Store, catalog.Queue, catalog.Completion, new ClothingQualityDocumentRequest(null), _ => { }, _ => { });
+                    form.Show();
+                    return form;
+                }
+                TextBox Editor(Form form, int index) => TestUiThread.All<TextBox>(form).Where(box => box.Parent is TableLayoutPanel).ElementAt(index);
+
+                var untouched = Open();
+                untouched.Close();
+                Assert.True(untouched.IsDisposed);
+
+                // Without a definition the store refuses the save: the first close says so, the second discards;
+                // a definition typed after the refusal is saved by the next close.
+                foreach (var definition in new[] { null, "Fraying hems." })
+                {
+                    var form = Open();
+                    Editor(form, 0).Text = "Unfinished";
+                    form.Close();
+                    TestUiThread.Until(() => Status(form).Contains("Close again to discard"));
+                    Assert.False(form.IsDisposed);
+                    if (definition is not null) Editor(form, 2).Text = definition;
+                    form.Close();
+                    TestUiThread.Until(() => form.IsDisposed);
+                }
+            }
+        });
+        Assert.Equal((counts.Item1 + 1, counts.Item2 + 1), (catalog.Store.GetClothingStyles().Count, catalog.Store.GetClothingQualities().Count));
+    }
+
+    [Fact]
     public void SuggestedCategoriesAreAddedThroughTheAiPromptDocumentAndRejectedWhenTheirNamesExist()
     {
         using var catalog = new CatalogSetup(fixture);
@@ -134,7 +175,42 @@ public sealed class CatalogDocumentTests(AiStandInFixture fixture)
             TestUiThread.Until(() => Status(form).Contains("60 × 40 px"));
             Control canvas = form.Controls.OfType<TabControl>().Single().TabPages[0].Controls[0];
             Assert.True(canvas.Width > 60 && canvas.Height > 40);
+
+            // The Transformations tab keeps a selected child category across Refresh.
+            var tree = TestUiThread.All<TreeView>(form).Single();
+            tree.SelectedNode = tree.Nodes[1].Nodes[2];
+            Click(form, "Refresh");
+            Assert.Equal(((TransformationChildCategory)tree.Nodes[1].Nodes[2].Tag).Id, Assert.IsType<TransformationChildCategory>(tree.SelectedNode.Tag).Id);
         });
+    }
+
+    [Fact]
+    public void ImageTransformationDocumentKeepsTheEditedPromptAndOffersApplyAgainAfterAFailure()
+    {
+        using var catalog = new CatalogSetup(fixture);
+        var prompt = catalog.Store.GetAllPrompts()[0];
+        var styles = catalog.Store.GetStyles();
+        var options = new ImageTransformationOptions(styles[styles.Count - 1], catalog.Store.GetClothingStyles()[0], catalog.Store.GetClothingQualities()[0], false, false);
+        Exception? failure = null;
+        TestUiThread.Run(() =>
+        {
+            using var form = new ImageTransformationDocumentForm(
+                new ImageTransformationDocumentRequest("harbour.png", ".png", _ => throw new InvalidDataException("The source image is unreadable."),
+                    prompt with { EditablePrompt = "Retry this prompt" }, options),
+                () => catalog.Folder, catalog.Store, new ImageTransformationRunner(catalog.Store, fixture.Router, fixture.Vault, catalog.Queue),
+                (exception, _, _) => failure = exception, _ => { }, (_, _, _, _) => { }, _ => { });
+            form.Show();
+            var editablePrompt = TestUiThread.All<TextBox>(form).Single(box => !box.ReadOnly);
+            Assert.Equal("Retry this prompt", editablePrompt.Text);
+            editablePrompt.Text = "My own prompt";
+            TestUiThread.All<ComboBox>(form).Single(combo => combo.SelectedItem is ImageTransformationStyle).SelectedIndex = 0;
+            Assert.Equal("My own prompt", editablePrompt.Text);
+
+            Click(form, "Analyze and generate");
+            TestUiThread.Until(() => failure is not null);
+            Assert.True(TestUiThread.All<Button>(form).Single(button => button.Text == "Analyze and generate").Enabled);
+        });
+        Assert.IsType<InvalidDataException>(failure);
     }
 
     [Fact]

@@ -131,12 +131,15 @@ public sealed class FileBrowserTests : IDisposable
             var data = new DataObject(DataFormats.FileDrop, new[] { Path.Combine(source, "note.txt") });
             TestUiThread.Raise(targetList, "OnDragDrop", new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.Copy));
             var prompt = Application.OpenForms.OfType<FileTransferPromptDocument>().Single(form => form.Visible);
-            TestUiThread.All<Button>(prompt).First(item => item.Text == button).PerformClick();
+            var choice = TestUiThread.All<Button>(prompt).First(item => item.Text == button);
+            choice.PerformClick();
+            choice.PerformClick();
             TestUiThread.Until(() => prompt.IsDisposed);
         }
 
         DropAndChoose("Copy");
         TestUiThread.Until(() => Names(targetList).Contains("note (2).txt"));
+        Assert.Equal(2, Directory.GetFiles(target).Length);
         Assert.Equal(7, new FileInfo(Path.Combine(target, "note.txt")).Length);
         Assert.Equal(3, new FileInfo(Path.Combine(target, "note (2).txt")).Length);
         Assert.True(File.Exists(Path.Combine(source, "note.txt")));
@@ -146,4 +149,45 @@ public sealed class FileBrowserTests : IDisposable
         Assert.False(File.Exists(Path.Combine(source, "note.txt")));
         Assert.Empty(_failures);
     });
+
+    [Fact]
+    public void ClosingTheBrowserWhileItsServersLoadEndsTheStartupQuietly() => TestUiThread.Run(() =>
+    {
+        var servers = new TaskCompletionSource<IReadOnlyList<string>>();
+        var browser = _factory.Create<FolderBrowserDocument>((FolderBrowserDocumentOptions?)new FolderBrowserDocumentOptions
+        {
+            OpenFile = _openedFiles.Add,
+            OpenFolder = _openedFolders.Add,
+            ExceptionReporter = (exception, _) => _failures.Add(exception),
+            InitialFolder = Folder("servers"),
+            ServerProvider = _ => servers.Task
+        });
+        // The startup handler is async void: what it throws reaches the synchronization context.
+        var thrown = new List<Exception>();
+        var previous = SynchronizationContext.Current!;
+        SynchronizationContext.SetSynchronizationContext(new RecordingContext(previous, thrown));
+        try
+        {
+            browser.Show();
+            TestUiThread.Until(() => TestUiThread.All<TreeView>(browser).Single().Nodes.Count > 0);
+            browser.Close();
+            servers.SetResult(["files"]);
+            for (var pump = 0; pump < 20; pump++) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+        Assert.Empty(thrown);
+        Assert.Empty(_failures);
+    });
+
+    private sealed class RecordingContext(SynchronizationContext inner, List<Exception> thrown) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback callback, object? state) => inner.Post(value =>
+        {
+            try { callback(value); }
+            catch (Exception exception) { thrown.Add(exception); }
+        }, state);
+    }
 }

@@ -97,6 +97,30 @@ public sealed class MainFormTests : IDisposable
     }
 
     [Fact]
+    public void ExitAsksADocumentThatRefusedToCloseAgain()
+    {
+        ImageSystem.Document.Transformations.ClothingQualityItemDocumentForm? quality = null;
+        Run(main =>
+        {
+            Menu(main, "File", "Clothing qualities...").PerformClick();
+            TestUiThread.Until(() => main.MdiChildren.OfType<ImageSystem.Document.Transformations.ClothingQualitiesDocumentForm>().Any());
+            TestUiThread.All<Button>(main.MdiChildren.OfType<ImageSystem.Document.Transformations.ClothingQualitiesDocumentForm>().Single()).First(button => button.Text == "Add").PerformClick();
+            TestUiThread.Until(() => (quality = main.MdiChildren.OfType<ImageSystem.Document.Transformations.ClothingQualityItemDocumentForm>().SingleOrDefault()) is not null);
+            TestUiThread.All<TextBox>(quality!).First().Text = "Unfinished";
+
+            // Without a definition the save is refused and the exit waits; File > Exit again closes the document.
+            Menu(main, "File", "Exit").PerformClick();
+            var status = TestUiThread.All<StatusStrip>(quality!).Single().Items[0];
+            TestUiThread.Until(() => status.Text.Contains("Close again to discard"));
+            Assert.False(main.IsDisposed);
+            Menu(main, "File", "Exit").PerformClick();
+            try { TestUiThread.Until(() => quality!.IsDisposed); }
+            finally { quality!.Close(); }
+        });
+        Assert.True(quality!.IsDisposed);
+    }
+
+    [Fact]
     public void SettingsKeepTheirRulesOnSaveAndLoad()
     {
         var store = new AppDataStore();

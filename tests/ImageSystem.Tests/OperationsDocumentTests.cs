@@ -70,6 +70,10 @@ public sealed class OperationsDocumentTests : IDisposable
             Click(tasks, "Open task details");
             using var details = Application.OpenForms.OfType<BackgroundTaskDetailsDocumentForm>().Single();
             Assert.Equal(("Flaky", queue.GetTasks().Single().Id), (details.Text, details.TaskId));
+            var activity = TestUiThread.All<DataGridView>(details).Single();
+            activity.Sort(activity.Columns[1], System.ComponentModel.ListSortDirection.Descending);
+            Click(details, "Refresh");
+            Assert.Equal((1, SortOrder.Descending), (activity.SortedColumn!.Index, activity.SortOrder));
 
             Click(tasks, "Retry failed tasks");
             TestUiThread.Until(() => queue.GetTasks().Single().Status == BackgroundTaskStatus.Completed);
@@ -183,8 +187,16 @@ public sealed class OperationsDocumentTests : IDisposable
             TestUiThread.All<ComboBox>(pages["OpenAI"]).Single(combo => combo.Items.Contains("second")).SelectedItem = "second";
             document.Close();
             TestUiThread.Until(() => document.IsDisposed);
+            Assert.Equal("second", vault.LoadDocument().SelectedKeys["OpenAI"]);
+
+            // Remove saved key deletes the selected key only.
+            document = _factory.Create<AiEnginesDocumentForm>(queue, vault, vault.LoadDocument());
+            document.Show();
+            TestUiThread.All<CheckBox>(TestUiThread.All<TabPage>(document).Single(page => page.Text == "OpenAI")).Single(box => box.Text == "Remove key when saving").Checked = true;
+            document.Close();
+            TestUiThread.Until(() => document.IsDisposed);
         });
 
-        Assert.Equal("second", vault.LoadDocument().SelectedKeys["OpenAI"]);
+        Assert.Equal(["first"], vault.LoadDocument().Keys.Where(key => key.ProviderId == "OpenAI").Select(key => key.Name));
     }
 }

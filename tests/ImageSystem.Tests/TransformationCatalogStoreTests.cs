@@ -83,6 +83,9 @@ public sealed class TransformationCatalogStoreTests : IDisposable
         store.SavePrompt(null, child.Id, "Boarding", "Scene", "Keep the person.", "Edit", 0);
 
         Assert.Equal(store.GetStyles().Single(style => style.IsDefault).Id, child.DefaultStyleId);
+        var comic = store.GetStyles().Single(style => style.Name == "Comic");
+        store.SaveChild(child.Id, category.Id, "Harbor", "Docks", 0, comic.Id);
+        Assert.Equal(comic.Id, store.SaveChild(child.Id, category.Id, "Harbor", "Quays", 0).DefaultStyleId);
         Assert.Throws<DbUpdateException>(() => store.SaveCategory(null, "PIRATES", "Again", 11));
         Assert.Throws<DbUpdateException>(() => store.SaveChild(null, category.Id, "harbor", "Again", 1));
         Assert.Throws<DbUpdateException>(() => store.SavePrompt(null, child.Id, "BOARDING", "Again", "x", "y", 1));

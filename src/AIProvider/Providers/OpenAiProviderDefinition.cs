@@ -177,7 +177,7 @@ public sealed class OpenAiProviderDefinition()
         var response = await imageClient.GenerateImageAsync(prompt, new OpenAI.Images.ImageGenerationOptions
         {
             Size = size,
-            Quality = "high"
+            Quality = modelId.Equals("dall-e-3", StringComparison.OrdinalIgnoreCase) ? "hd" : "high"
         }, cancellationToken).ConfigureAwait(false);
         var generatedImageBytes = response.Value.ImageBytes.ToArray();
         AiTaskContext.Current?.ReportProgress($"Image generation completed; received {generatedImageBytes.Length:N0} bytes.");
@@ -224,7 +224,7 @@ public sealed class OpenAiProviderDefinition()
         return Convert.FromBase64String(base64);
     }
 
-    private static string GetEditSize(string modelId, string aspectRatio)
+    internal static string GetEditSize(string modelId, string aspectRatio)
     {
         var parts = aspectRatio.Split(':');
         if (parts.Length != 2

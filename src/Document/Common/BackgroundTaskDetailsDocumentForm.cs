@@ -157,9 +157,9 @@ public sealed class BackgroundTaskDetailsDocumentForm : Form
             int row = _activity.Rows.Add(activity.Timestamp.ToLocalTime().ToString("g"), activity.Action, activity.Details);
             _activity.Rows[row].Tag = activity;
         }
-        if (sortColumn is not null && _activity.Columns.Contains(sortColumn.Name))
+        if (sortColumn is not null && _activity.Columns.Contains(sortColumn))
         {
-            _activity.Sort(_activity.Columns[sortColumn.Name]!, sortDirection);
+            _activity.Sort(sortColumn, sortDirection);
         }
         if (selectedActivity is not null)
         {

@@ -169,6 +169,7 @@ public sealed class FolderBrowserDocument : Form
             SetInitialSplitter(split); SetSplitter(filePreviewSplit, 0.72d);
             PopulateDrives(); if (_tree.Nodes.Count > 0) _tree.SelectedNode = _tree.Nodes[0];
             await LoadConfiguredServersAsync();
+            if (IsDisposed) return;
             if (!string.IsNullOrWhiteSpace(_initialFolder) && Directory.Exists(_initialFolder))
             {
                 try
@@ -187,7 +188,7 @@ public sealed class FolderBrowserDocument : Form
                     _report(exception, "Restore last Folder Browser location");
                 }
             }
-            await RefreshFavoritesAsync();
+            if (!IsDisposed) await RefreshFavoritesAsync();
         };
         split.SizeChanged += (_, _) => SetSplitter(split, 0.30d);
         layout.TrackSplitterDistance(this, split, "FolderBrowserDocument.Folders", 300);
@@ -318,6 +319,7 @@ public sealed class FolderBrowserDocument : Form
         try
         {
             var configured = _serverProvider is null ? [] : await _serverProvider(_lifetime.Token);
+            if (IsDisposed) return;
             string[] discovered;
             try
             {
@@ -573,9 +575,11 @@ public sealed class FolderBrowserDocument : Form
                 "File browser",
                 cancellationToken: _lifetime.Token);
             if (IsDisposed || node.TreeView != _tree || !node.Nodes.Cast<TreeNode>().Any(child => child.Text == "Loading...")) return;
-            node.Nodes.Clear();
+            foreach (var placeholder in node.Nodes.Cast<TreeNode>().Where(static child => child.Text == "Loading...").ToArray()) placeholder.Remove();
+            var added = node.Nodes.Cast<TreeNode>().ToArray();
             foreach (var directory in children)
             {
+                if (added.Any(existing => existing.Tag is string tag && string.Equals(NormalizeFolderPath(tag), NormalizeFolderPath(directory), StringComparison.OrdinalIgnoreCase))) continue;
                 var text = BrowserFileSystem.GetPathLeaf(directory);
                 var image = BrowserFileSystem.IsServerRoot(path) ? "network" : "folder";
                 var child = new TreeNode(text, _icons.Images.IndexOfKey(image), _icons.Images.IndexOfKey(image)) { Tag = directory };

@@ -52,6 +52,7 @@ public sealed class ClothingStyleItemDocumentForm : Form
         _delete.Enabled = request.Style is not null;
         Text = request.Style is null ? "New clothing style" : "Clothing style — " + request.Style.Name;
         FormClosing += Form_Closing;
+        foreach (var editor in new[] { _name, _description, _definition }) editor.TextChanged += (_, _) => _allowClose = false;
     }
 
     private async Task DraftWithAiAsync()
@@ -132,7 +133,8 @@ public sealed class ClothingStyleItemDocumentForm : Form
         }
         catch (Exception ex)
         {
-            _status.Text = "Clothing style was not saved: " + ex.Message;
+            _allowClose = closeAfterSave;
+            _status.Text = "Clothing style was not saved: " + ex.Message + (closeAfterSave ? " Close again to discard the changes." : string.Empty);
             Serilog.Log.Error(ex, "Unable to save clothing style");
         }
         finally
@@ -227,7 +229,8 @@ public sealed class ClothingStyleItemDocumentForm : Form
 
     private async void Form_Closing(object? sender, FormClosingEventArgs e)
     {
-        if (_allowClose)
+        if (_allowClose || (_id is null && string.IsNullOrWhiteSpace(_name.Text)
+            && string.IsNullOrWhiteSpace(_description.Text) && string.IsNullOrWhiteSpace(_definition.Text)))
         {
             return;
         }

@@ -24,7 +24,7 @@ internal static class AiProviderRequestInstructions
 
         var context =
             $"Provider/model context: {provider}/{modelId}. {documentedBehavior} Follow the provider's applicable safety requirements and do not claim unsupported capabilities.";
-        var freshness = CurrentAiContext.AddFreshnessInstructions(systemInstructions);
+        var freshness = CurrentAiContext.AddFreshnessInstructions(systemInstructions ?? string.Empty);
         return string.IsNullOrWhiteSpace(freshness)
             ? context
             : context + Environment.NewLine + Environment.NewLine + freshness;

@@ -138,11 +138,11 @@ public class OpenAiCompatibleProviderDefinition(
         {
             var image = new ByteArrayContent(referenceImageBytes!);
             image.Headers.ContentType = new MediaTypeHeaderValue("image/png");
-            request.Content = new MultipartFormDataContent { { new StringContent(modelId), "model" }, { new StringContent(prompt), "prompt" }, { image, "image", "origin.png" } };
+            request.Content = new MultipartFormDataContent { { new StringContent(modelId), "model" }, { new StringContent(prompt), "prompt" }, { image, "image", "origin.png" }, { new StringContent(OpenAiProviderDefinition.GetEditSize(modelId, aspectRatio)), "size" } };
         }
         else
         {
-            var body = new JsonObject { ["model"] = modelId, ["prompt"] = prompt, ["n"] = 1, ["response_format"] = "b64_json" };
+            var body = new JsonObject { ["model"] = modelId, ["prompt"] = prompt, ["n"] = 1, ["response_format"] = "b64_json", ["size"] = OpenAiProviderDefinition.GetEditSize(modelId, aspectRatio) };
             request.Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json");
         }
         AiTaskContext.Current?.ReportProgress($"Waiting for {Key}/{modelId} to {(edit ? "edit" : "generate")} the image.");

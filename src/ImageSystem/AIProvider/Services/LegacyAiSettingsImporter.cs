@@ -218,7 +218,7 @@ public static class LegacyAiSettingsImporter
             id.Contains("dall-e", StringComparison.Ordinal) ||
             id.Contains("imagen", StringComparison.Ordinal))
         {
-            capabilities |= AiModelCapability.ImageGeneration;
+            return AiModelCapability.ImageGeneration;
         }
         return capabilities;
     }

@@ -35,6 +35,7 @@ internal sealed class FileTransferPromptDocument : Form
     private readonly string _destination;
     private readonly Action<Exception, string> _report;
     private readonly CancellationTokenSource _lifetime = new();
+    private readonly Button _move, _copy;
     private readonly Label _status = new()
     {
         Dock = DockStyle.Top,
@@ -91,8 +92,8 @@ internal sealed class FileTransferPromptDocument : Form
             FlowDirection = FlowDirection.RightToLeft
         };
         buttons.Controls.Add(CreateButton("Cancel", (_, _) => Close()));
-        buttons.Controls.Add(CreateButton("Move", async (_, _) => await TransferAsync(move: true)));
-        buttons.Controls.Add(CreateButton("Copy", async (_, _) => await TransferAsync(move: false)));
+        buttons.Controls.Add(_move = CreateButton("Move", async (_, _) => await TransferAsync(move: true)));
+        buttons.Controls.Add(_copy = CreateButton("Copy", async (_, _) => await TransferAsync(move: false)));
         layout.Controls.Add(buttons, 0, 1);
         layout.Controls.Add(_status, 0, 2);
 
@@ -118,6 +119,7 @@ internal sealed class FileTransferPromptDocument : Form
 
     private async Task TransferAsync(bool move)
     {
+        _move.Enabled = _copy.Enabled = false;
         try
         {
             var destinations = await _taskQueue.EnqueueAsync(
@@ -185,6 +187,10 @@ internal sealed class FileTransferPromptDocument : Form
             Log.Error(exception, "File transfer to {DestinationFolder} failed", _destination);
             _status.Text = "Transfer failed: " + exception.Message;
             _report(exception, move ? "Move selected files" : "Copy selected files");
+        }
+        finally
+        {
+            if (!IsDisposed) _move.Enabled = _copy.Enabled = true;
         }
     }
 }

@@ -57,6 +57,7 @@ public sealed class ClothingQualityItemDocumentForm : Form
         _delete.Enabled = request.Quality is not null;
         Text = request.Quality is null ? "New clothing quality" : $"Clothing quality — {request.Quality.Name}";
         FormClosing += HandleFormClosing;
+        foreach (var editor in new[] { _name, _description, _definition }) editor.TextChanged += (_, _) => _allowClose = false;
     }
 
     private async Task DraftWithAiAsync()
@@ -128,7 +129,8 @@ public sealed class ClothingQualityItemDocumentForm : Form
         }
         catch (Exception ex)
         {
-            _status.Text = $"Clothing quality was not saved: {ex.Message}";
+            _allowClose = closeAfterSave;
+            _status.Text = $"Clothing quality was not saved: {ex.Message}" + (closeAfterSave ? " Close again to discard the changes." : string.Empty);
             Serilog.Log.Error(ex, "Unable to save clothing quality");
         }
         finally
@@ -244,7 +246,8 @@ public sealed class ClothingQualityItemDocumentForm : Form
 
     private async void HandleFormClosing(object? sender, FormClosingEventArgs e)
     {
-        if (_allowClose) return;
+        if (_allowClose || (_id is null && string.IsNullOrWhiteSpace(_name.Text)
+            && string.IsNullOrWhiteSpace(_description.Text) && string.IsNullOrWhiteSpace(_definition.Text))) return;
         e.Cancel = true;
         if (!_savePending) await SaveAsync(closeAfterSave: true);
     }

@@ -64,7 +64,7 @@ public sealed class ImageTransformationDocumentForm : Form
         _category.SelectedIndexChanged += (_, _) => RefreshChildren();
         _child.SelectedIndexChanged += (_, _) => RefreshTransformations();
         _transformation.SelectedIndexChanged += (_, _) => LoadTransformation();
-        _style.SelectedIndexChanged += (_, _) => LoadTransformation();
+        _style.SelectedIndexChanged += (_, _) => _apply.Enabled = _transformation.SelectedItem is ImageTransformationPrompt && GetOptions() is not null;
         _apply.Click += async (_, _) => await ApplyTransformationAsync();
 
         var panel = new TableLayoutPanel
@@ -165,6 +165,8 @@ public sealed class ImageTransformationDocumentForm : Form
             _clothingStyle.SelectedItem = _store.GetClothingStyles().FirstOrDefault(item => item.Name.Equals("Casual", StringComparison.OrdinalIgnoreCase)) ?? _clothingStyle.Items.Cast<ClothingStyle>().FirstOrDefault();
             _clothingQuality.SelectedItem = _store.GetClothingQualities().FirstOrDefault(item => item.Name.Equals("Practical", StringComparison.OrdinalIgnoreCase)) ?? _clothingQuality.Items.Cast<ClothingQuality>().FirstOrDefault();
         }
+        // The requested prompt text stands through every reload of the catalog above; later selections show the catalog text.
+        _pendingPromptOverride = null;
     }
 
     private bool _refreshing;
@@ -214,7 +216,6 @@ public sealed class ImageTransformationDocumentForm : Form
         if (prompt is not null && prompt.Id == _request.Prompt?.Id && _pendingPromptOverride is not null)
         {
             _editablePrompt.Text = _pendingPromptOverride;
-            _pendingPromptOverride = null;
         }
         else _editablePrompt.Text = prompt?.EditablePrompt ?? string.Empty;
         _apply.Enabled = prompt is not null && _style.SelectedItem is ImageTransformationStyle && _clothingStyle.SelectedItem is ClothingStyle && _clothingQuality.SelectedItem is ClothingQuality;
@@ -300,6 +301,7 @@ public sealed class ImageTransformationDocumentForm : Form
         catch (Exception exception)
         {
             _status.Text = "Transformation failed: " + ImageTransformationFailure.GetSummary(exception);
+            if (!IsDisposed) _apply.Enabled = true;
             var retryRequest = _request with { Prompt = prompt with { EditablePrompt = _editablePrompt.Text.Trim() }, Options = options };
             _reportException(exception, "Transform image", () =>
             {

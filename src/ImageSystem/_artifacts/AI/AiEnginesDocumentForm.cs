@@ -239,7 +239,7 @@ internal sealed class AiEnginesDocumentForm : Form
 
             if (configuration.RemoveKey)
             {
-                _vault.Keys.RemoveAll(item => item.ProviderId.Equals(configuration.ProviderId, StringComparison.OrdinalIgnoreCase));
+                _vault.Keys.RemoveAll(item => item.Id.Equals(configuration.ExistingKeyId, StringComparison.Ordinal));
                 _vault.SelectedKeys.Remove(configuration.ProviderId);
             }
             else if (!string.IsNullOrWhiteSpace(configuration.KeyValue))

@@ -349,7 +349,9 @@ public sealed class TransformationCatalogStore
             throw Missing("Category", categoryId);
         }
 
-        defaultStyleId ??= db.Styles
+        defaultStyleId ??= (id is null ? null : db.Children.Where(item => item.Id == id.Value)
+                .Select(item => item.DefaultStyleId).FirstOrDefault())
+            ?? db.Styles
             .Where(item => item.IsDefault)
             .OrderBy(item => item.SortOrder).ThenBy(item => item.Name)
             .Select(item => (Guid?)item.Id)

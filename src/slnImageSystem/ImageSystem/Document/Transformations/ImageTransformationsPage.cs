@@ -162,6 +162,7 @@ public sealed class ImageTransformationsPage : UserControl
             foreach (TransformationCategory category in _store.GetCategories())
             {
                 TreeNode node = new(category.Name) { Tag = category };
+                _categories.Nodes.Add(node);
                 foreach (TransformationChildCategory child in _store.GetChildren(category.Id))
                 {
                     TreeNode childNode = new(child.Name) { Tag = child };
@@ -172,7 +173,6 @@ public sealed class ImageTransformationsPage : UserControl
                     }
                 }
 
-                _categories.Nodes.Add(node);
                 if (!selectChild && category.Id == selectedId)
                 {
                     _categories.SelectedNode = node;
