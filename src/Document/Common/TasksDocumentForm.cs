@@ -180,7 +180,6 @@ public sealed class TasksDocumentForm : Form
         _refreshingRows = true;
         _tasks.SuspendLayout();
         _tasks.Rows.Clear();
-        var visibleTaskIndex = -1;
         for (var index = 0; index < visibleTasks.Length; index++)
         {
             var task = visibleTasks[index];
@@ -202,7 +201,6 @@ public sealed class TasksDocumentForm : Form
                 BackgroundTaskStatus.Running => "Request cancellation of this running task.",
                 _ => string.Empty
             };
-            if (task.Id == selectedTaskId) visibleTaskIndex = rowIndex;
         }
 
         if (_sortColumnName is not null && _tasks.Columns.Contains(_sortColumnName))
@@ -210,18 +208,17 @@ public sealed class TasksDocumentForm : Form
 
         _tasks.ResumeLayout();
 
-        var selectedIndex = selectedTaskId is { } taskId
+        var selectedRowIndex = selectedTaskId is { } taskId
             ? _tasks.Rows.Cast<DataGridViewRow>().ToList().FindIndex(row => row.Tag is Guid candidate && candidate == taskId)
             : -1;
-        visibleTaskIndex = selectedIndex;
-        if (visibleTaskIndex < 0 && _tasks.Rows.Count > 0) visibleTaskIndex = 0;
-        if (visibleTaskIndex >= 0)
+        if (selectedRowIndex < 0 && _tasks.Rows.Count > 0) selectedRowIndex = 0;
+        if (selectedRowIndex >= 0)
         {
-            _tasks.Rows[visibleTaskIndex].Selected = true;
+            _tasks.Rows[selectedRowIndex].Selected = true;
             var columnIndex = currentColumn is not null && _tasks.Columns.Contains(currentColumn)
                 ? _tasks.Columns[currentColumn].Index
                 : 0;
-            _tasks.CurrentCell = _tasks.Rows[visibleTaskIndex].Cells[columnIndex];
+            _tasks.CurrentCell = _tasks.Rows[selectedRowIndex].Cells[columnIndex];
         }
 
         if (firstVisibleTaskId is { } visibleId)
@@ -622,29 +619,29 @@ public sealed class TasksDocumentForm : Form
                 : $"Queued {retriedTaskCount} failed task(s) for retry.";
     }
 
-    private void ClearFinishedTasks() => ClearTasks(AiTaskCleanupKind.Finished);
-    private void ClearFailedTasks() => ClearTasks(AiTaskCleanupKind.Failed);
+    private void ClearFinishedTasks() => ClearTasks(TaskCleanupKind.Finished);
+    private void ClearFailedTasks() => ClearTasks(TaskCleanupKind.Failed);
 
-    private void ClearTasks(AiTaskCleanupKind kind)
+    private void ClearTasks(TaskCleanupKind kind)
     {
-        BackgroundTaskStatus[] statuses = kind == AiTaskCleanupKind.Finished
+        BackgroundTaskStatus[] statuses = kind == TaskCleanupKind.Finished
             ? [BackgroundTaskStatus.Completed, BackgroundTaskStatus.Cancelled]
             : [BackgroundTaskStatus.Failed];
         var taskCount = _sources.SelectMany(source => source.GetTasks()).Count(task => statuses.Contains(task.Status));
         if (taskCount == 0)
         {
-            _status.Text = kind == AiTaskCleanupKind.Finished
+            _status.Text = kind == TaskCleanupKind.Finished
                 ? "There are no finished tasks to clear."
                 : "There are no failed tasks to clear.";
             return;
         }
 
-        var description = kind == AiTaskCleanupKind.Finished
+        var description = kind == TaskCleanupKind.Finished
             ? "finished (completed or cancelled)"
             : "failed";
         var removed = 0;
         foreach (var source in _sources)
-            removed += kind == AiTaskCleanupKind.Finished
+            removed += kind == TaskCleanupKind.Finished
                 ? source.RemoveFinished()
                 : source.RemoveFailed();
         _status.Text = $"Cleared {removed} {description} task(s).";
@@ -661,7 +658,7 @@ public sealed class TasksDocumentForm : Form
         _ => Color.LemonChiffon
     };
 
-    private enum AiTaskCleanupKind
+    private enum TaskCleanupKind
     {
         Finished = 0,
         Failed = 1
