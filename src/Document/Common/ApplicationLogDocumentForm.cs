@@ -115,12 +115,12 @@ public sealed class ApplicationLogDocumentForm : Form
 
         _levelFilter.SelectedIndexChanged += (_, _) => RefreshRows();
 
-        var tabs = new TabPage("Entries");
-        tabs.Controls.Add(_grid);
-        tabs.Controls.Add(toolbar);
+        var entriesTab = new TabPage("Entries");
+        entriesTab.Controls.Add(_grid);
+        entriesTab.Controls.Add(toolbar);
 
         var tabControl = new TabControl { Dock = DockStyle.Fill };
-        tabControl.TabPages.Add(tabs);
+        tabControl.TabPages.Add(entriesTab);
 
         var statusStrip = new StatusStrip();
         statusStrip.Items.Add(_status);
