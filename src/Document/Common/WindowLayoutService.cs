@@ -221,16 +221,16 @@ public sealed class WindowLayoutService
                         var span = available - splitter.SplitterWidth;
                         if (span < 0) return;
 
-                        var maximum = requestedPanel1Minimum;
-                        var bottomMaximum = requestedPanel2Minimum;
-                        var totalMinimum = (long)maximum + bottomMaximum;
+                        var panel1Minimum = requestedPanel1Minimum;
+                        var panel2Minimum = requestedPanel2Minimum;
+                        var totalMinimum = (long)panel1Minimum + panel2Minimum;
                         // Preserve the requested proportions when both minimums do not fit, never below zero.
                         if (totalMinimum > span)
                         {
-                                maximum = totalMinimum == 0 ? 0 : (int)(span * (long)maximum / totalMinimum);
-                                bottomMaximum = span - maximum;
+                                panel1Minimum = totalMinimum == 0 ? 0 : (int)(span * (long)panel1Minimum / totalMinimum);
+                                panel2Minimum = span - panel1Minimum;
                         }
-                        var desiredDistance = Math.Clamp(requestedDistance, maximum, span - bottomMaximum);
+                        var desiredDistance = Math.Clamp(requestedDistance, panel1Minimum, span - panel2Minimum);
                         applying = true;
                         try
                         {
@@ -240,8 +240,8 @@ public sealed class WindowLayoutService
                                 if (splitter.Panel1MinSize != 0) splitter.Panel1MinSize = 0;
                                 if (splitter.Panel2MinSize != 0) splitter.Panel2MinSize = 0;
                                 if (splitter.SplitterDistance != desiredDistance) splitter.SplitterDistance = desiredDistance;
-                                if (splitter.Panel1MinSize != maximum) splitter.Panel1MinSize = maximum;
-                                if (splitter.Panel2MinSize != bottomMaximum) splitter.Panel2MinSize = bottomMaximum;
+                                if (splitter.Panel1MinSize != panel1Minimum) splitter.Panel1MinSize = panel1Minimum;
+                                if (splitter.Panel2MinSize != panel2Minimum) splitter.Panel2MinSize = panel2Minimum;
                         }
                         finally { applying = false; }
                 }
