@@ -1,7 +1,6 @@
 using ImageSystem.Document.Common;
 using ImageSystem.Services.TaskProcessing;
 using ImageSystem.Services.Transformations;
-using AiTransformation = ImageSystem.Services.Transformations.ImageTransformationPrompt;
 using ImageSystem.AIProvider.Services;
 using ImageSystem.AIProvider.Models;
 using ImageSystem.Document.FileBrowser;
@@ -164,7 +163,7 @@ internal sealed class MainForm : Form
                 : Environment.GetFolderPath(Environment.SpecialFolder.MyPictures))
             : initialFolder;
         if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) folder = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        var child = _documentFactory.Create<FolderBrowserDocument>((FolderBrowserDocumentOptions?)new FolderBrowserDocumentOptions
+        var child = _documentFactory.Create<FolderBrowserDocument>(new FolderBrowserDocumentOptions
         {
             OpenFile = path => QueueUiTask("Open file", $"Open supported document {Path.GetFileName(path)}.", () => OpenFile(path)),
             OpenFolder = path => QueueUiTask("Open folder browser", $"Browse folder {path}.", () => OpenBrowser(path)),
@@ -463,13 +462,13 @@ internal sealed class MainForm : Form
             ?? throw new KeyNotFoundException("The main category for this child no longer exists.");
         var document = _documentFactory.Create<TransformationChildCategoryDocumentForm>(_transformationStore, _catalogCompletionService,
             parent, new TransformationChildCategoryDocumentRequest(child),
-            (Action<Guid?, AiTransformation>)((childId, prompt) => OpenTransformationPrompt(parent, childId, prompt)),
+            (Action<Guid?, ImageTransformationPrompt>)((childId, prompt) => OpenTransformationPrompt(parent, childId, prompt)),
             (OpenAiPromptDocument)OpenAiPrompt);
         ShowMdiDocument(document, $"TransformationChildCategory:{child?.Id.ToString() ?? Guid.NewGuid().ToString("N")}",
             nameof(TransformationChildCategoryDocumentForm));
     }
 
-    private void OpenTransformationPrompt(TransformationCategory category, Guid? childId, AiTransformation prompt)
+    private void OpenTransformationPrompt(TransformationCategory category, Guid? childId, ImageTransformationPrompt prompt)
     {
         Guid parentId = childId ?? prompt?.ChildCategoryId
             ?? throw new InvalidOperationException("Save the child category before adding transformation prompts.");
