@@ -205,7 +205,7 @@ internal sealed class SettingsDocumentForm : Form
                   _vault.SelectedKeys.GetValueOrDefault(provider.Id);
             key.SelectedItem = keys.FirstOrDefault(item =>
                 string.Equals(item.Name, preferredKey, StringComparison.OrdinalIgnoreCase)) ?? keys[0];
-            var radio = new RadioButton
+            var defaultRadio = new RadioButton
             {
                 AutoSize = true,
                 AccessibleName = $"Use {provider.Name} for {categoryName}",
@@ -213,7 +213,6 @@ internal sealed class SettingsDocumentForm : Form
                 Checked = provider.Id.Equals(savedDefaultProviderId, StringComparison.OrdinalIgnoreCase) &&
                     model.SelectedItem is AiProviderVaultModel selected && selected.Capabilities.HasFlag(capability)
             };
-            var defaultRadio = radio;
             var radioHost = new Panel { Dock = DockStyle.Fill };
             radioHost.Controls.Add(defaultRadio);
             radioHost.Resize += (_, _) => defaultRadio.Location = new System.Drawing.Point(
