@@ -325,7 +325,7 @@ public sealed class TransformationCatalogCompletionService
                 var missingInstructionPrompts = prompts
                     .Where(prompt =>
                         !prompt.SystemInstructions.Contains(
-                            "Preserve the same principal person or people, their recognizable identity, and their pose from the original image. Replace their clothing with scene-appropriate clothing. For clearly adult characters, favor fashionably revealing outfits when they suit the scene, while keeping coverage opaque and non-explicit; use age-appropriate modest clothing for minors or anyone whose age is unclear. Show characters barefoot in primitive settings and other natural contexts such as bathrooms when appropriate, unless the user explicitly selects footwear.",
+                            TransformationPromptDefaults.MandatoryInstructions,
                             StringComparison.Ordinal))
                     .ToArray();
                 var missingPromptCount = Math.Max(0, MinimumPrompts - prompts.Length);
@@ -527,9 +527,9 @@ public sealed class TransformationCatalogCompletionService
         }
 
         var nextSortOrder = _store.GetPrompts(child.Id)
-            .Select(prompt => (int?)prompt.SortOrder)
+            .Select(prompt => prompt.SortOrder)
             .DefaultIfEmpty(-1)
-            .Max()!.Value + 1;
+            .Max() + 1;
         foreach (var prompt in additions)
         {
             _store.SavePrompt(null, child.Id, prompt.Name, prompt.Description,
