@@ -97,9 +97,7 @@ public sealed class ImageTransformationRunner
                 try
                 {
                     context.CancellationToken.ThrowIfCancellationRequested();
-                    var sourceBytes = imageReferenceBytes;
-
-                    using var decoded = ImageDocumentForm.DecodeImage(sourceBytes, imageExtension);
+                    using var decoded = ImageDocumentForm.DecodeImage(imageReferenceBytes, imageExtension);
                     using var png = new MemoryStream();
                     decoded.Save(png, System.Drawing.Imaging.ImageFormat.Png);
                     var sourcePng = png.ToArray();
