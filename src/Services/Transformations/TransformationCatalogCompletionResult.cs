@@ -4,8 +4,8 @@ namespace ImageSystem.Services.Transformations;
 /// Reports the outcome returned when one or more transformation catalog
 /// repairs have been queued for background execution.
 /// </summary>
-/// <param name="IssueCount">The number of ordered planning chunks beginning with the current catalog.</param>
-/// <param name="QueuedTaskCount">The number of BackgroundTaskQueue tasks created by the operation.</param>
+/// <param name="IssueCount">The number of repairs found: prompt instructions enforced plus AI repairs.</param>
+/// <param name="QueuedTaskCount">The number of AI repair tasks planned by the operation.</param>
 /// <param name="PlanSummary">A concise human-readable repair plan summary.</param>
 public sealed record TransformationCatalogCompletionResult(
     int IssueCount,
