@@ -1,6 +1,3 @@
-using Microsoft.EntityFrameworkCore;
-using Serilog;
-
 namespace ImageSystem.Document.FileBrowser
 {
     /// <summary>A filename-cleanup rule.</summary>
