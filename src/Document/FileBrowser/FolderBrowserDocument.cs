@@ -479,9 +479,8 @@ public sealed class FolderBrowserDocument : Form
                 try
                 {
                     var info = new DriveInfo(path);
-                    var label = path;
                     var image = info.DriveType == DriveType.Network ? "network" : "drive";
-                    var node = new TreeNode(label, _icons.Images.IndexOfKey(image), _icons.Images.IndexOfKey(image)) { Tag = path };
+                    var node = new TreeNode(path, _icons.Images.IndexOfKey(image), _icons.Images.IndexOfKey(image)) { Tag = path };
                     node.Nodes.Add(new TreeNode("Loading..."));
                     _tree.Nodes.Add(node);
                 }
