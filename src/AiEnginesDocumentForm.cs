@@ -335,7 +335,7 @@ internal sealed class AiEnginesDocumentForm : Form
                 "Read the authentication status from the official Copilot SDK.",
                 async context =>
                 {
-                    Microsoft.Copilot.GetAuthStatusResponse status = await CopilotProviderDefinition.GetAuthenticationStatusAsync(context.CancellationToken);
+                    GitHub.Copilot.SDK.GetAuthStatusResponse status = await CopilotProviderDefinition.GetAuthenticationStatusAsync(context.CancellationToken);
                     string message = status.IsAuthenticated
                         ? $"Signed in as {status.Login ?? "GitHub user"} ({status.Host ?? "GitHub"})."
                         : "Not signed in. Choose 'Sign in with GitHub'.";

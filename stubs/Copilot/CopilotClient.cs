@@ -1,6 +1,6 @@
-// Stand-in for the GitHub Copilot SDK (namespace Microsoft.Copilot), which no package registry serves here.
+// Stand-in for the GitHub Copilot SDK (namespace GitHub.Copilot.SDK), which no package registry serves here.
 // It holds only the members ImageSystem calls and reports that no GitHub account is signed in.
-namespace Microsoft.Copilot;
+namespace GitHub.Copilot.SDK;
 
 public sealed class GetAuthStatusResponse
 {

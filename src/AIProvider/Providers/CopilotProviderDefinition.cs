@@ -9,8 +9,8 @@ namespace ImageSystem.AIProvider.Providers;
 public sealed class CopilotProviderDefinition()
     : OpenAiCompatibleProviderDefinition(AiProviderKey.Copilot, "Copilot", "https://api.githubcopilot.com")
 {
-    public static Task<Microsoft.Copilot.GetAuthStatusResponse> GetAuthenticationStatusAsync(CancellationToken cancellationToken = default)
-        => new Microsoft.Copilot.CopilotClient().GetAuthStatusAsync(cancellationToken);
+    public static Task<GitHub.Copilot.SDK.GetAuthStatusResponse> GetAuthenticationStatusAsync(CancellationToken cancellationToken = default)
+        => new GitHub.Copilot.SDK.CopilotClient().GetAuthStatusAsync(cancellationToken);
 
     public override async Task<AiProviderCatalogEntry> GetModelsAsync(HttpClient httpClient, IAiProviderSettings credentials, CancellationToken cancellationToken = default)
     {
