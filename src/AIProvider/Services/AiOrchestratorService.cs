@@ -546,7 +546,7 @@ public sealed class AiOrchestratorService(
         var resolvedModelId = string.IsNullOrWhiteSpace(modelId)
             ? await modelCatalog.ResolveModelAsync(provider, AiModelCapability.ImageGeneration, cancellationToken).ConfigureAwait(false)
             : modelId.Trim();
-        var factory = AiProviderFactory.Get(provider);
+        var providerDefinition = AiProviderFactory.Get(provider);
         var providerPrompt = CurrentAiContext.AddImageFreshnessContext(imagePrompt.Trim() + "\n\n" +
             (string.IsNullOrWhiteSpace(imageStyle)
                 ? string.Empty
@@ -565,7 +565,7 @@ public sealed class AiOrchestratorService(
             : imageProcessor.ResizeToMaximumDimensionPng(referenceImageBytes);
         cancellationToken.ThrowIfCancellationRequested();
         AiTaskContext.Current?.AddMessage("System", $"Waiting for {provider}/{resolvedModelId} to generate the image.");
-        return await factory.GenerateImageAsync(
+        return await providerDefinition.GenerateImageAsync(
             credentials, resolvedModelId, providerPrompt, aspectRatio, cancellationToken, optimizedReference).ConfigureAwait(false);
     }
 
