@@ -151,7 +151,7 @@ public sealed class AiProviderSelectionDocumentForm : Form
             var settings = _settingsStore.Load();
             settings.DefaultProviders ??= new(StringComparer.OrdinalIgnoreCase);
             _providers.Rows.Clear();
-            var filter = _purposeFilter.SelectedIndex is > 0 and <= 3 ? (AiModelCapability?)Purposes[_purposeFilter.SelectedIndex - 1].Capability : null;
+            var filter = _purposeFilter.SelectedIndex > 0 && _purposeFilter.SelectedIndex <= Purposes.Length ? (AiModelCapability?)Purposes[_purposeFilter.SelectedIndex - 1].Capability : null;
             foreach (var definition in AiProviderFactory.All.OrderBy(item => item.Key.ToString()))
             {
                 var catalog = _catalogData?.Providers.FirstOrDefault(item => item.Provider == definition.Key);
