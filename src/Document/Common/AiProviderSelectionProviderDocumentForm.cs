@@ -143,7 +143,7 @@ public sealed class AiProviderSelectionProviderDocumentForm : Form
             _keySelector.SelectedItem = names.FirstOrDefault(name => string.Equals(name, selectedName, StringComparison.OrdinalIgnoreCase));
             _keySelector.Enabled = names.Count > 0 && !_readOnly;
             _keyStatus = names.Count == 0
-                ? "No named API keys are available; add one in ImageSystem.AIProvider.Models.Manager."
+                ? "No named API keys are available; add one in the Providers manager."
                 : _keySelector.SelectedItem is string selected
                     ? $"Using named key '{selected}' for all purposes."
                     : "Select a named key to use for all purposes.";
