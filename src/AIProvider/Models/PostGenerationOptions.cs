@@ -1,5 +1,3 @@
-using ImageSystem.AIProvider.Models;
-
 namespace ImageSystem.AIProvider.Models;
 
 public sealed record PostGenerationOptions(
