@@ -3,8 +3,8 @@ using System.Windows.Forms;
 namespace ImageSystem.Document.FileBrowser;
 
 /// <summary>
-/// 第一級フォルダビューアのUI差し替えポイント。
-/// 提供元（お気に入りやサーバーフォルダ）が無い場合、該当機能は標準動作を維持する。
+/// The points where the host replaces parts of the folder browser's UI.
+/// Where a provider (favorites or server folders) is missing, that feature keeps its standard behaviour.
 /// </summary>
 public sealed record FolderBrowserDocumentOptions
 {
@@ -37,7 +37,7 @@ public sealed record FolderBrowserDocumentOptions
     public string? InitialFolder { get; init; }
 
     /// <summary>
-    /// ユーザーがフォルダ選択を変更したときに呼ばれる通知のみのフック。
+    /// A notification-only hook, called when the user changes the selected folder.
     /// </summary>
     public Action<string>? FolderSelectionChanged { get; init; }
 
