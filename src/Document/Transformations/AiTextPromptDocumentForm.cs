@@ -215,11 +215,10 @@ public sealed class AiTextPromptDocumentForm : Form
         var providerId = taskDefault?.ProviderId ?? document.DefaultProviders.GetValueOrDefault("TextGeneration")
             ?? throw new InvalidOperationException("Choose a text-generation engine in Settings before retrying this task.");
         var provider = ResolveProvider(providerId);
-        var capability = _referenceImageBytes is { Length: > 0 } ? AiModelCapability.TextGeneration | AiModelCapability.ImageInput : AiModelCapability.TextGeneration;
         var modelId = taskDefault?.ProviderId.Equals(providerId, StringComparison.OrdinalIgnoreCase) == true ? taskDefault.ModelId : null;
         if (modelId is null ||
             !document.Models.Any(item => item.ProviderId.Equals(providerId, StringComparison.OrdinalIgnoreCase) && item.Id.Equals(modelId, StringComparison.OrdinalIgnoreCase) &&
-                (item.Capabilities & capability) == capability))
+                (item.Capabilities & RequiredCapability) == RequiredCapability))
         {
             var defaults = _referenceImageBytes is { Length: > 0 } ? document.DefaultVisionModels : document.DefaultTextModels;
             modelId = defaults.GetValueOrDefault(providerId);

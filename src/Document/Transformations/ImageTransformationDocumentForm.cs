@@ -226,8 +226,7 @@ public sealed class ImageTransformationDocumentForm : Form
     {
         try
         {
-            var bytes = await _loadImageBytes(_lifetime.Token);
-            var originalBytes = bytes;
+            var originalBytes = await _loadImageBytes(_lifetime.Token);
             var pngBytes = await Task.Run(() =>
             {
                 using var bitmap = ImageSystem.Document.Image.ImageDocumentForm.DecodeImage(originalBytes, _imageExtension);
@@ -322,10 +321,5 @@ public sealed class ImageTransformationDocumentForm : Form
     {
         panel.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left }, 0, row);
         panel.Controls.Add(control, 1, row);
-    }
-
-    private sealed record KeyChoice(string Name, string DisplayName)
-    {
-        public override string ToString() => DisplayName;
     }
 }
