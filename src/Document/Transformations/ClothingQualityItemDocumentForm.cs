@@ -9,11 +9,11 @@ namespace ImageSystem.Document.Transformations;
 /// </summary>
 public sealed class ClothingQualityItemDocumentForm : Form
 {
-    private ImageSystem.Services.Transformations.TransformationCatalogStore? _store;
-    private ImageSystem.Services.TaskProcessing.BackgroundTaskQueue? _taskQueue;
-    private ImageSystem.Services.Transformations.TransformationCatalogCompletionService? _suggestions;
+    private TransformationCatalogStore? _store;
+    private BackgroundTaskQueue? _taskQueue;
+    private TransformationCatalogCompletionService? _suggestions;
     private Action<Guid?>? _saved;
-    private Action<ImageSystem.Services.Transformations.ClothingQuality>? _deleted;
+    private Action<ClothingQuality>? _deleted;
     private TextBox _name;
     private TextBox _description;
     private TextBox _definition;
@@ -25,7 +25,7 @@ public sealed class ClothingQualityItemDocumentForm : Form
     private ToolStripStatusLabel _status;
     private bool _draftPending;
     private Guid? _id;
-    private ImageSystem.Services.Transformations.ClothingQuality? _currentItem;
+    private ClothingQuality? _currentItem;
     private bool _savePending;
     private bool _allowClose;
 
@@ -68,10 +68,10 @@ public sealed class ClothingQualityItemDocumentForm : Form
         _status.Text = "Generating a clothing-quality draft...";
         try
         {
-            ImageSystem.Services.Transformations.ClothingQuality? current =
+            ClothingQuality? current =
                 _id is not null || !string.IsNullOrWhiteSpace(_name.Text)
                     || !string.IsNullOrWhiteSpace(_description.Text) || !string.IsNullOrWhiteSpace(_definition.Text)
-                    ? new ImageSystem.Services.Transformations.ClothingQuality(_id ?? Guid.Empty, _name.Text,
+                    ? new ClothingQuality(_id ?? Guid.Empty, _name.Text,
                         _description.Text, _definition.Text, (int)_sortOrder.Value)
                     : null;
             var suggestion = await _suggestions.SuggestClothingQualityAsync(_aiRequest.Text, current);

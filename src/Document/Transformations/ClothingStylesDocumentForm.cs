@@ -143,7 +143,7 @@ public sealed class ClothingStylesDocumentForm : Form
             ("Name", "Style"), ("Description", "Description"),
             ("Definition", "Prompt guidance"), ("SortOrder", "Order")
         ]);
-        var first = new TabPage("Clothing styles");
+        var stylesPage = new TabPage("Clothing styles");
         _add = CatalogDocumentSupport.CreateButton("Add", delegate { });
         _open = CatalogDocumentSupport.CreateButton("Open", delegate { });
         _delete = CatalogDocumentSupport.CreateButton("Delete", delegate { });
@@ -153,9 +153,9 @@ public sealed class ClothingStylesDocumentForm : Form
             Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(6)
         };
         actions.Controls.AddRange([_add, _open, _delete, _refresh]);
-        first.Controls.Add(_grid);
-        first.Controls.Add(actions);
-        _tabs.TabPages.Add(first);
+        stylesPage.Controls.Add(_grid);
+        stylesPage.Controls.Add(actions);
+        _tabs.TabPages.Add(stylesPage);
         Controls.Add(_tabs);
         StatusStrip status = new();
         _status = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };

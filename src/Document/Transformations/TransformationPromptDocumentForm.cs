@@ -47,7 +47,7 @@ public sealed class TransformationPromptDocumentForm : Form
         FormClosing += (_, e) =>
         {
             if (_deleted || (string.IsNullOrWhiteSpace(_name.Text) && string.IsNullOrWhiteSpace(_editablePrompt.Text)))
-return;
+                return;
             if (!TrySave())
                 e.Cancel = true;
         };
