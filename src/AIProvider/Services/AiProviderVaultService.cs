@@ -580,7 +580,7 @@ public sealed class AiProviderVaultService : IAiProviderSettingsStore
         }
     }
 
-private static string GetSelectedKey(AiProviderSettingsSnapshot settings, string providerId)
+    private static string GetSelectedKey(AiProviderSettingsSnapshot settings, string providerId)
     {
         if (!settings.ProviderApiKeys.TryGetValue(providerId, out var keys))
             return string.Empty;

@@ -214,7 +214,7 @@ public sealed class ImageDocumentForm : SharedFileDocumentForm
     private static Bitmap RenderSvg(byte[] data)
     {
         using var stream = new MemoryStream(data);
-        using var svg = new SKSvg() ;
+        using var svg = new SKSvg();
         var picture = svg.Load(stream) ?? throw new InvalidDataException("The SVG image contains no renderable content.");
         var bounds = picture.CullRect;
         if (float.IsNaN(bounds.Width) || float.IsNaN(bounds.Height) || float.IsInfinity(bounds.Width) ||
