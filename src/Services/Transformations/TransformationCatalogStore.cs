@@ -525,7 +525,7 @@ public sealed class TransformationCatalogStore
     {
         using var db = CreateContext();
         var category = db.Categories.SingleOrDefault(item => item.Id == id) ?? throw Missing("Category", id);
-        var conceptual = new TransformationCategory(category.Id, category.Name, category.Description, category.SortOrder);
+        var snapshot = new TransformationCategory(category.Id, category.Name, category.Description, category.SortOrder);
         var children = db.Children.AsNoTracking().Where(item => item.CategoryId == id)
             .Select(item => new TransformationChildCategory(
                 item.Id, item.CategoryId, item.Name, item.Description, item.SortOrder, item.DefaultStyleId))
@@ -535,20 +535,20 @@ public sealed class TransformationCatalogStore
             .AsEnumerable().Select(ToPrompt).ToArray();
         db.Categories.Remove(category);
         db.SaveChanges();
-        return new DeletedTransformationCategory(conceptual, children, prompts);
+        return new DeletedTransformationCategory(snapshot, children, prompts);
     }
 
     public DeletedTransformationChildCategory DeleteChildForUndo(Guid id)
     {
         using var db = CreateContext();
         var child = db.Children.SingleOrDefault(item => item.Id == id) ?? throw Missing("Child category", id);
-        var conceptual = new TransformationChildCategory(
+        var snapshot = new TransformationChildCategory(
             child.Id, child.CategoryId, child.Name, child.Description, child.SortOrder, child.DefaultStyleId);
         var prompts = db.Prompts.AsNoTracking().Where(item => item.ChildCategoryId == id)
             .AsEnumerable().Select(ToPrompt).ToArray();
         db.Children.Remove(child);
         db.SaveChanges();
-        return new DeletedTransformationChildCategory(conceptual, prompts);
+        return new DeletedTransformationChildCategory(snapshot, prompts);
     }
 
     public void RestoreChild(DeletedTransformationChildCategory deleted)
@@ -588,10 +588,10 @@ public sealed class TransformationCatalogStore
     {
         using var db = CreateContext();
         var prompt = db.Prompts.SingleOrDefault(item => item.Id == id) ?? throw Missing("Prompt", id);
-        var conceptual = ToPrompt(prompt);
+        var snapshot = ToPrompt(prompt);
         db.Prompts.Remove(prompt);
         db.SaveChanges();
-        return conceptual;
+        return snapshot;
     }
 
     public void RestorePrompt(ImageTransformationPrompt prompt)
