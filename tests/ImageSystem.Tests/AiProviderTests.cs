@@ -53,6 +53,19 @@ public sealed class AiStandInFixture : IDisposable
         var plain = await ImageSystem.AIProvider.Providers.AiProviderFactory.Get(AiProviderKey.Groq)
             .GenerateResponseAsync(fixture.Vault.Load(), "gpt-4o-mini", null!, "Name a harbour bird");
         Assert.Contains("Name a harbour bird", plain);
+
+        // The named OpenAI key is used even when a key saved under the ChatGPT alias comes first.
+        var saved = fixture.Vault.LoadDocument();
+        var document = fixture.Vault.LoadDocument();
+        document.Providers.Add(new AiProviderVaultProvider { Id = "ChatGPT", Name = "ChatGPT" });
+        document.Keys.Add(new AiProviderVaultKey { ProviderId = "ChatGPT", Name = "other", Value = "key-other" });
+        fixture.Vault.SaveDocument(document);
+        try
+        {
+            await Router.GenerateTransformationTextAsync(AiProviderKey.OpenAI, "Answer briefly.", "Describe a hare", apiKeyName: "second", modelId: "gpt-4o-mini");
+            Assert.Equal("Bearer key-two", fixture.Server.Requests.Last(request => request.Path == "/v1/responses").Authorization);
+        }
+        finally { fixture.Vault.SaveDocument(saved); }
     }
 
     [Fact]
@@ -262,7 +275,16 @@ public sealed class AiStandInFixture : IDisposable
         TestUiThread.All<Button>(owner).Single(button => button.Text == "Open provider").PerformClick();
 
         Assert.Equal("OpenAI", fixture.Vault.Load().DefaultProviders["ImageGeneration"]);
-        Assert.Single(owner.MdiChildren.OfType<ImageSystem.Document.Common.AiProviderSelectionProviderDocumentForm>(), form => form.Provider == AiProviderKey.OpenAI);
+        // Unticking the saved default keeps it, and the grid shows it ticked again.
+        grid.Rows.Cast<DataGridViewRow>().Single(row => row.Tag is AiProviderKey.OpenAI).Cells["DefaultImageGeneration"].Value = false;
+        Assert.Equal(true, grid.Rows.Cast<DataGridViewRow>().Single(row => row.Tag is AiProviderKey.OpenAI).Cells["DefaultImageGeneration"].Value);
+        Assert.Equal("OpenAI", fixture.Vault.Load().DefaultProviders["ImageGeneration"]);
+        var providerDocument = Assert.Single(owner.MdiChildren.OfType<ImageSystem.Document.Common.AiProviderSelectionProviderDocumentForm>(), form => form.Provider == AiProviderKey.OpenAI);
+        var models = TestUiThread.All<DataGridView>(providerDocument).First();
+        TestUiThread.Until(() => models.Rows.Count > 0);
+        models.Rows[0].Cells[0].Value = true;
+        models.Rows[0].Cells[0].Value = false;
+        Assert.Equal(true, models.Rows[0].Cells[0].Value);
     });
 
     private sealed class ServiceCollectionProvider(ImageSystem.Document.Common.WindowLayoutService layout) : IServiceProvider

@@ -97,7 +97,7 @@ public sealed class AiOrchestratorService(
             credentials, modelId, systemInstructions, prompt, articleReferenceImage, cancellationToken).ConfigureAwait(false);
         taskContext?.AddMessage("Assistant", JsonSerializer.Serialize(generated, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
         generated = ValidatePostContent(generated);
-        if (!string.IsNullOrWhiteSpace(generated.ClarifyingQuestion) && taskContext is not null)
+        if (allowClarification && !string.IsNullOrWhiteSpace(generated.ClarifyingQuestion) && taskContext is not null)
         {
             var answer = await taskContext.AskUserAsync(new AiUserQuestion
             {

@@ -62,11 +62,12 @@ public static class AiProviderKeyStore
                 : document.Keys.FirstOrDefault(item =>
                     string.Equals(item.ProviderId, currentAlias, StringComparison.OrdinalIgnoreCase)
                     && string.Equals(item.Name, selected, StringComparison.OrdinalIgnoreCase));
-            entry ??= document.Keys.FirstOrDefault(item =>
-                string.Equals(item.ProviderId, currentAlias, StringComparison.OrdinalIgnoreCase));
             if (entry is not null) return entry.Value;
         }
-        return null;
+        // No alias holds the preferred or selected key: the first key saved under any alias.
+        return aliases.Select(currentAlias => document.Keys.FirstOrDefault(item =>
+                string.Equals(item.ProviderId, currentAlias, StringComparison.OrdinalIgnoreCase)))
+            .FirstOrDefault(entry => entry is not null)?.Value;
     }
 
     private static string[] GetProviderAliases(string provider)

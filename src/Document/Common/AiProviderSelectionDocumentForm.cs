@@ -177,8 +177,13 @@ public sealed class AiProviderSelectionDocumentForm : Form
 
     private void OnProviderDefaultChanged(object? sender, DataGridViewCellEventArgs args)
     {
-        if (_loading || args.RowIndex < 0 || args.ColumnIndex < 2 || _providers.Rows[args.RowIndex].Tag is not AiProviderKey provider ||
-            _providers.Rows[args.RowIndex].Cells[args.ColumnIndex].Value is not true) return;
+        if (_loading || args.RowIndex < 0 || args.ColumnIndex < 2 || _providers.Rows[args.RowIndex].Tag is not AiProviderKey provider) return;
+        // A default is replaced by ticking another provider; unticking it shows the saved default again.
+        if (_providers.Rows[args.RowIndex].Cells[args.ColumnIndex].Value is not true)
+        {
+            RefreshRows();
+            return;
+        }
         var purpose = Purposes[args.ColumnIndex - 2].Capability;
         try
         {

@@ -203,9 +203,14 @@ public sealed class AiProviderSelectionProviderDocumentForm : Form
 
     private void OnModelDefaultChanged(AiModelCapability capability, DataGridViewCellEventArgs args)
     {
-        if (_loading || args.RowIndex < 0 || args.ColumnIndex != 0 || _modelGrids[capability].Rows[args.RowIndex].Tag is not string modelId ||
-            _modelGrids[capability].Rows[args.RowIndex].Cells[0].Value is not true)
+        if (_loading || args.RowIndex < 0 || args.ColumnIndex != 0 || _modelGrids[capability].Rows[args.RowIndex].Tag is not string modelId)
             return;
+        // A default is replaced by ticking another model; unticking it shows the saved default again.
+        if (_modelGrids[capability].Rows[args.RowIndex].Cells[0].Value is not true)
+        {
+            PopulateModels();
+            return;
+        }
         try
         {
             var settings = _settingsStore.Load();
