@@ -23,12 +23,22 @@ public sealed class AdminServicesTests : IDisposable
 
         Assert.Equal(new[] { "Newer", "Older" }, history.Select(report => report.Title));
         Assert.Equal(now.AddHours(-1).UtcTicks / 10000, history[1].CreatedUtc.UtcTicks / 10000);
+
+        // A first use that fails (its folder cannot be made yet) leaves the schema to the next use.
+        var blocked = Path.Combine(_folder, "later");
+        File.WriteAllText(blocked, string.Empty);
+        var later = new AdminDataService(new AdminDbContextFactory(Path.Combine(blocked, "admin.db")));
+        await Assert.ThrowsAnyAsync<IOException>(() => later.GetAnalysisHistoryAsync());
+        File.Delete(blocked);
+        await later.SaveAnalysisAsync(new AiAnalysisHistory { SourceModule = "DNS", Title = "After", Markdown = "# c" });
+        Assert.Equal("After", Assert.Single(await later.GetAnalysisHistoryAsync()).Title);
     }
 
     [Fact]
     public async Task AnalysisWithoutTitleOrMarkdownIsRefused()
     {
-        var service = new AdminDataService(new AdminDbContextFactory());
+        using var factory = new AdminDbContextFactory();
+        var service = new AdminDataService(factory);
         await Assert.ThrowsAnyAsync<ArgumentException>(() => service.SaveAnalysisAsync(new AiAnalysisHistory { SourceModule = "DNS", Title = " ", Markdown = "x" }));
         await Assert.ThrowsAnyAsync<ArgumentException>(() => service.SaveAnalysisAsync(new AiAnalysisHistory { SourceModule = "DNS", Title = "t" }));
         await service.SaveAnalysisAsync(new AiAnalysisHistory { SourceModule = "DNS", Title = "t", Markdown = "x" });

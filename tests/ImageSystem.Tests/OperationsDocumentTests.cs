@@ -77,6 +77,10 @@ public sealed class OperationsDocumentTests : IDisposable
 
             Click(tasks, "Retry failed tasks");
             TestUiThread.Until(() => queue.GetTasks().Single().Status == BackgroundTaskStatus.Completed);
+            // The cleared count stays in the status line after the refresh that the removal queues.
+            Click(tasks, "Remove finished tasks");
+            var status = TestUiThread.All<StatusStrip>(tasks).Single().Items[0];
+            TestUiThread.Until(() => status.Text == "Cleared 2 finished (completed or cancelled) task(s).");
             tasks.Close();
         });
         Assert.Equal(2, attempts);

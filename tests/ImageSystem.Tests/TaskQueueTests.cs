@@ -26,6 +26,14 @@ public class TaskQueueTests
         var failed = Single(queue, "Fail");
         Assert.Equal(BackgroundTaskStatus.Failed, failed.Status);
         Assert.Equal("boom", failed.Error);
+
+        // A timeout inside the work is a failure, not a cancellation, in both queues.
+        using var aiQueue = new AiTaskQueueService();
+        var timeout = new TaskCanceledException("The request timed out.");
+        Assert.Same(timeout, await Assert.ThrowsAsync<TaskCanceledException>(() => queue.EnqueueAsync<int>("Time out", "Time out.", _ => throw timeout, "Tests")));
+        Assert.Same(timeout, await Assert.ThrowsAsync<TaskCanceledException>(() => aiQueue.Enqueue<int>("Time out", "OpenAI", _ => throw timeout)));
+        Assert.All(new[] { Single(queue, "Time out"), Single(aiQueue, "Time out") },
+            task => Assert.Equal((BackgroundTaskStatus.Failed, "The request timed out."), (task.Status, task.Error)));
     }
 
     [Fact]

@@ -644,8 +644,9 @@ public sealed class TasksDocumentForm : Form
             removed += kind == TaskCleanupKind.Finished
                 ? source.RemoveFinished()
                 : source.RemoveFailed();
-        _status.Text = $"Cleared {removed} {description} task(s).";
         RefreshRows();
+        // Shown after the refresh that the removal queued, which would otherwise replace it with the task counts.
+        BeginInvoke(new Action(() => _status.Text = $"Cleared {removed} {description} task(s)."));
     }
 
 

@@ -38,7 +38,17 @@ public sealed class AiTaskQueueService : IBackgroundTaskSource, IDisposable
         };
         Add(task);
         if (cancellationToken.CanBeCanceled)
-            task.CallerCancellation = cancellationToken.Register(() => Cancel(task.Id));
+        {
+            // A task that ended before its registration is stored cannot dispose it, so it is disposed here.
+            var registration = cancellationToken.Register(() => Cancel(task.Id));
+            bool ended;
+            lock (_gate)
+            {
+                ended = task.Status is not (AiTaskStatus.Queued or AiTaskStatus.Running);
+                if (!ended) task.CallerCancellation = registration;
+            }
+            if (ended) registration.Dispose();
+        }
         return (T)(await task.Completion.Task.ConfigureAwait(false))!;
     }
 
@@ -71,6 +81,7 @@ public sealed class AiTaskQueueService : IBackgroundTaskSource, IDisposable
             task.Status = AiTaskStatus.Cancelled;
         }
         task.Cancellation.Cancel();
+        task.CallerCancellation.Dispose();
         task.Completion?.TrySetCanceled();
         OnUpdated();
         return true;
@@ -178,7 +189,7 @@ public sealed class AiTaskQueueService : IBackgroundTaskSource, IDisposable
             if (acquired) _slot.Release();
         }
 
-        var cancelled = failure is OperationCanceledException;
+        var cancelled = failure is OperationCanceledException && token.IsCancellationRequested;
         lock (_gate)
         {
             if (task.Status is not (AiTaskStatus.Queued or AiTaskStatus.Running)) return;

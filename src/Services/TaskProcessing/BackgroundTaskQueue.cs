@@ -209,7 +209,7 @@ public sealed class BackgroundTaskQueue : IBackgroundTaskSource, IDisposable
             if (acquired) _slots.Release();
         }
 
-        var cancelled = failure is OperationCanceledException;
+        var cancelled = failure is OperationCanceledException && token.IsCancellationRequested;
         lock (_gate)
         {
             if (ReferenceEquals(task.Cancellation, cancellation)) task.Cancellation = null;

@@ -4,11 +4,12 @@ using Microsoft.EntityFrameworkCore.Design;
 
 namespace ImageSystem.Services.Admin.Infrastructure.Storage;
 
-public sealed class AdminDbContextFactory : IDesignTimeDbContextFactory<AdminDbContext>, IDbContextFactory<AdminDbContext>
+public sealed class AdminDbContextFactory : IDesignTimeDbContextFactory<AdminDbContext>, IDbContextFactory<AdminDbContext>, IDisposable
 {
     private readonly string _databasePath = ":memory:";
     private readonly SqliteConnection? _memory;
-    private int _migrated;
+    private readonly object _migrationGate = new();
+    private bool _migrated;
 
     /// <summary>Creates contexts over one in-memory SQLite database, kept open as long as this factory.</summary>
     public AdminDbContextFactory()
@@ -37,12 +38,19 @@ public sealed class AdminDbContextFactory : IDesignTimeDbContextFactory<AdminDbC
         if (_memory is null) builder.UseSqlite("Data Source=" + _databasePath);
         else builder.UseSqlite(_memory);
         AdminDbContext context = new(builder.Options);
-        if (Interlocked.Exchange(ref _migrated, 1) == 0)
+        lock (_migrationGate)
         {
-            if (_memory is null) Directory.CreateDirectory(Path.GetDirectoryName(_databasePath)!);
-            context.Database.Migrate();
+            if (!_migrated)
+            {
+                if (_memory is null) Directory.CreateDirectory(Path.GetDirectoryName(_databasePath)!);
+                context.Database.Migrate();
+                _migrated = true;
+            }
         }
 
         return context;
     }
+
+    /// <summary>Closes the in-memory database, if this factory holds one.</summary>
+    public void Dispose() => _memory?.Dispose();
 }
