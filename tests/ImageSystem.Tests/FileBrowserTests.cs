@@ -148,6 +148,15 @@ public sealed class FileBrowserTests : IDisposable
         TestUiThread.Until(() => Names(targetList).Contains("note (3).txt") && sourceList.Items.Count == 0);
         Assert.False(File.Exists(Path.Combine(source, "note.txt")));
         Assert.Empty(_failures);
+
+        // A move that stops at a missing file still refreshes the browsers for the file it moved.
+        string more = Folder("more", ("first.txt", 1));
+        var dropped = new DataObject(DataFormats.FileDrop, new[] { Path.Combine(more, "first.txt"), Path.Combine(more, "gone.txt") });
+        TestUiThread.Raise(targetList, "OnDragDrop", new DragEventArgs(dropped, 0, 0, 0, DragDropEffects.Copy | DragDropEffects.Move, DragDropEffects.Move));
+        using var failing = Application.OpenForms.OfType<FileTransferPromptDocument>().Single(form => form.Visible);
+        TestUiThread.All<Button>(failing).First(item => item.Text == "Move").PerformClick();
+        TestUiThread.Until(() => _failures.Count == 1 && Names(targetList).Contains("first.txt"));
+        Assert.IsType<FileNotFoundException>(_failures[0]);
     });
 
     [Fact]

@@ -439,7 +439,7 @@ internal static class BrowserFileSystem
             {
                 if (Icon.ExtractAssociatedIcon(path) is { } associatedIcon)
                 {
-                    return (Icon)associatedIcon.Clone();
+                    using (associatedIcon) return (Icon)associatedIcon.Clone();
                 }
             }
             catch (Exception exception) when (exception is ArgumentException or IOException or UnauthorizedAccessException or ExternalException)

@@ -180,11 +180,15 @@ internal sealed class FileTransferPromptDocument : Form
         catch (OperationCanceledException)
         {
             _status.Text = "File transfer was cancelled.";
+            // Files transferred before the cancellation are shown where they now are.
+            FileTransferNotifications.Publish(_sourcePaths, _destination);
         }
         catch (Exception exception) when
             (exception is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException or InvalidOperationException)
         {
             Log.Error(exception, "File transfer to {DestinationFolder} failed", _destination);
+            // Files transferred before the failure are shown where they now are.
+            FileTransferNotifications.Publish(_sourcePaths, _destination);
             _status.Text = "Transfer failed: " + exception.Message;
             _report(exception, move ? "Move selected files" : "Copy selected files");
         }
