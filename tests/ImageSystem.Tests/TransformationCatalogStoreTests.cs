@@ -1,6 +1,8 @@
 using ImageSystem.Services.Transformations;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace ImageSystem.Tests;
 
@@ -42,6 +44,16 @@ public sealed class TransformationCatalogStoreTests : IDisposable
         Assert.Equal(105, reopened.GetAllPrompts().Count);
         Assert.Equal(4, reopened.GetStyles().Count);
         Assert.Equal(10, reopened.GetClothingStyles().Count);
+
+        // Rolling the schema back to its first migration and up again gives a catalog that opens.
+        using (var db = new TransformationCatalogDbContext(new DbContextOptionsBuilder<TransformationCatalogDbContext>().UseSqlite($"Data Source={DatabasePath}").Options))
+        {
+            var migrator = db.GetService<IMigrator>();
+            // EF Core takes a migration's name from its id past a 14-digit stamp; these stamps have 12 digits.
+            migrator.Migrate("itialTransformationCatalog");
+            migrator.Migrate();
+        }
+        Assert.Equal(35, Open().GetAllChildren().Count);
     }
 
     [Fact]

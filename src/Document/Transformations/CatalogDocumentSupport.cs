@@ -148,19 +148,25 @@ internal static class CatalogDocumentSupport
             throw new InvalidDataException("The AI answer contains no JSON suggestions.");
         }
         T[]? items;
+        JsonDocument? wrapped = null;
         try
         {
-            var root = JsonDocument.Parse(text.Substring(start, end - start + 1)).RootElement;
+            using var document = JsonDocument.Parse(text.Substring(start, end - start + 1));
+            var root = document.RootElement;
             if (root.ValueKind == JsonValueKind.Object)
             {
                 var arrays = root.EnumerateObject().Where(property => property.Value.ValueKind == JsonValueKind.Array).ToArray();
-                root = arrays.Length == 1 ? arrays[0].Value : JsonDocument.Parse($"[{root.GetRawText()}]").RootElement;
+                root = arrays.Length == 1 ? arrays[0].Value : (wrapped = JsonDocument.Parse($"[{root.GetRawText()}]")).RootElement;
             }
             items = root.Deserialize<T[]>(SuggestionOptions);
         }
         catch (JsonException exception)
         {
             throw new InvalidDataException("The AI answer does not hold the expected JSON suggestions: " + exception.Message, exception);
+        }
+        finally
+        {
+            wrapped?.Dispose();
         }
         items ??= [];
         if (items.Length == 0 || items.Any(item => item is null))

@@ -26,5 +26,8 @@ public sealed class AddChildDefaultStyle : Migration
         migrationBuilder.DropIndex(
             name: "IX_TransformationChildCategories_DefaultStyleId",
             table: "TransformationChildCategories");
+
+        // SQLite drops the column itself; EF Core's DropColumn has no SQLite form.
+        migrationBuilder.Sql("ALTER TABLE \"TransformationChildCategories\" DROP COLUMN \"DefaultStyleId\";");
     }
 }
